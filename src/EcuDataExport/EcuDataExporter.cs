@@ -1,0 +1,491 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Windows.Forms;
+
+using CarAPILib;
+using ScriptAPILib;
+using EcuAPILib;
+using ServiceAPILib;
+using DiscoAPILib;
+using ECUConfiguratorLib;
+using CarExchangeStorageLib;
+using System.Runtime.CompilerServices;
+
+using RallaRix;
+using RallaRix.Properties;
+using EcuFlashing2;
+using EntryLib;
+using RangeAllocation;
+using Kwp2000Exchange;
+using ScriptEventBinding;
+
+namespace EcuDataExport
+{
+    partial class EcuDataExporter : ECUHelper
+    {
+        private object scriptEventWriter, exchangeBuilder, sessionObject;
+
+        /// <summary>
+        /// limitedSegmentStart, limitedSegmentLength and availableLength together decide whether
+        /// one segment is read only in part. dataBaseAddress is where dataBlock and the segment
+        /// request of the Lookup(7818) block are addressed.
+        /// </summary>
+        private uint setting1, setting2, limitedSegmentStart, limitedSegmentLength, availableLength, setting3, setting4, setting5, setting6, dataBaseAddress;
+        private object helperObject1, helperObject2, dataBlock;
+
+        public override ECUHelper.ECUFunctions[] ecuFunctions
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                ECUHelper.ECUFunctions[] eCUFunctions = new ECUHelper.ECUFunctions[2];
+                eCUFunctions[0] = ECUHelper.ECUFunctions.Write;
+                return eCUFunctions;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override string GetProtocolData()
+        {
+            return (string)LoadProtocolResource();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        bool BuildExchanges(ref List<IExchangeStorage> storages, BitAllocator allocator, string sectionName, string blockName, uint chunkSize)
+        {
+            RangeAllocator ranges = null;
+            List<PageCache.Entry> entries = null;
+            allocator.GetRegisterFields(blockName, sectionName, out ranges, out entries);
+            // If there are no segments and no entries, nothing is added to storages and the call
+            // still counts as success.
+            if (GetSegmentCount(ranges.segments) <= 0 && GetRecordCount(entries) <= 0)
+                return true;
+
+            // The storage joins the caller's list before anything is written to it, so after a
+            // false return the list holds a partly filled storage.
+            IExchangeStorage storage = new CoExchangeStorageClass();
+            storages.Add(storage);
+            if (!WriteStorageEntry(scriptEventWriter, storage, StringTable.StringTable.Lookup(354)))
+                return false;
+
+            if (GetSegmentCount(ranges.segments) > 0)
+            {
+                if (!WriteStorageEntry(scriptEventWriter, storage, ConcatPath(StringTable.StringTable.Lookup(414), blockName, StringTable.StringTable.Lookup(450))))
+                    return false;
+                // For the block named by Lookup(7818), dataBlock is written once, before any
+                // segment, in pieces of at most 240 bytes.
+                if (IsEqualText(StringTable.StringTable.Lookup(7818), blockName) && !WriteDataBlock(storage, dataBaseAddress, (byte[])dataBlock, 240))
+                    return false;
+
+                foreach (RangeAllocator.Segment segment in ranges.segments)
+                {
+                    if (!WriteStorageEntry(scriptEventWriter, storage, ConcatStrings(new string[]
+                    {
+                        StringTable.StringTable.Lookup(10396),
+                        blockName,
+                        StringTable.StringTable.Lookup(10458),
+                        (string)FormatText(StringTable.StringTable.Lookup(8978), segment.Start, segment.Length),
+                        StringTable.StringTable.Lookup(10532),
+                        (string)FormatText(StringTable.StringTable.Lookup(9236), segment.Start, segment.Length - 1u),
+                        StringTable.StringTable.Lookup(9366)
+                    })))
+                        return false;
+
+                    if (IsEqualText(StringTable.StringTable.Lookup(7818), blockName) && !SendSegmentRequest(storage, dataBaseAddress, 225, segment.Start, segment.Length, 0, 0, 0, 0))
+                        return false;
+
+                    uint length = segment.Length;
+                    // When this segment starts at limitedSegmentStart and availableLength exceeds
+                    // limitedSegmentLength, only the first limitedSegmentLength bytes are read.
+                    // The range event written above still carries the full segment.Length. For
+                    // example, a 0x8000-byte segment with a 0x6000 limit is read for 0x6000 bytes.
+                    if (segment.Start == limitedSegmentStart && availableLength > limitedSegmentLength)
+                        length = limitedSegmentLength;
+
+                    for (uint offset = 0; offset < length; )
+                    {
+                        uint address = segment.Start + offset;
+                        // count is the smaller of chunkSize and the bytes still left. With length
+                        // 0x250 and chunkSize 0x80 this gives four chunks of 0x80 and one of 0x50.
+                        // A chunkSize of zero leaves offset unchanged, so the loop never ends when
+                        // length is nonzero.
+                        uint count = length - offset >= chunkSize ? chunkSize : length - offset;
+                        uint requestAddress = address;
+                        // For the block named by Lookup(7818), the request address is shifted by
+                        // 0xFFB000, while the script event below keeps the unshifted address. Only
+                        // the low 24 bits are sent: 0x0010 becomes FF B0 10, and addresses from
+                        // 0x5000 upward carry past 24 bits and wrap.
+                        if (IsEqualText(StringTable.StringTable.Lookup(7818), blockName))
+                            requestAddress += 0xFFB000;
+
+                        // The request is three big-endian address bytes and one length byte. Only
+                        // the low 8 bits of count are kept, so a chunkSize above 255 no longer
+                        // matches the length byte.
+                        if (!EncryptChunk(exchangeBuilder, storage, 35, new byte[]
+                        {
+                            (byte)(requestAddress >> 16 & 0xFF),
+                            (byte)(requestAddress >> 8 & 0xFF),
+                            (byte)(requestAddress & 0xFF),
+                            (byte)count
+                        }, new byte[0], true))
+                            return false;
+
+                        // The item taken is the last one in the storage, which is expected to be
+                        // the exchange stored just above.
+                        IScriptableExchangeData item = (IScriptableExchangeData)GetExchangeItem(storage, GetExchangeCount(storage) - 1u);
+                        SetScriptEvent(item, StringTable.StringTable.Lookup(4492), ConcatStrings(new string[]
+                        {
+                            StringTable.StringTable.Lookup(414),
+                            blockName,
+                            StringTable.StringTable.Lookup(10726),
+                            (string)FormatValue(StringTable.StringTable.Lookup(4548), address),
+                            StringTable.StringTable.Lookup(10756),
+                            (string)FormatValue(StringTable.StringTable.Lookup(4548), count),
+                            StringTable.StringTable.Lookup(10826)
+                        }));
+                        offset += count;
+                    }
+                }
+            }
+
+            if (GetRecordCount(entries) > 0)
+            {
+                foreach (PageCache.Entry entry in entries)
+                {
+                    string rulesText = StringTable.StringTable.Lookup(598);
+                    int index = 0;
+                    // index starts again at 0 for each entry, so rule numbers are local to that
+                    // entry.
+                    foreach (PageCache.Rule rule in entry.rules.Values)
+                    {
+                        rulesText = (string)ConcatTwo(rulesText, FormatArguments(StringTable.StringTable.Lookup(7894), new object[]
+                        {
+                            index,
+                            rule.Start,
+                            rule.Length,
+                            rule.Limit
+                        }));
+                        index++;
+                    }
+
+                    // Formatting with no arguments still turns doubled braces into single ones,
+                    // and any placeholder in that text throws FormatException. In the entry's
+                    // Target, every Lookup(1512) is replaced by Lookup(1518) before it is
+                    // embedded.
+                    if (!WriteStorageEntry(scriptEventWriter, storage, ConcatFour(rulesText, FormatArguments(ConcatPath(StringTable.StringTable.Lookup(414), blockName, StringTable.StringTable.Lookup(1182)), new object[0]), ReplaceText(entry.Target, StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)), StringTable.StringTable.Lookup(1526))))
+                        return false;
+                }
+            }
+
+            // The closing event is written whenever the storage was created, whether it holds
+            // segments, entries or both.
+            return WriteStorageEntry(scriptEventWriter, storage, StringTable.StringTable.Lookup(1580));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        bool WriteDataBlock(IExchangeStorage storage, uint baseAddress, byte[] data, byte maxChunkLength)
+        {
+            uint offset, address;
+            byte chunkLength;
+            byte[] request;
+            for (offset = 0; offset < data.Length; offset += chunkLength)
+            {
+                address = baseAddress + offset;
+                // Chunks are at most maxChunkLength bytes, so 500 bytes with a limit of 240 give
+                // 240, 240 and 20. Empty data sends nothing and returns true. A limit of zero with
+                // non-empty data never advances offset.
+                chunkLength = data.Length - offset > maxChunkLength ? maxChunkLength : (byte)(data.Length - offset);
+                // The layout matches the read requests, three address bytes and a length byte,
+                // followed by that many data bytes.
+                request = new byte[4 + chunkLength];
+                request[0] = (byte)(address >> 16 & 0xFF);
+                request[1] = (byte)(address >> 8 & 0xFF);
+                request[2] = (byte)(address & 0xFF);
+                request[3] = chunkLength;
+                CopyArrayRange(data, offset, request, 4, chunkLength);
+                if (!EncryptChunk(exchangeBuilder, storage, 61, request, new byte[0], false))
+                    return false;
+            }
+            return true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        bool SendAddressRequest(IExchangeStorage storage, uint address)
+        {
+            // Only the low 24 bits of address are sent, big-endian, with no length byte.
+            byte[] request = new byte[3];
+            request[0] = (byte)(address >> 16 & 0xFF);
+            request[1] = (byte)(address >> 8 & 0xFF);
+            request[2] = (byte)(address & 0xFF);
+            if (!EncryptChunk(exchangeBuilder, storage, 56, request, new byte[0], false))
+                return false;
+            return true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        uint ComputeCrc(byte[] data)
+        {
+            // This is the reflected CRC-32 polynomial with an initial value of all ones. No final
+            // XOR is applied, so the result is the bitwise complement of the common CRC-32 value,
+            // and an empty array returns 0xFFFFFFFF.
+            uint crc = 0xFFFFFFFF;
+            for (int i = 0; i < data.Length; i++)
+            {
+                crc ^= data[i];
+                for (int bit = 0; bit < 8; bit++)
+                {
+                    if ((crc & 1u) != 0u)
+                    {
+                        crc >>= 1;
+                        crc ^= 0xEDB88320;
+                    }
+                    else
+                        crc >>= 1;
+                }
+            }
+            return crc;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void Initialize()
+        {
+            Diagnostics2.HostInitializer.Initialize();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void RaiseError(object helper, object args)
+        {
+            ((ECUHelper)helper).FireOnError((RallaRix.ErrorEventArgs)args);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object LoadProtocolResource()
+        {
+            return Resources.UxHskWLE7();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object GetProtocol(object manager)
+        {
+            return ((CarAPILib.IProtocolManager)manager).Protocol;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object GetScript(object protocol)
+        {
+            return ((ECUConfiguratorLib.IProtocol)protocol).Script;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object GetScriptHost(object script)
+        {
+            return ((ECUConfiguratorLib.IScript)script).ScriptHost;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object EvaluateExpression(object host, object expression, double defaultValue)
+        {
+            return ((ScriptAPILib.IScriptHost)host).Evaluate((string)expression, defaultValue);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void SetScriptText(object allocator, object name)
+        {
+            ((BitAllocator)allocator).AddPeripheral((string)name);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void SetScriptInfo(object allocator, object first, object second, object third, bool firstFlag, bool secondFlag, object fourth)
+        {
+            ((BitAllocator)allocator).SetRegisterInfo((string)first, (string)second, (string)third, firstFlag, secondFlag, (string)fourth);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void SetScriptNumbers(object allocator, object first, object second, object third, uint firstValue, uint secondValue, uint thirdValue)
+        {
+            ((BitAllocator)allocator).ReserveBitsAligned((string)first, (string)second, (string)third, firstValue, secondValue, thirdValue);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void SetScriptValue(object allocator, object first, object second, uint value)
+        {
+            ((BitAllocator)allocator).SetFieldValue((string)first, (string)second, value);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static System.Windows.Forms.DialogResult ShowMessage(object text)
+        {
+            return MessageBox.Show((string)text);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void SetScriptFlags(object allocator, bool firstFlag, bool secondFlag)
+        {
+            ((BitAllocator)allocator).SetDefaultFlags(firstFlag, secondFlag);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void SetScriptOptions(object allocator, object name, bool firstFlag, bool secondFlag)
+        {
+            ((BitAllocator)allocator).SetRegisterFlags((string)name, firstFlag, secondFlag);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object ShowCheckList3(object utilities, object title, object message, object items, object selection, object states, bool flag, object caption)
+        {
+            return ((ScriptAPILib.IScriptUtilities)utilities).ShowCheckList((string)title, (string)message, items, selection, states, flag, (string)caption);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static bool IsNullOrEmpty(object text)
+        {
+            return string.IsNullOrEmpty((string)text);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object SplitText(object text, object separators)
+        {
+            return ((string)text).Split((char[])separators);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void SetScriptLines(object allocator, object names)
+        {
+            ((BitAllocator)allocator).MarkNamesUsed((string[])names);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static int GetSegmentCount(object list)
+        {
+            // Throws if the list is null or is not a List of RangeAllocator.Segment.
+            return ((List<RangeAllocator.Segment>)list).Count;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static int GetRecordCount(object list)
+        {
+            return ((List<PageCache.Entry>)list).Count;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static bool WriteStorageEntry(object writer, object storage, object text)
+        {
+            return ((ScriptEventWriter)writer).AddScriptEvent((IExchangeStorage)storage, (string)text);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object ConcatPath(object first, object second, object third)
+        {
+            return string.Concat((string)first, (string)second, (string)third);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static bool IsEqualText(object first, object second)
+        {
+            // This is an ordinal, case-sensitive comparison, and two nulls compare equal.
+            return (string)first == (string)second;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object FormatText(object format, object first, object second)
+        {
+            return string.Format((string)format, first, second);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object ConcatStrings(object parts)
+        {
+            return string.Concat((string[])parts);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static bool EncryptChunk(object builder, object storage, byte service, object request, object response, bool flag)
+        {
+            // The boolean is passed through unchanged. Read requests pass true, while data and
+            // address writes pass false.
+            return ((KwpExchangeBuilder)builder).StoreExchange((IExchangeStorage)storage, service, (byte[])request, (byte[])response, flag);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static uint GetExchangeCount(object storage)
+        {
+            return ((IExchangeStorage)storage).count;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object GetExchangeItem(object storage, uint index)
+        {
+            return ((IExchangeStorage)storage).get_Items(index);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object FormatValue(object format, object value)
+        {
+            return string.Format((string)format, value);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void SetScriptEvent(object data, object eventName, object script)
+        {
+            ((IScriptableExchangeData)data).SetScriptEventByName((string)eventName, (string)script);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object FormatArguments(object format, object arguments)
+        {
+            return string.Format((string)format, (object[])arguments);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object ConcatTwo(object first, object second)
+        {
+            return string.Concat((string)first, (string)second);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object ReplaceText(object text, object oldValue, object newValue)
+        {
+            return ((string)text).Replace((string)oldValue, (string)newValue);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object ConcatFour(object first, object second, object third, object fourth)
+        {
+            return string.Concat((string)first, (string)second, (string)third, (string)fourth);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static long GetFileLength(object file)
+        {
+            return ((FileInfo)file).Length;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static object FormatThree(object format, object first, object second, object third)
+        {
+            return string.Format((string)format, first, second, third);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void SetExchangeScriptEvent(object storage, object eventName, object script)
+        {
+            ((IExchangeStorage)storage).SetScriptEventByName((string)eventName, (string)script);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void CopyArray(object source, object destination, int length)
+        {
+            Array.Copy((Array)source, (Array)destination, length);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void CopyArrayRange(object source, long sourceIndex, object destination, long destinationIndex, long length)
+        {
+            // Uses the long-index overload, so the uint offsets from WriteDataBlock are accepted
+            // without a cast.
+            Array.Copy((Array)source, sourceIndex, (Array)destination, destinationIndex, length);
+        }
+    }
+}

@@ -1,0 +1,342 @@
+using CarExchangeStorageLib;
+using EcuFlashing2;
+using EntryLib;
+using RallaRix;
+using RallaRix.Properties;
+using RangeAllocation;
+using ScriptAPILib;
+using ScriptEventBinding;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
+
+namespace EcuExchange
+{
+    internal class EcuExchangeProtocol : ECUHelper
+    {
+        public override ECUHelper.ECUFunctions[] ecuFunctions
+        {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get
+            {
+                // The first entry is the enum's zero value and the second is Write.
+                return new ECUHelper.ECUFunctions[]
+                {
+                    default(ECUHelper.ECUFunctions),
+                    ECUHelper.ECUFunctions.Write
+                };
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override string GetProtocolData()
+        {
+            return (string)Resources.AwJ1StH95();
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override bool OnECUConnected(out string protocolData)
+        {
+            protocolData = null;
+            // Without an api connection the unit counts as not connected. A BitAllocator that
+            // already exists is reused, so the range setup below runs only once per instance.
+            if (api == null)
+            {
+                return false;
+            }
+            if (dspApi != null)
+            {
+                return true;
+            }
+            dspApi = new BitAllocator();
+            dspApi.AddPeripheral(StringTable.StringTable.Lookup(64));
+            dspApi.SetRegisterInfo(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
+            // The second reservation below is placed at offset 98304, so the two areas are set at
+            // fixed offsets rather than by where the first one ends.
+            dspApi.ReserveBitsAligned(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(23450), firstRangeStart, firstRangeLength, 0u);
+            dspApi.ReserveBitsAligned(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(23464), secondRangeStart, secondRangeLength, 98304u);
+            return true;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> lStorages, object pOptions)
+        {
+            if (lStorages == null)
+            {
+                return false;
+            }
+            dspApi.SetDefaultFlags(true, true);
+            bool twoColumns = false;
+            uint[] selection = null;
+            string[] names = dspApi.CollectFieldNames(ref twoColumns, ref selection);
+            uint[] widths = new uint[]
+            {
+                100u
+            };
+            if (twoColumns)
+            {
+                widths = new uint[]
+                {
+                    70u,
+                    30u
+                };
+            }
+            IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
+            string text = (string)scriptUtilities.ShowCheckList(StringTable.StringTable.Lookup(222), StringTable.StringTable.Lookup(268), widths, names, selection, true, StringTable.StringTable.Lookup(348));
+            // An empty or cancelled checklist is treated as success with nothing generated, not as
+            // an error.
+            if (string.IsNullOrEmpty(text))
+            {
+                return true;
+            }
+            // The checklist returns the chosen names joined by '|'. They are split here so each
+            // one can be marked as used.
+            string[] array = text.Split(new char[]
+            {
+                '|'
+            });
+            dspApi.MarkNamesUsed(array);
+            if (!ReadRegions(ref lStorages, dspApi, (string)pOptions, StringTable.StringTable.Lookup(64), 4096u))
+            {
+                return false;
+            }
+            return true;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool ReadRegions(ref List<IExchangeStorage> lStorages, BitAllocator dspApi, string dataSupplier, string instructionContainer, uint maxData)
+        {
+            RangeAllocator metaData;
+            List<PageCache.Entry> list;
+            dspApi.GetRegisterFields(instructionContainer, dataSupplier, out metaData, out list);
+            // Nothing selected produces no storage at all and still counts as success. This lets
+            // an empty selection pass without an empty sequence being added.
+            if (0 >= metaData.segments.Count && 0 >= list.Count)
+            {
+                return true;
+            }
+            IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
+            // The storage is added to the caller's list before any event is written, so a later
+            // failure leaves a partly filled storage in lStorages.
+            lStorages.Add(exchangeStorage);
+            if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(354)))
+            {
+                return false;
+            }
+            if (0 < metaData.segments.Count)
+            {
+                if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(414) + instructionContainer + StringTable.StringTable.Lookup(450)))
+                {
+                    return false;
+                }
+                foreach (RangeAllocator.Segment memoryRegion in metaData.segments)
+                {
+                    uint num = 0u;
+                    // A zero-length region adds no read steps. Each pass advances num by a nonzero
+                    // chunk while num is below Length, so the loop ends without passing the region
+                    // end.
+                    while (memoryRegion.Length > num)
+                    {
+                        uint address = memoryRegion.Start + num;
+                        // Chunk length is the smaller of maxData and what remains, so only the
+                        // last chunk of a region can be short. Example with maxData 4096 and a
+                        // region of length 10000: chunks of 4096, 4096 and 1808 at offsets 0, 4096
+                        // and 8192.
+                        uint num2 = (memoryRegion.Length - num >= maxData) ? maxData : (memoryRegion.Length - num);
+                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(476) + instructionContainer + StringTable.StringTable.Lookup(508), address, num2)))
+                        {
+                            return false;
+                        }
+                        num += num2;
+                    }
+                }
+            }
+            if (0 < list.Count)
+            {
+                foreach (PageCache.Entry entry in list)
+                {
+                    string text = StringTable.StringTable.Lookup(598);
+                    int index = 0;
+                    foreach (PageCache.Rule rule in entry.rules.Values)
+                    {
+                        // Builds one prefix fragment per rule, numbered from 0 in the order of
+                        // rules.Values, before the entry's target step.
+                        text += string.Format(StringTable.StringTable.Lookup(976), index, rule.Start, rule.Length, rule.Limit);
+                        index++;
+                    }
+                    if (!scriptEventWriter.AddScriptEvent(exchangeStorage, text + string.Format(StringTable.StringTable.Lookup(414) + instructionContainer + StringTable.StringTable.Lookup(1182), new object[0]) + entry.Target.Replace(StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)) + StringTable.StringTable.Lookup(1526)))
+                    {
+                        return false;
+                    }
+                }
+            }
+            // The closing step is added only after every region and entry step succeeded. Any
+            // early false return leaves the sequence without it.
+            if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(1580)))
+            {
+                return false;
+            }
+            return true;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> lStorages, byte[] fwData, object fwFile)
+        {
+            if (lStorages == null)
+            {
+                return false;
+            }
+            // The length is taken from the file on disk, not from fwData. A missing file throws
+            // here, before any size message is shown.
+            long fileLength = new FileInfo((string)fwFile).Length;
+            // The default flags are cleared here, unlike the read path which sets them.
+            dspApi.SetDefaultFlags(false, false);
+            // The file size must match exactly, otherwise the user is told the expected size and
+            // no sequence is built.
+            if (fileLength != expectedFileSize)
+            {
+                MessageBox.Show(string.Format(StringTable.StringTable.Lookup(7254), expectedFileSize));
+                return false;
+            }
+            // Only the register looked up here is flagged for selection before the names are
+            // collected.
+            dspApi.SetRegisterFlags(StringTable.StringTable.Lookup(64), true, true);
+            bool twoColumns = false;
+            uint[] selection = null;
+            string[] names = dspApi.CollectFieldNames(ref twoColumns, ref selection);
+            uint[] widths = new uint[]
+            {
+                100u
+            };
+            if (twoColumns)
+            {
+                widths = new uint[]
+                {
+                    70u,
+                    30u
+                };
+            }
+            IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
+            string text = (string)scriptUtilities.ShowCheckList(StringTable.StringTable.Lookup(1832), StringTable.StringTable.Lookup(1878), widths, names, selection, true, StringTable.StringTable.Lookup(348));
+            if (string.IsNullOrEmpty(text))
+            {
+                return true;
+            }
+            string[] array = text.Split(new char[]
+            {
+                '|'
+            });
+            dspApi.MarkNamesUsed(array);
+            if (!WriteRegions(ref lStorages, dspApi, (string)fwFile, StringTable.StringTable.Lookup(64), 32768u, 4096u))
+            {
+                return false;
+            }
+            return true;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool WriteRegions(ref List<IExchangeStorage> lStorages, BitAllocator dspApi, string FlashFilePath, string instructionContainer, uint maxData, uint blockSize)
+        {
+            RangeAllocator metaData;
+            List<PageCache.Entry> list;
+            dspApi.GetRegisterFields(instructionContainer, FlashFilePath, out metaData, out list);
+            if (0 >= metaData.segments.Count && 0 >= list.Count)
+            {
+                return true;
+            }
+            IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
+            lStorages.Add(exchangeStorage);
+            if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(354)))
+            {
+                return false;
+            }
+            // On write the entry rules are emitted before the segment writes, the reverse of the
+            // read order, where segments come first and entries follow.
+            if (0 < list.Count)
+            {
+                if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(414) + instructionContainer + StringTable.StringTable.Lookup(450)))
+                {
+                    return false;
+                }
+                foreach (PageCache.Entry entry in list)
+                {
+                    foreach (PageCache.Rule rule in entry.rules.Values)
+                    {
+                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(414) + instructionContainer + StringTable.StringTable.Lookup(1960), entry.Key.Replace(StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)), rule.Limit, rule.Length, rule.Start)))
+                        {
+                            return false;
+                        }
+                    }
+                }
+            }
+            // Preparation steps are added only when there are memory segments to write and always
+            // come before the first chunked write. Key-rule steps above go in even when no
+            // segments exist.
+            if (0 < metaData.segments.Count)
+            {
+                if (!AddPreparationSteps(exchangeStorage))
+                {
+                    return false;
+                }
+                foreach (RangeAllocator.Segment memoryRegion in metaData.segments)
+                {
+                    uint num = 0u;
+                    while (memoryRegion.Length > num)
+                    {
+                        uint address = memoryRegion.Start + num;
+                        // Write chunks are sized by blockSize, not maxData, so the maxData
+                        // argument takes no part in chunking here. Example with blockSize 4096 and
+                        // a region of length 5000: steps of 4096 and 904.
+                        uint num2 = (memoryRegion.Length - num >= blockSize) ? blockSize : (memoryRegion.Length - num);
+                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(2334) + instructionContainer + StringTable.StringTable.Lookup(508), address, num2)))
+                        {
+                            return false;
+                        }
+                        num += num2;
+                    }
+                }
+            }
+            if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(1580)))
+            {
+                return false;
+            }
+            return true;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private bool AddPreparationSteps(IExchangeStorage exchangeStorage)
+        {
+            // These are string table indices whose texts are emitted as script events in array
+            // order. The order of the array is the order of the steps.
+            int[] steps = new int[]
+            {
+                23478, 23616, 23754, 23892, 24030, 24168, 24306, 24444,
+                24582, 24720, 24858, 24996, 25134, 25272, 25410, 25548
+            };
+            // Stops at the first step that fails to be recorded. Steps already added stay in the
+            // storage.
+            foreach (int step in steps)
+            {
+                if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(step)))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        private ScriptEventWriter scriptEventWriter;
+
+        private BitAllocator dspApi;
+
+        private uint firstRangeStart;
+
+        private uint firstRangeLength;
+
+        private uint secondRangeStart;
+
+        private uint secondRangeLength;
+
+        private uint expectedFileSize;
+    }
+}

@@ -1,0 +1,303 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+using CarExchangeStorageLib;
+using Diagnostics2;
+using EcuAPILib;
+using EcuFlashing2;
+using EntryLib;
+using ExchangeDriverLib;
+using RallaRix;
+using RallaRix.Properties;
+using RangeAllocation;
+using ScriptAPILib;
+namespace EcuWriting
+{
+	internal partial class EcuWriteHelper : ECUHelper
+	{
+		private object context;
+		private object allocator;
+		private uint expectedFileSize;
+		private uint baseAddress;
+		private uint firstRangeStart;
+		private uint firstRangeLength;
+		private uint secondRangeStart;
+		private uint secondRangeLength;
+		private uint thirdRangeStart;
+		private uint thirdRangeLength;
+		/// <summary>
+		/// Only writing is offered, never reading.
+		/// </summary>
+		public override ECUHelper.ECUFunctions[] ecuFunctions
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				ECUHelper.ECUFunctions[] obj = new ECUHelper.ECUFunctions[1];
+				obj[0] = ECUHelper.ECUFunctions.Write;
+				return obj;
+			}
+		}
+		/// <summary>
+		/// The protocol text comes from an embedded resource.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override string GetProtocolData()
+		{
+			return (string)GetProtocolResource();
+		}
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override bool OnECUConnected(out string error)
+		{
+			error = null;
+			// With no api the connect fails, and allocator stays null. Any later write that uses
+			// it would then hit a null allocator.
+			if (api == null)
+			{
+				return false;
+			}
+			// A repeated connect returns early with the ranges already reserved, so they are never
+			// registered twice on the same allocator.
+			if (allocator != null)
+			{
+				return true;
+			}
+			// The image is expected to cover 1114112 bytes (0x110000) from baseAddress. The third
+			// range ends at 12910592 + 786432 = 13697024, which is offset 0x110000, exactly the
+			// end of the file.
+			expectedFileSize = 1114112u;
+			// This is the address that file offset 0 maps to. Each reservation passes start -
+			// baseAddress as its offset in the file.
+			baseAddress = 12582912u;
+			// Offset 12587520 - 12582912 = 4608 (0x1200), 128 bytes long.
+			firstRangeStart = 12587520u;
+			firstRangeLength = 128u;
+			// Offset 65536 (0x10000), length 0x30000. It ends at offset 0x40000, which leaves a
+			// gap before the third range.
+			secondRangeStart = 12648448u;
+			secondRangeLength = 196608u;
+			// Offset 327680 (0x50000), length 0xC0000.
+			thirdRangeStart = 12910592u;
+			thirdRangeLength = 786432u;
+			allocator = new BitAllocator();
+			SendLine(allocator, StringTable.StringTable.Lookup(64));
+			ConfigureSession(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
+			// All three ranges are registered under the same peripheral and register names that
+			// were set up just above. Only the field name differs.
+			WriteRange(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(7206), firstRangeStart, firstRangeLength, firstRangeStart - baseAddress);
+			WriteRange(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(7222), secondRangeStart, secondRangeLength, secondRangeStart - baseAddress);
+			WriteRange(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(7238), thirdRangeStart, thirdRangeLength, thirdRangeStart - baseAddress);
+			return true;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override bool GenerateWriteSequence(ref List<IExchangeStorage> sequence, byte[] data, object fileName)
+		{
+			if (sequence == null)
+			{
+				return false;
+			}
+			// This throws if fileName is null or not a string. The size is read from disk, not
+			// taken from data.length.
+			long fileLength = GetFileLength(new FileInfo((string)fileName));
+			// The default flags are cleared before the size check, so they stay cleared even when
+			// the size check rejects the file.
+			SetFlags(allocator, false, false);
+			// Only an exact byte count is accepted. A larger or smaller file shows the expected
+			// size and produces no sequence.
+			if (fileLength != expectedFileSize)
+			{
+				ShowMessage(FormatText(StringTable.StringTable.Lookup(7254), expectedFileSize));
+				return false;
+			}
+			// The shared register's flags are set here, before its field names are collected for
+			// the checklist.
+			BeginWrite(allocator, StringTable.StringTable.Lookup(64), true, true);
+			bool hasValues = false;
+			uint[] fieldValues = null;
+			string[] fieldNames = ((BitAllocator)allocator).CollectFieldNames(ref hasValues, ref fieldValues);
+			// Without values there is a single column at full width. With values, the names get 70
+			// and the values get 30.
+			uint[] columnWidths = new uint[1];
+			columnWidths[0] = 100u;
+			if (hasValues)
+			{
+				columnWidths = new uint[2];
+				columnWidths[0] = 70u;
+				columnWidths[1] = 30u;
+			}
+			CoScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
+			string selection = (string)PromptCheckList(scriptUtilities, StringTable.StringTable.Lookup(1832), StringTable.StringTable.Lookup(1878), columnWidths, fieldNames, fieldValues, true, StringTable.StringTable.Lookup(348));
+			// If the user cancels or ticks nothing, the method still returns true, but no
+			// exchanges are added to the sequence.
+			if (IsEmptyText(selection))
+			{
+				return true;
+			}
+			// The checklist joins the ticked names with '|'. Only the split names are marked used
+			// before the sequence is built.
+			LoadEntries(allocator, SplitText(selection, new char[] { '|' }));
+			return WJY5U6yScY(ref sequence, (BitAllocator)allocator, (string)fileName, StringTable.StringTable.Lookup(64), 128u, 256u);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void ShutdownLibrary()
+		{
+			HostInitializer.Initialize();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void RaiseError(object helper, object args)
+		{
+			((ECUHelper)helper).FireOnError((RallaRix.ErrorEventArgs)args);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool IsEnabled()
+		{
+			return true;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool IsDisabled()
+		{
+			return false;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetProtocolResource()
+		{
+			return Resources.rvnmVvpKN();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SendLine(object target, object name)
+		{
+			((BitAllocator)target).AddPeripheral((string)name);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void ConfigureSession(object target, object peripheral, object register, object description, bool readable, bool writable, object info)
+		{
+			((BitAllocator)target).SetRegisterInfo((string)peripheral, (string)register, (string)description, readable, writable, (string)info);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void WriteRange(object target, object peripheral, object register, object field, uint start, uint length, uint offset)
+		{
+			((BitAllocator)target).ReserveBitsAligned((string)peripheral, (string)register, (string)field, start, length, offset);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static long GetFileLength(object file)
+		{
+			return ((FileInfo)file).Length;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SetFlags(object target, bool first, bool second)
+		{
+			((BitAllocator)target).SetDefaultFlags(first, second);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void BeginWrite(object target, object register, bool first, bool second)
+		{
+			((BitAllocator)target).SetRegisterFlags((string)register, first, second);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object FormatText(object format, object argument)
+		{
+			// This throws FormatException if the format text has placeholders beyond {0}.
+			return string.Format((string)format, argument);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static DialogResult ShowMessage(object text)
+		{
+			return MessageBox.Show((string)text);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object PromptCheckList(object utilities, object title, object caption, object columnWidths, object names, object values, bool multiSelect, object separator)
+		{
+			return ((IScriptUtilities)utilities).ShowCheckList((string)title, (string)caption, columnWidths, names, values, multiSelect, (string)separator);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool IsEmptyText(object text)
+		{
+			// A null selection counts as empty.
+			return string.IsNullOrEmpty((string)text);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object SplitText(object text, object separators)
+		{
+			return ((string)text).Split((char[])separators);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void LoadEntries(object target, object names)
+		{
+			((BitAllocator)target).MarkNamesUsed((string[])names);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static int CountEntries(object list)
+		{
+			return ((List<RangeAllocator.Segment>)list).Count;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static int CountRecords(object list)
+		{
+			return ((List<PageCache.Entry>)list).Count;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void ClearMemory(object memory)
+		{
+			((IMemory)memory).Clear();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object ReplaceText(object text, object oldValue, object newValue)
+		{
+			return ((string)text).Replace((string)oldValue, (string)newValue);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void LoadMemoryFile(object memory, object path, uint start, uint length, uint offset, bool first, bool second)
+		{
+			((IMemory)memory).LoadFromFile((string)path, start, length, offset, first, second);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void InitializeArrayData(object array, RuntimeFieldHandle field)
+		{
+			RuntimeHelpers.InitializeArray((Array)array, field);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool WriteSegment(object builder, object storage, byte serviceId, object header, object data, bool last)
+		{
+			return ((IsoTpExchangeBuilder)builder).StoreExchange((IExchangeStorage)storage, serviceId, (byte[])header, (byte[])data, last);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object ReadMemory(object memory, uint start, uint length, bool flag)
+		{
+			return ((IMemory)memory).ReadData(start, length, flag);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void CopyArrayData(object source, long sourceIndex, object destination, long destinationIndex, long length)
+		{
+			Array.Copy((Array)source, sourceIndex, (Array)destination, destinationIndex, length);
+		}
+	}
+}
