@@ -28,6 +28,55 @@ namespace CarAPIUtilities
 			return diagDevice != null;
 		}
 
+		/// <summary>
+		/// True while an adapter is attached and its connection to the unit stands.
+		/// </summary>
+		public bool IsConnected
+		{
+			get { return DeviceOpened() && ((IConnectionControl)((IPrioritySender)protocolManager.PrioritySender).ConnectionControl).ConnectionState == ConnectionState.CS_CONNECTED; }
+		}
+
+		/// <summary>
+		/// The name of the loaded protocol, or "" when none is loaded.
+		/// </summary>
+		public object PropertyName
+		{
+			get { return protocolManager.Protocol == null ? "" : ((ECUConfiguratorLib.IProtocol)protocolManager.Protocol).Name; }
+		}
+
+		/// <summary>
+		/// Opens the adapter of the given type on the port with the opener made for it.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool OpenDevice(DeviceType deviceType, string port, string options)
+		{
+			switch (deviceType)
+			{
+				case DeviceType.DT_COM:
+					return OpenSmDevice(port, options);
+				case DeviceType.DT_SERIAL:
+					return OpenComDevice(port, options);
+				case DeviceType.DT_USBTIN:
+					return OpenElm327Device(port, options);
+				case DeviceType.DT_SCANMASTER_CAN:
+					return OpenScanMasterCanDevice(port, options);
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Drops the connection to the unit and the adapter's power readout.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void DetachDiagnostics()
+		{
+			if (IsConnected)
+			{
+				((IConnectionControl)((IPrioritySender)protocolManager.PrioritySender).ConnectionControl).Disconnect();
+			}
+			powerManager = null;
+		}
+
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void CloseDevice()
 		{

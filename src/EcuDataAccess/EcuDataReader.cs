@@ -211,6 +211,25 @@ namespace EcuDataAccess
 			return true;
 		}
 
+		/// <summary>
+		/// Checks the image size, then writes the program area and after it the calibration area,
+		/// the routine and the configuration area.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchanges, byte[] data, object rom)
+		{
+			if (exchanges == null)
+			{
+				return false;
+			}
+			if (data.Length != romSize)
+			{
+				ShowMessage(FormatText(StringTable.StringTable.Lookup(7254), romSize), StringTable.StringTable.Lookup(6718));
+				return false;
+			}
+			return AppendWriteBlock(ref exchanges, data, rom) && AppendReadBlock(ref exchanges, data, rom);
+		}
+
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool AppendWriteBlock(ref List<IExchangeStorage> exchanges, byte[] mask, object rom)
 		{
@@ -313,6 +332,21 @@ namespace EcuDataAccess
 				}
 				num += blockLength;
 			}
+			return true;
+		}
+
+		/// <summary>
+		/// Prepares an area for its data frames: erases it, waiting up to the timeout.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool cYBXSljM6(IExchangeStorage exchange, MemoryArea area, double timeout)
+		{
+			if (!ExecuteCheck(exchangeBuilder, exchange, 49, new byte[] { 129, (byte)area }, new byte[] { 129 }, true))
+			{
+				return false;
+			}
+			IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)GetItemAt(exchange, GetItemCount(exchange) - 1U);
+			SetScriptEvent(scriptableExchangeData, StringTable.StringTable.Lookup(4840), ConcatObjects(StringTable.StringTable.Lookup(6930), timeout, StringTable.StringTable.Lookup(5546)));
 			return true;
 		}
 
@@ -503,7 +537,17 @@ namespace EcuDataAccess
 			Array.Copy((Array)source, sourceIndex, (Array)destination, destinationIndex, length);
 		}
 
-		private object exchangeBuilder;
+		/// <summary>
+		/// The memory areas of the unit, sent as the first byte of each data frame (codes chosen).
+		/// </summary>
+		private enum MemoryArea : byte
+		{
+			Calibration = 1,
+			Program = 2,
+			Configuration = 3
+		}
+
+		private object exchangeBuilder = new IsoTpExchangeBuilder(default(ISOTPPacket_PacketType), default(ISOTPPacket_TargetAddressType));
 
 		private uint romStart;
 

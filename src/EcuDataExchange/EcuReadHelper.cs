@@ -4,6 +4,8 @@ using CarExchangeStorageLib;
 using RallaRix;
 using RallaRix.Properties;
 using System;
+using System.IO;
+using System.Windows.Forms;
 using RangeAllocation;
 using EntryLib;
 using EcuFlashing2;
@@ -20,14 +22,16 @@ namespace EcuDataExchange
     {
         #region Definitions
 
-        private object scriptEventWriter;
+        private object scriptEventWriter = new ScriptEventWriter();
         private object auxiliaryObject;
         private object bitAllocator;
-        private System.UInt32 value1;
-        private System.UInt32 value2;
-        private System.UInt32 value3;
-        private System.UInt32 value4;
-        private System.UInt32 value5;
+        // Chosen map for every Delphi unit here: a 1 MiB flash image, and the page 7750 (0x1000
+        // bytes at 0x100000).
+        private System.UInt32 value1 = 0x100000;
+        private System.UInt32 value2 = 0x0;
+        private System.UInt32 value3 = 0x100000;
+        private System.UInt32 value4 = 0x100000;
+        private System.UInt32 value5 = 0x1000;
         private System.UInt32 value6;
         private System.UInt32 value7;
 
@@ -52,6 +56,56 @@ namespace EcuDataExchange
             return Resources.Delphi;
         }
 
+
+        /// <summary>
+        /// Sets up the memory map once, under the peripheral "".
+        /// </summary>
+        public override bool OnECUConnected(out string errorMessage)
+        {
+            errorMessage = null;
+            if (api == null)
+                return false;
+            if (bitAllocator != null)
+                return true;
+            BitAllocator allocator = new BitAllocator();
+            allocator.AddPeripheral("");
+            allocator.SetRegisterInfo("", Strings.Lookup(8574), Strings.Lookup(78), true, true, Strings.Lookup(92));
+            allocator.ReserveBitsAligned("", Strings.Lookup(8574), Strings.Lookup(104), value2, value3, 0);
+            allocator.SetRegisterInfo("", Strings.Lookup(7750), Strings.Lookup(144), true, true, Strings.Lookup(170));
+            allocator.ReserveBitsAligned("", Strings.Lookup(7750), Strings.Lookup(8522), value4, value5, 0);
+            bitAllocator = allocator;
+            return true;
+        }
+
+        /// <summary>
+        /// Checks the image size, lets the user pick the areas, then adds one exchange storage
+        /// holding the write events for them.
+        /// </summary>
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> iExchangeStorages, byte[] data, object opaqueFunction)
+        {
+            if (iExchangeStorages == null)
+                return false;
+
+            BitAllocator allocator = (BitAllocator)this.bitAllocator;
+            allocator.SetDefaultFlags(false, false);
+            if (new FileInfo((string)opaqueFunction).Length != value1)
+            {
+                MessageBox.Show(string.Format(Strings.Lookup(7254), value1));
+                return false;
+            }
+            allocator.SetRegisterFlags(Strings.Lookup(8574), true, true);
+
+            bool success = false;
+            uint[] indices = null;
+            string[] paramNames = allocator.CollectFieldNames(ref success, ref indices);
+            uint[] widths = success ? new uint[] { 70, 30 } : new uint[] { 100 };
+            string chosen = (string)new CoScriptUtilitiesClass().ShowCheckList(Strings.Lookup(1832), Strings.Lookup(1878), widths, paramNames, indices, true, Strings.Lookup(348));
+            if (string.IsNullOrEmpty(chosen))
+                return true;
+
+            allocator.MarkNamesUsed(chosen.Split(new char[] { '|' }));
+            return this.ProcessWriteProtocol(ref iExchangeStorages, allocator, (string)opaqueFunction, "", 0x200);
+        }
 
         /// <summary>
         /// Asks the user which units to read, then adds one exchange storage holding the read

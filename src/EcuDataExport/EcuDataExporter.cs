@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Windows.Forms;
 
-using CarAPILib;
 using ScriptAPILib;
 using EcuAPILib;
 using ServiceAPILib;
@@ -25,7 +24,7 @@ namespace EcuDataExport
 {
     partial class EcuDataExporter : ECUHelper
     {
-        private object scriptEventWriter, exchangeBuilder, sessionObject;
+        private object scriptEventWriter = new ScriptEventWriter(), exchangeBuilder = new KwpExchangeBuilder(default(KWP2000Packet_PacketType)), sessionObject;
 
         /// <summary>
         /// limitedSegmentStart, limitedSegmentLength and availableLength together decide whether
@@ -50,6 +49,81 @@ namespace EcuDataExport
         public override string GetProtocolData()
         {
             return (string)LoadProtocolResource();
+        }
+
+        /// <summary>
+        /// Sets up the memory map once: the flash under Lookup(64), read directly, and the
+        /// protected area under Lookup(7818), read through the unit's copy routine.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override bool OnECUConnected(out string error)
+        {
+            error = null;
+            if (api == null)
+                return false;
+            if (sessionObject != null)
+                return true;
+            // Chosen map: 1.5 MiB of flash from 0; a 0x5000-byte protected area served through
+            // the buffer at 0xFFB000, of which 0x4000 bytes are read; the routine's mailbox at
+            // 0xFFA000 and its entry at 0xFFA100.
+            setting1 = 0x000000;
+            setting2 = 0x180000;
+            limitedSegmentStart = 0x0000;
+            limitedSegmentLength = 0x4000;
+            availableLength = 0x5000;
+            dataBaseAddress = 0xFFA000;
+            setting3 = 0xFFA100;
+            // The mailbox is cleared before the first request; a request is 17 bytes.
+            dataBlock = new byte[17];
+            BitAllocator allocator = new BitAllocator();
+            SetScriptText(allocator, StringTable.StringTable.Lookup(64));
+            SetScriptInfo(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
+            SetScriptNumbers(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(104), setting1, setting2, 0);
+            SetScriptText(allocator, StringTable.StringTable.Lookup(7818));
+            SetScriptInfo(allocator, StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
+            SetScriptNumbers(allocator, StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(104), limitedSegmentStart, availableLength, 0);
+            sessionObject = allocator;
+            return true;
+        }
+
+        /// <summary>
+        /// Lets the user pick the areas, then adds one storage of reads per peripheral.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> storages, object fileName)
+        {
+            if (storages == null)
+                return false;
+            BitAllocator allocator = (BitAllocator)sessionObject;
+            SetScriptFlags(allocator, true, true);
+            bool twoColumns = false;
+            uint[] selection = null;
+            string[] names = allocator.CollectFieldNames(ref twoColumns, ref selection);
+            uint[] widths = twoColumns ? new uint[] { 70u, 30u } : new uint[] { 100u };
+            string chosen = (string)ShowCheckList3(new CoScriptUtilitiesClass(), StringTable.StringTable.Lookup(222), StringTable.StringTable.Lookup(268), widths, names, selection, true, StringTable.StringTable.Lookup(348));
+            if (IsNullOrEmpty(chosen))
+                return true;
+            SetScriptLines(allocator, SplitText(chosen, new char[] { '|' }));
+            return BuildExchanges(ref storages, allocator, (string)fileName, StringTable.StringTable.Lookup(64), 128)
+                && BuildExchanges(ref storages, allocator, (string)fileName, StringTable.StringTable.Lookup(7818), 128);
+        }
+
+        /// <summary>
+        /// Writes the whole flash image from its start, in pieces of at most 240 bytes.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> storages, byte[] data, object fileName)
+        {
+            if (storages == null)
+                return false;
+            if (GetFileLength(new FileInfo((string)fileName)) != setting2)
+            {
+                ShowMessage(FormatValue(StringTable.StringTable.Lookup(7254), setting2));
+                return false;
+            }
+            IExchangeStorage storage = new CoExchangeStorageClass();
+            storages.Add(storage);
+            return WriteDataBlock(storage, setting1, data, 240);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -209,6 +283,31 @@ namespace EcuDataExport
                     return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// Has the unit's routine copy a segment into its read buffer: the request (command, start
+        /// and length big-endian, four option bytes) and its CRC go into the mailbox, then the
+        /// routine is started.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        bool SendSegmentRequest(IExchangeStorage storage, uint mailboxAddress, byte command, uint start, uint length, byte option1, byte option2, byte option3, byte option4)
+        {
+            byte[] body = new byte[]
+            {
+                command,
+                GetByte(start, 3), GetByte(start, 2), GetByte(start, 1), GetByte(start, 0),
+                GetByte(length, 3), GetByte(length, 2), GetByte(length, 1), GetByte(length, 0),
+                option1, option2, option3, option4
+            };
+            uint crc = ComputeCrc(body);
+            byte[] request = new byte[body.Length + 4];
+            CopyArray(body, request, body.Length);
+            request[body.Length] = GetByte(crc, 3);
+            request[body.Length + 1] = GetByte(crc, 2);
+            request[body.Length + 2] = GetByte(crc, 1);
+            request[body.Length + 3] = GetByte(crc, 0);
+            return WriteDataBlock(storage, mailboxAddress, request, 240) && SendAddressRequest(storage, setting3);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

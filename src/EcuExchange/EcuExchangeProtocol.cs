@@ -325,18 +325,19 @@ namespace EcuExchange
             return true;
         }
 
-        private ScriptEventWriter scriptEventWriter;
+        private ScriptEventWriter scriptEventWriter = new ScriptEventWriter();
 
         private BitAllocator dspApi;
 
-        private uint firstRangeStart;
+        // The 0xD0000-byte M7.9.x image: 0x0000-0x7FFF, then 0x18000-0xCFFFF at its own offset.
+        private uint firstRangeStart = 0x0u;
 
-        private uint firstRangeLength;
+        private uint firstRangeLength = 0x8000u;
 
-        private uint secondRangeStart;
+        private uint secondRangeStart = 0x18000u;
 
-        private uint secondRangeLength;
+        private uint secondRangeLength = 0xB8000u;
 
-        private uint expectedFileSize;
+        private uint expectedFileSize = 0xD0000u;
     }
 }

@@ -12,7 +12,7 @@ namespace EcuFlashing
     /// </summary>
     internal class EcuWriter : RallaRix.ECUHelper
     {
-        private readonly object scriptProvider = null;
+        private readonly object scriptProvider = new IsoTpExchangeBuilder(default(ISOTPPacket_PacketType), default(ISOTPPacket_TargetAddressType));
 
         public override RallaRix.ECUHelper.ECUFunctions[] ecuFunctions
         {

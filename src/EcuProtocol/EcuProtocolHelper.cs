@@ -17,15 +17,17 @@ namespace EcuProtocol
 
     internal class EcuProtocolHelper : ECUHelper
     {
-        private object eventWriter;
+        private object eventWriter = new ScriptEventWriter();
         private object allocator;
-        private uint primaryImageSize;
-        private uint rangeStart;
+        // Chosen map: a 0x80000-byte image of program (0x0-0x6FFFF) and calibration (0x70000-0x7FFFF);
+        // a calibration file holds the calibration alone.
+        private uint primaryImageSize = 0x80000u;
+        private uint rangeStart = 0x0u;
         private uint currentOffset;
         private uint currentAddress;
         private uint imageLength;
-        private uint rangeEnd;
-        private uint secondaryImageSize;
+        private uint rangeEnd = 0x70000u;
+        private uint secondaryImageSize = 0x10000u;
         /// <summary>
         /// Returns an array of declared ECU functions for this Helper
         /// </summary>
@@ -48,6 +50,33 @@ namespace EcuProtocol
         public override string GetProtocolData()
         {
             return (string)GetProtocolResource();
+        }
+        /// <summary>
+        /// Sets up the memory map once: program, calibration and the page 7750 (an EEPROM copy at
+        /// 0x80000, chosen) under the peripheral Lookup(64).
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override bool OnECUConnected(out string errorMessage)
+        {
+            errorMessage = null;
+            if (api == null)
+            {
+                return false;
+            }
+            if (allocator != null)
+            {
+                return true;
+            }
+            BitAllocator bitAllocator = new BitAllocator();
+            SetHeaderText(bitAllocator, Strings.Lookup(64));
+            ConfigureTransfer(bitAllocator, Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(78), true, true, Strings.Lookup(92));
+            SetBlockParameters(bitAllocator, Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(194), rangeStart, rangeEnd - rangeStart, 0u);
+            ConfigureTransfer(bitAllocator, Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(144), true, true, Strings.Lookup(170));
+            SetBlockParameters(bitAllocator, Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(104), rangeEnd, secondaryImageSize, 0u);
+            ConfigureTransfer(bitAllocator, Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(144), true, true, Strings.Lookup(170));
+            SetBlockParameters(bitAllocator, Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(208), primaryImageSize, 0x800u, 0u);
+            allocator = bitAllocator;
+            return true;
         }
         /// <summary>
         /// Builds a sequence of exchange packet lists based on a function to perform
@@ -337,12 +366,12 @@ namespace EcuProtocol
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void RaiseErrorEvent(object helper, object args)
         {
-            ((ECUHelper)helper).FireOnError((RallaRix.ErrorEventArgs)args);
+            ((ECUHelper)helper).FireOnError((global::RallaRix.ErrorEventArgs)args);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object GetProtocolResource()
         {
-            return RallaRix.Properties.Resources.wC9ATam0X();
+            return global::RallaRix.Properties.Resources.wC9ATam0X();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object GetProtocolFromManager(object manager)

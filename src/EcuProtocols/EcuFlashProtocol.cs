@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 
 using ScriptAPILib;
-using CarAPILib;
 using ServiceAPILib;
 using CarExchangeStorageLib;
 using MSXML2;
@@ -22,15 +21,17 @@ namespace EcuProtocols
 {
 	class EcuFlashProtocol : ECUHelper
 	{
-		ScriptEventWriter scriptEventWriter;
+		ScriptEventWriter scriptEventWriter = new ScriptEventWriter();
 		BitAllocator allocator;
 		
-		uint firstOffset;
-		uint firstLength;
-		uint secondOffset;
-		uint secondLength;
-		uint thirdOffset;
-		uint thirdLength;
+		uint firstOffset = 0xA0000000u;
+		uint firstLength = 1540096u;
+		// The second register (chosen place, above the first): 0x4000 bytes, then 0x40000 bytes
+		// that follow them in the file.
+		uint secondOffset = 0xA0180000u;
+		uint secondLength = 0x4000u;
+		uint thirdOffset = 0xA01C0000u;
+		uint thirdLength = 0x40000u;
 		
 		public override ECUFunctions[] ecuFunctions
 		{

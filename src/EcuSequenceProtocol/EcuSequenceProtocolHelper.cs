@@ -14,20 +14,44 @@ namespace EcuSequenceProtocol
 {
     internal class EcuSequenceProtocolHelper : RallaRix.ECUHelper
     {
-        private object eventWriter;
+        private object eventWriter = new ScriptEventWriter();
         private object bitAllocator;
         private object scriptHost;
-        private uint fullImageSize;
-        private uint calibrationStart;
-        private uint segmentStart;
-        private uint segmentLength;
-        private uint blockStart;
-        private uint blockLength;
-        private uint calibrationTailSize;
-        private uint calibrationEnd;
-        private uint calibrationSize;
+        // Chosen map from 0xC00000: boot 0x8000 bytes (repair only), program to 0xC6FFFF,
+        // calibration 0x10000 bytes after it, and the page 7750 (0x1000 bytes at 0xC80000).
+        private uint fullImageSize = 0x80000;
+        private uint calibrationStart = 0xC00000;
+        private uint segmentStart = 0xC08000;
+        private uint segmentLength = 0x68000;
+        private uint blockStart = 0xC80000;
+        private uint blockLength = 0x1000;
+        private uint calibrationTailSize = 0x10000;
+        private uint calibrationEnd = 0xC70000;
+        private uint calibrationSize = 0x10000;
 
         public override ECUFunctions[] ecuFunctions { get { return new ECUFunctions[] { ECUFunctions.Read, ECUFunctions.Write }; } }
+
+        /// <summary>
+        /// Sets up the memory map once, under the peripheral Lookup(64).
+        /// </summary>
+        public override bool OnECUConnected(out string errorMessage) {
+            errorMessage = null;
+            if (api == null)
+                return false;
+            if (bitAllocator != null)
+                return true;
+            BitAllocator allocator = new BitAllocator();
+            allocator.AddPeripheral(Strings.Lookup(64));
+            allocator.SetRegisterInfo(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(78), true, true, Strings.Lookup(92));
+            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(8522), calibrationStart, segmentStart - calibrationStart, 0);
+            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(194), segmentStart, segmentLength, segmentStart - calibrationStart);
+            allocator.SetRegisterInfo(Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(144), true, true, Strings.Lookup(170));
+            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(104), calibrationEnd, calibrationSize, 0);
+            allocator.SetRegisterInfo(Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(144), true, true, Strings.Lookup(170));
+            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(8522), blockStart, blockLength, 0);
+            bitAllocator = allocator;
+            return true;
+        }
 
         public override string GetProtocolData() {
             switch (ecuType) {

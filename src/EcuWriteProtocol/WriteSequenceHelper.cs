@@ -16,7 +16,7 @@ namespace EcuWriteProtocol
     /// </summary>
     class WriteSequenceHelper : ECUHelper
     {
-        private object m_Security;
+        private object m_Security = new KwpExchangeBuilder(default(KWP2000Packet_PacketType));
 
         public override ECUFunctions[] ecuFunctions => new ECUFunctions[]{ECUFunctions.Write};
 

@@ -17,7 +17,7 @@ namespace EcuWriting
 {
 	internal partial class EcuWriteHelper : ECUHelper
 	{
-		private object context;
+		private object context = new IsoTpExchangeBuilder(default(ISOTPPacket_PacketType), default(ISOTPPacket_TargetAddressType));
 		private object allocator;
 		private uint expectedFileSize;
 		private uint baseAddress;
@@ -140,6 +140,58 @@ namespace EcuWriting
 			// before the sequence is built.
 			LoadEntries(allocator, SplitText(selection, new char[] { '|' }));
 			return WJY5U6yScY(ref sequence, (BitAllocator)allocator, (string)fileName, StringTable.StringTable.Lookup(64), 128u, 256u);
+		}
+
+		/// <summary>
+		/// Loads the chosen ranges from the file into a memory image at their addresses, then adds
+		/// for each range a download request (service 52, answered with the unit's block length),
+		/// the range in frames of frameLength bytes (service 54) and the transfer exit (service 55).
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool WJY5U6yScY(ref List<IExchangeStorage> sequence, BitAllocator bitAllocator, string fileName, string peripheral, uint frameLength, uint blockLength)
+		{
+			RangeAllocator ranges;
+			List<PageCache.Entry> entries;
+			bitAllocator.GetRegisterFields(peripheral, fileName, out ranges, out entries);
+			if (CountEntries(ranges.segments) <= 0 && CountRecords(entries) <= 0)
+			{
+				return true;
+			}
+			IMemory memory = new CoMemoryClass();
+			ClearMemory(memory);
+			foreach (RangeAllocator.Segment segment in ranges.segments)
+			{
+				LoadMemoryFile(memory, fileName, segment.Start, segment.Length, segment.Offset, false, false);
+			}
+			IExchangeStorage storage = new CoExchangeStorageClass();
+			sequence.Add(storage);
+			foreach (RangeAllocator.Segment segment in ranges.segments)
+			{
+				byte[] request = new byte[7];
+				request[0] = GetByte(segment.Start, 2);
+				request[1] = GetByte(segment.Start, 1);
+				request[2] = GetByte(segment.Start, 0);
+				request[4] = GetByte(segment.Length, 2);
+				request[5] = GetByte(segment.Length, 1);
+				request[6] = GetByte(segment.Length, 0);
+				if (!WriteSegment(context, storage, 52, request, new byte[] { GetByte(blockLength, 1), GetByte(blockLength, 0) }, false))
+				{
+					return false;
+				}
+				for (uint offset = 0u; offset < segment.Length; offset += frameLength)
+				{
+					uint length = Math.Min(frameLength, segment.Length - offset);
+					if (!WriteSegment(context, storage, 54, ReadMemory(memory, segment.Start + offset, length, false), new byte[0], false))
+					{
+						return false;
+					}
+				}
+				if (!WriteSegment(context, storage, 55, new byte[0], new byte[0], false))
+				{
+					return false;
+				}
+			}
+			return true;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -5,16 +5,16 @@ using CarExchangeStorageLib;
 
 namespace RallaRix
 {
-    internal partial class EcuWriteProtocol : RallaRix.ECUHelper
+    internal partial class EcuWriteProtocol : ECUHelper
     {
         /// <summary>
         /// Only the write function is offered for this ECU family.
         /// </summary>
-        public override RallaRix.ECUHelper.ECUFunctions[] ecuFunctions
+        public override ECUHelper.ECUFunctions[] ecuFunctions
         {
             get
             {
-                return new RallaRix.ECUHelper.ECUFunctions[] { ECUHelper.ECUFunctions.Write };
+                return new ECUHelper.ECUFunctions[] { ECUHelper.ECUFunctions.Write };
             }
         }
 
@@ -287,6 +287,51 @@ namespace RallaRix
                 position += (int)chunkSize;
             }
             return AddRequest(storage, 55, new byte[0], new byte[0], false);
+        }
+
+        /// <summary>
+        /// Has the unit check the written range against the CRC-32 of its image bytes (service 49,
+        /// routine 1). With verifyOption the routine's result is also requested (service 51); the
+        /// check waits up to verifyTimeout.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ri5ofFeg1c(IExchangeStorage storage, uint startAddress, uint endAddress, byte[] data, uint dataOffset, bool verifyOption, double verifyTimeout)
+        {
+            if (!IsAddressRangeValid(startAddress, endAddress))
+            {
+                return false;
+            }
+            uint crc = global::EcuWriteProtocol.WriteSequenceHelper.ComputeCrc32(data, dataOffset, endAddress - startAddress + 1u);
+            if (!AddRequest(storage, 49, new byte[11]
+            {
+                1,
+                GetByte(startAddress, 2),
+                GetByte(startAddress, 1),
+                GetByte(startAddress, 0),
+                GetByte(endAddress, 2),
+                GetByte(endAddress, 1),
+                GetByte(endAddress, 0),
+                GetByte(crc, 3),
+                GetByte(crc, 2),
+                GetByte(crc, 1),
+                GetByte(crc, 0)
+            }, new byte[1] { 1 }, true))
+            {
+                return false;
+            }
+            IScriptableExchangeData item = storage.get_Items(storage.count - 1u) as IScriptableExchangeData;
+            item.SetScriptEventByName(StringTable.StringTable.Lookup(4840), string.Concat(StringTable.StringTable.Lookup(6930), verifyTimeout, StringTable.StringTable.Lookup(5546)));
+            if (!verifyOption)
+            {
+                return true;
+            }
+            if (!AddRequest(storage, 51, new byte[1] { 1 }, new byte[1] { 1 }, true))
+            {
+                return false;
+            }
+            item = storage.get_Items(storage.count - 1u) as IScriptableExchangeData;
+            item.SetScriptEventByName(StringTable.StringTable.Lookup(4574), StringTable.StringTable.Lookup(12472));
+            return true;
         }
 
         /// <summary>

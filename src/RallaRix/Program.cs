@@ -8,7 +8,7 @@ namespace RallaRix
     using CarExchangeStorageLib;
     using ECUConfiguratorLib;
     using EcuAPILib;
-    using RallaRix.Properties;
+    using Properties;
 
     public partial class RallaRix : Form
     {
@@ -77,6 +77,15 @@ namespace RallaRix
             {
                 get => this.isGroup;
                 set => this.isGroup = value;
+            }
+
+            /// <summary>
+            /// Gets a flag indicating whether this item can be chosen: a unit,
+            /// not a group, that is available now or permanently.
+            /// </summary>
+            public bool IsSelectable
+            {
+                get => !this.GroupItem && (this.Available || this.PermanentlyAvailable);
             }
 
             /// <summary>

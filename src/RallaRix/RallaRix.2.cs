@@ -19,7 +19,7 @@ namespace RallaRix
             this.portComboBox.Items.Clear();  
 
             cbItem = new ComboBoxItem(StringTable.StringTable.Lookup(13922), ECUHelper.ECUType.GROUP_M_opE_17_9_7_op1, 65535, false, StringTable.StringTable.Lookup(13952), null);  
-            cbItem.IsGroup = true;  
+            cbItem.GroupItem = true;  
             this.portComboBox.Items.Add(cbItem);  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(14000), ECUHelper.ECUType.ME17_9_7_VAZ, 0, false, StringTable.StringTable.Lookup(14028), cbItem));  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(14110), ECUHelper.ECUType.ME17_9_7_UAZ_M_E3, 0, false, StringTable.StringTable.Lookup(14028), cbItem));  
@@ -32,14 +32,14 @@ namespace RallaRix
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(14440), ECUHelper.ECUType.M7_9_7, 1, false, StringTable.StringTable.Lookup(14458), null));  
 
             cbItem = new ComboBoxItem(StringTable.StringTable.Lookup(14538), ECUHelper.ECUType.GROUP_EMS31xx, 65535, false, StringTable.StringTable.Lookup(13952), null);  
-            cbItem.IsGroup = true;  
+            cbItem.GroupItem = true;  
             this.portComboBox.Items.Add(cbItem);  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(14556), ECUHelper.ECUType.EMS3120, 9, false, StringTable.StringTable.Lookup(14574), cbItem));  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(14634), ECUHelper.ECUType.EMS3125, 9, false, StringTable.StringTable.Lookup(14652), cbItem));  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(14712), ECUHelper.ECUType.EMS3132, 2, false, StringTable.StringTable.Lookup(14730), cbItem));  
 
             cbItem = new ComboBoxItem(StringTable.StringTable.Lookup(14790), ECUHelper.ECUType.GROUP_M_opG_7_9_8, 65535, false, StringTable.StringTable.Lookup(13952), null);  
-            cbItem.IsGroup = true;  
+            cbItem.GroupItem = true;  
             this.portComboBox.Items.Add(cbItem);  
             // The header and this member use the same label text, so in the list they are told
             // apart only by IsGroup.
@@ -50,7 +50,7 @@ namespace RallaRix
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(14982), ECUHelper.ECUType.M7_9_8_Repair, 3, false, StringTable.StringTable.Lookup(15034), cbItem));  
 
             cbItem = new ComboBoxItem(StringTable.StringTable.Lookup(15096), ECUHelper.ECUType.GROUP_M74_op5_opCAN, 65535, false, StringTable.StringTable.Lookup(13952), null);  
-            cbItem.IsGroup = true;  
+            cbItem.GroupItem = true;  
             this.portComboBox.Items.Add(cbItem);  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(15140), ECUHelper.ECUType.M74_orCAN, 5, false, StringTable.StringTable.Lookup(15160), cbItem));  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(15216), ECUHelper.ECUType.M74_5, 5, false, StringTable.StringTable.Lookup(15230), cbItem));  
@@ -58,19 +58,19 @@ namespace RallaRix
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(15316), ECUHelper.ECUType.M74_5_Repair, 5, false, StringTable.StringTable.Lookup(15364), cbItem));  
 
             cbItem = new ComboBoxItem(StringTable.StringTable.Lookup(12932), ECUHelper.ECUType.GROUP_M75, 65535, false, StringTable.StringTable.Lookup(13952), null);  
-            cbItem.IsGroup = true;  
+            cbItem.GroupItem = true;  
             this.portComboBox.Items.Add(cbItem);  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(12932), ECUHelper.ECUType.M75, 6, false, StringTable.StringTable.Lookup(15442), cbItem));  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(15492), ECUHelper.ECUType.M75_Repair, 6, false, StringTable.StringTable.Lookup(15536), cbItem));  
 
             cbItem = new ComboBoxItem(StringTable.StringTable.Lookup(15594), ECUHelper.ECUType.GROUP_Mikas12, 65535, false, StringTable.StringTable.Lookup(13952), null);  
-            cbItem.IsGroup = true;  
+            cbItem.GroupItem = true;  
             this.portComboBox.Items.Add(cbItem);  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(15594), ECUHelper.ECUType.Mikas12, 6, false, StringTable.StringTable.Lookup(15614), cbItem));  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(15666), ECUHelper.ECUType.Mikas12_Repair, 6, false, StringTable.StringTable.Lookup(15720), cbItem));  
 
             cbItem = new ComboBoxItem(StringTable.StringTable.Lookup(12960), ECUHelper.ECUType.GROUP_M86, 65535, false, StringTable.StringTable.Lookup(13952), null);  
-            cbItem.IsGroup = true;  
+            cbItem.GroupItem = true;  
             this.portComboBox.Items.Add(cbItem);  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(15786), ECUHelper.ECUType.M86_OBD_NoProtect, 6, false, StringTable.StringTable.Lookup(15826), cbItem));  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(15878), ECUHelper.ECUType.M86_NoProtect, 6, false, StringTable.StringTable.Lookup(15910), cbItem));  
@@ -78,7 +78,7 @@ namespace RallaRix
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(15986), ECUHelper.ECUType.M86_Protect_Repair, 6, false, StringTable.StringTable.Lookup(16030), cbItem));  
 
             cbItem = new ComboBoxItem(StringTable.StringTable.Lookup(16088), ECUHelper.ECUType.GROUP_Delphi, 65535, false, StringTable.StringTable.Lookup(13952), null);  
-            cbItem.IsGroup = true;  
+            cbItem.GroupItem = true;  
             this.portComboBox.Items.Add(cbItem);  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(16104), ECUHelper.ECUType.Delphi_MR140, 7, false, StringTable.StringTable.Lookup(16118), cbItem));  
             this.portComboBox.Items.Add(new ComboBoxItem(StringTable.StringTable.Lookup(16166), ECUHelper.ECUType.Delphi_HV240, 7, false, StringTable.StringTable.Lookup(16180), cbItem));  

@@ -32,7 +32,7 @@ namespace RallaRix
 
         private Dictionary<int, CachedItem> pageEntries = new Dictionary<int, CachedItem>();
 
-        private List<IExchangeStorage> exchangeStorages;
+        private List<CarExchangeStorageLib.IExchangeStorage> exchangeStorages;
 
         private int attemptCount;
 

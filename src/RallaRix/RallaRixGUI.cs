@@ -11,7 +11,6 @@ using MSXML2;
 using ServiceAPILib;
 using CarAPIUtilities;
 using ECUConfiguratorLib;
-using CarAPILib;
 
 namespace RallaRix
 {
@@ -147,7 +146,7 @@ namespace RallaRix
 				// A new Font is created on every draw call and never disposed.
 				font = new Font(baseFont, FontStyle.Regular);
 			}
-			else if (item.IsGroup)
+			else if (item.GroupItem)
 			{
 				brush = Brushes.Black;
 				font = new Font(baseFont, FontStyle.Bold);
@@ -177,7 +176,7 @@ namespace RallaRix
 			if (item != null && item.IsSelectable)
 			{
 				connectButton.Enabled = true;
-				ECUHelper helper = CreateHelper((ECUHelper.ECUType)item.EcuType);
+				ECUHelper helper = CreateHelper((ECUHelper.ECUType)item.Value);
 				if (helper != null)
 				{
 					browseButton.Enabled = false;
@@ -234,7 +233,7 @@ namespace RallaRix
 			{
 				if (!carApiUtilities.IsConnected)
 				{
-					TryConnect((ECUHelper.ECUType)((ComboBoxItem)portComboBox.SelectedItem).EcuType);
+					TryConnect((ECUHelper.ECUType)((ComboBoxItem)portComboBox.SelectedItem).Value);
 				}
 				connectButton.Focus();
 			}

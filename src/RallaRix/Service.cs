@@ -34,6 +34,10 @@ namespace RallaRix
             m_ConnectionControl = connectionControl;
         }
 
+        public void ShowAdvanced() => ShowDialog();
+
+        public void Execute() => ShowDialog();
+
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
