@@ -63,12 +63,12 @@ namespace EcuDataExport
                 return false;
             if (sessionObject != null)
                 return true;
-            // Chosen map: 1.5 MiB of flash from 0; a 0x5000-byte protected area served through
-            // the buffer at 0xFFB000, of which 0x4000 bytes are read; the routine's mailbox at
-            // 0xFFA000 and its entry at 0xFFA100.
+            // Chosen map: 1.5 MiB of flash from 0; a 0x5000-byte protected area at 0x1000,
+            // served through the buffer at 0xFFB000, of which 0x4000 bytes are read; the
+            // routine's mailbox at 0xFFA000 and its entry at 0xFFA100.
             setting1 = 0x000000;
             setting2 = 0x180000;
-            limitedSegmentStart = 0x0000;
+            limitedSegmentStart = 0x1000;
             limitedSegmentLength = 0x4000;
             availableLength = 0x5000;
             dataBaseAddress = 0xFFA000;
