@@ -69,7 +69,7 @@ namespace ECUConfiguratorLib
 
         public int tag { get; set; }
 
-        public string Abbreviation { get; set; }
+        public string Abbreviation { get; private set; }
 
         public bool Listened
         {
