@@ -190,7 +190,8 @@ namespace RallaRix
 
         /// <summary>
         /// Opens the ScanMaster CAN adapter, loads the unit's protocol, connects and hands the
-        /// connection to the helper; a successful connect saves the unit as the one to restore.
+        /// connection to the helper; a successful connect saves the unit as the one to restore
+        /// and registers the help page on the loaded protocol's parameters.
         /// </summary>
         private void TryConnect(ECUHelper.ECUType type)
         {
@@ -223,6 +224,7 @@ namespace RallaRix
             }
             ecuHelper = helper;
             OnItemSelectionChanged(item);
+            RunInitialization();
             RefreshControls();
         }
 
