@@ -327,7 +327,7 @@ namespace RallaRix.Tests
             Result r = Build(Connect(T.EMS3120), null);
             Assert.True(r.Ok);
             List<XElement> items = Items(Assert.Single(r.Storages));
-            Assert.Equal(1 + 4 + 2 * 352 + 1, items.Count);
+            Assert.Equal(1 + 4 + 2 * 356 + 1, items.Count);
             Assert.Equal(L(4868, 4680, 4548, 4750, 4548, 4812, 4894), Event(items[0], 4840));
             Assert.Equal(new[] { "21 F0", "21 F1", "21 FE", "21 FF" }, items.Skip(1).Take(4).Select(i => Packet(i)));
             Assert.Equal(new[] { Lookup(4902), Lookup(5030), Lookup(5158), Lookup(5286) }, items.Skip(1).Take(4).Select(i => Event(i, 4492)));

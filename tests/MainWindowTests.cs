@@ -106,6 +106,7 @@ namespace RallaRix.Tests
             data[114688] = 0x5A;
             data[262144] = 0xA5;
             string image = Ui.TempFile(data);
+            string shortImage = Ui.TempFile(new byte[16]);
             WithForm(form =>
             {
                 Choose(form, ECUHelper.ECUType.EMS3120);
@@ -142,8 +143,19 @@ namespace RallaRix.Tests
                 Assert.True(Ui.Get<ComboBox>(form, "portComboBox").Enabled);
                 Assert.DoesNotContain(Items(form), i => i.IsSelectable);
                 Assert.Equal("", Ui.Get<Label>(form, "versionLabel").Text);
+
+                Choose(form, ECUHelper.ECUType.M7_9_7);
+                Ui.Get<Button>(form, "connectButton").PerformClick();
+                Ui.Get<OpenFileDialog>(form, "openFileDialog").FileName = shortImage;
+                using (Ui.Dialogs dialogs = Ui.Answer(DialogResult.OK))
+                {
+                    Ui.Get<Button>(form, "browseButton").PerformClick();
+                    Assert.Equal(Lookup(18268), dialogs.Texts.Last());
+                }
+                Assert.Null(Ui.Get<object>(form, "exchangeStorages"));
             });
             File.Delete(image);
+            File.Delete(shortImage);
         }
 
         [Fact]
@@ -282,6 +294,11 @@ namespace RallaRix.Tests
                 CoDiagnosticsDevice_ScanMasterCANClass.Voltage = 12.5;
                 Assert.Equal(Lookup(25958) + Lookup(25912) + Lookup(25920), Ui.Get<Label>(form, "versionLabel").Text);
             });
+            CarAPIUtilities.CarAPIUtilities api = new CarAPIUtilities.CarAPIUtilities();
+            Assert.True(api.OpenDevice(DeviceType.DT_SCANMASTER_CAN, Lookup(16656), ""));
+            api.CloseDevice();
+            Assert.True(api.OpenDevice(DeviceType.DT_COM, Lookup(16656), ""));
+            Assert.Equal("", api.CheckPowerSupply());
         }
     }
 }

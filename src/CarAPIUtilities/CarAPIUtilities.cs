@@ -91,6 +91,11 @@ namespace CarAPIUtilities
 			if (diagDevice != null)
 			{
 				diagDevice.DetachDevice();
+				// An adapter that doubles as the security device is detached once.
+				if (securityDiagDevice == diagDevice)
+				{
+					securityDiagDevice = null;
+				}
 				// Nulling the field makes DeviceOpened report false and keeps a second close from
 				// detaching again.
 				diagDevice = null;
@@ -109,8 +114,8 @@ namespace CarAPIUtilities
 			{
 				diagDevice = new CoDiagnosticsDevice_SMClass();
 				// SM and ScanMaster adapters double as their own security device when none is
-				// attached yet. On failure both fields are cleared, so a shared reference is never
-				// left behind.
+				// attached yet. On failure that shared reference is cleared; a security adapter
+				// attached before stays.
 				if (securityDiagDevice == null)
 				{
 					securityDiagDevice = diagDevice;
@@ -119,8 +124,11 @@ namespace CarAPIUtilities
 				{
 					// The fields are cleared directly rather than through DetachDevices, because
 					// the attach did not succeed.
+					if (securityDiagDevice == diagDevice)
+					{
+						securityDiagDevice = null;
+					}
 					diagDevice = null;
-					securityDiagDevice = null;
 					return false;
 				}
 				if (!diagDevice.IsDeviceFunctionalityAvailableForOpening(DeviceFunctionality.SERIAL_CAN))
@@ -232,8 +240,11 @@ namespace CarAPIUtilities
 				}
 				if (!diagDevice.AttachDevice(DeviceType.DT_SCANMASTER_CAN, port, options))
 				{
+					if (securityDiagDevice == diagDevice)
+					{
+						securityDiagDevice = null;
+					}
 					diagDevice = null;
-					securityDiagDevice = null;
 					return false;
 				}
 				powerManager = (IPowerManagment)diagDevice.CatchInternalDevicePointer(DeviceFunctionality.POWER);
@@ -249,12 +260,12 @@ namespace CarAPIUtilities
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string CheckPowerSupply()
 		{
-			if (!DeviceOpened())
+			// powerManager is only assigned by OpenScanMasterCanDevice; other adapter types give
+			// no reading.
+			if (!DeviceOpened() || powerManager == null)
 			{
 				return "";
 			}
-			// powerManager is only assigned by OpenScanMasterCanDevice, so after opening any other
-			// adapter type this dereferences null and throws.
 			object value = powerManager.GetADCValue(StringTable.StringTable.Lookup(25876));
 			if (value == null)
 			{

@@ -51,8 +51,8 @@ namespace EcuDataAccess
 				calibrationStart = 114688U;
 				calibrationSize = 131072U;
 				programStart = 262144U;
-				// The read range runs from calibrationStart through calibration and program:
-				// 114688 + 131072 + 1310208 - 1 = 1555967.
+				// The read range runs from calibrationStart through the end of the program area:
+				// 262144 + 1310208 - 1 = 1572351.
 				programSize = 1310208U;
 				break;
 			case ECUHelper.ECUType.EMS3125:
@@ -61,8 +61,8 @@ namespace EcuDataAccess
 				calibrationStart = 262144U;
 				calibrationSize = 258048U;
 				programStart = 524288U;
-				// Read end here is 262144 + 258048 + 2096640 - 1 = 2616831. Program writes in
-				// 128-byte blocks take up to 16380 frames.
+				// Read end here is 524288 + 2096640 - 1 = 2620927. Program writes in 128-byte
+				// blocks take up to 16380 frames.
 				programSize = 2096640U;
 				break;
 			}
@@ -152,14 +152,14 @@ namespace EcuDataAccess
 			}
 			scriptableExchangeData = (IScriptableExchangeData)GetItemAt(exchange, GetItemCount(exchange) - 1U);
 			SetScriptEvent(scriptableExchangeData, StringTable.StringTable.Lookup(4492), StringTable.StringTable.Lookup(5286));
-			// This inclusive end covers calibration and program together. It assumes the program
-			// area directly follows the calibration area in the read range.
-			uint endAddress = calibrationStart + calibrationSize + programSize - 1U;
+			// This inclusive end covers calibration and program together, with the gap between
+			// them.
+			uint endAddress = programStart + programSize - 1U;
 			uint address = calibrationStart;
 			while (address <= endAddress)
 			{
-				// Chunks are 4096 bytes except the last. For EMS3120, 1441280 bytes give 351 full
-				// chunks and a last one of 3584 bytes. EMS3125 ends the same way, after 574 full
+				// Chunks are 4096 bytes except the last. For EMS3120, 1457664 bytes give 355 full
+				// chunks and a last one of 3584 bytes. EMS3125 ends the same way, after 575 full
 				// chunks.
 				uint chunk = 4096U;
 				if (endAddress + 1U - address < chunk)

@@ -76,7 +76,7 @@ namespace EcuFlashing
 
             // A byte other than 0xFF near the start of the image counts as boot area data, since
             // erased flash reads as 0xFF.
-            for (int index = 0; index < 0x7FFF; index++)
+            for (int index = 0; index <= 0x7FFF; index++)
             {
                 if (data[index] != 0xFF)
                 {
@@ -95,9 +95,8 @@ namespace EcuFlashing
             }
 
             eeprom.Add((IExchangeStorage)new CoExchangeStorageClass());
-            // Commands are stored in the first entry of the list, which need not be the entry just
-            // added if the list already held items.
-            exchangeStorage = eeprom[0];
+            // Commands are stored in the entry just added.
+            exchangeStorage = eeprom[eeprom.Count - 1];
 
             // Each region is erased before it is programmed, and regions go in ascending address
             // order.

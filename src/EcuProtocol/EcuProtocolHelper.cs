@@ -242,7 +242,7 @@ namespace EcuProtocol
             }
             else
             {
-                ShowMessage(FormatThreeArgs(Strings.Lookup(22290), primaryImageSize, secondaryImageSize, primaryImageSize));
+                ShowMessage(FormatThreeArgs(Strings.Lookup(22290), primaryImageSize, secondaryImageSize, fileLength));
                 return false;
             }
             bool extended = false;

@@ -30,10 +30,9 @@ namespace EcuWriteProtocol
             IExchangeStorage activeFrame;
             if (frames == null) return false;
 
-            // The whole sequence goes into a single new frame, so callers should pass an empty
-            // list; otherwise frames[0] is an older frame and the commands are appended to it.
+            // The whole sequence goes into the single new frame.
             frames.Add(new CoExchangeStorageClass());
-            activeFrame = frames[0];
+            activeFrame = frames[frames.Count - 1];
 
             // Erasing must come before any download. The longer timeout set for the erase routine
             // depends on this value, given in the same units as the script expects.

@@ -64,9 +64,8 @@ namespace RallaRix
         private bool WriteVaz(ref List<IExchangeStorage> storages, byte[] data)
         {
             storages.Add((IExchangeStorage)new CoExchangeStorageClass());
-            // All three regions go into the first storage. Indexing [0] assumes the list was empty
-            // on entry.
-            IExchangeStorage storage = storages[0];
+            // All three regions go into the storage just added.
+            IExchangeStorage storage = storages[storages.Count - 1];
             // dataOffset is the start address minus 0xA0000000, so the image is laid out from that
             // base. For example, 0xA0040000 reads from offset 262144 (0x40000).
             if (WriteBlock(storage, data, 2684354560u, 2684387327u, 2684387327u, data, 0u, 240u, true, false, 15000.0, 15000.0))
@@ -89,7 +88,7 @@ namespace RallaRix
         private bool WriteUaz_M_E3(ref List<IExchangeStorage> storages, byte[] data)
         {
             storages.Add((IExchangeStorage)new CoExchangeStorageClass());
-            IExchangeStorage storage = storages[0];
+            IExchangeStorage storage = storages[storages.Count - 1];
             if (WriteBlock(storage, data, 2684354560u, 2684387327u, 2684387327u, data, 0u, 240u, true, false, 15000.0, 15000.0))
             {
                 if (WriteBlock(storage, data, 2684616704u, 2685403135u, 2685403135u, data, 262144u, 240u, true, false, 15000.0, 15000.0))
@@ -112,7 +111,7 @@ namespace RallaRix
         private bool WriteUaz_ME_E3(ref List<IExchangeStorage> storages, byte[] data)
         {
             storages.Add((IExchangeStorage)new CoExchangeStorageClass());
-            IExchangeStorage storage = storages[0];
+            IExchangeStorage storage = storages[storages.Count - 1];
             if (WriteBlock(storage, data, 2684387328u, 2684436479u, 2684432383u, data, 32768u, 240u, true, true, 15000.0, 15000.0))
             {
                 if (WriteBlock(storage, data, 2684616704u, 2685403135u, 2685403135u, data, 262144u, 240u, true, true, 15000.0, 15000.0))
@@ -130,24 +129,23 @@ namespace RallaRix
         }
 
         /// <summary>
-        /// Each region gets its own storage, added just before use. storages[n] therefore matches
-        /// the n-th region only when the list was empty on entry. Verification here uses a 3000
+        /// Each region gets its own storage, added just before use. Verification here uses a 3000
         /// timeout instead of 15000.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool WriteUaz_M_ME_E4(ref List<IExchangeStorage> storages, byte[] data)
         {
             storages.Add((IExchangeStorage)new CoExchangeStorageClass());
-            if (WriteBlock(storages[0], data, 2684387328u, 2684436479u, 2684436479u, data, 32768u, 240u, true, false, 15000.0, 3000.0))
+            if (WriteBlock(storages[storages.Count - 1], data, 2684387328u, 2684436479u, 2684436479u, data, 32768u, 240u, true, false, 15000.0, 3000.0))
             {
                 storages.Add((IExchangeStorage)new CoExchangeStorageClass());
-                if (WriteBlock(storages[1], data, 2684354560u, 2684387327u, 2684387327u, data, 0u, 240u, true, false, 15000.0, 3000.0))
+                if (WriteBlock(storages[storages.Count - 1], data, 2684354560u, 2684387327u, 2684387327u, data, 0u, 240u, true, false, 15000.0, 3000.0))
                 {
                     storages.Add((IExchangeStorage)new CoExchangeStorageClass());
-                    if (WriteBlock(storages[2], data, 2684616704u, 2685403135u, 2685403135u, data, 262144u, 240u, true, false, 15000.0, 3000.0))
+                    if (WriteBlock(storages[storages.Count - 1], data, 2684616704u, 2685403135u, 2685403135u, data, 262144u, 240u, true, false, 15000.0, 3000.0))
                     {
                         storages.Add((IExchangeStorage)new CoExchangeStorageClass());
-                        if (WriteBlock(storages[3], data, 2684485632u, 2684616703u, 2684616703u, data, 131072u, 240u, true, false, 15000.0, 3000.0))
+                        if (WriteBlock(storages[storages.Count - 1], data, 2684485632u, 2684616703u, 2684616703u, data, 131072u, 240u, true, false, 15000.0, 3000.0))
                         {
                             return true;
                         }

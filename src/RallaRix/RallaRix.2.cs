@@ -96,9 +96,7 @@ namespace RallaRix
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ApplySelectedEcu(object sender, EventArgs e) 
         {  
-            // Every exception from disconnecting or connecting is swallowed here. Apart from what
-            // Disconnect and TryConnect report themselves, a failure leaves no message and no
-            // changed state in this handler.
+            // An exception from disconnecting or connecting is shown to the user.
             try 
             {  
                 // Clearing the hint first means a hint from an earlier attempt never stays on
@@ -124,8 +122,9 @@ namespace RallaRix
                     TryConnect((ECUHelper.ECUType)((ComboBoxItem)this.portComboBox.SelectedItem).Value);  
                 }  
             }  
-            catch (Exception) 
+            catch (Exception ex) 
             {  
+                MessageBox.Show(ex.Message, StringTable.StringTable.Lookup(6718));  
             }  
         }  
     }  

@@ -98,6 +98,7 @@ namespace RallaRix
                 // Abort the sequence to stop sending all other messages in the list.
                 exchangeStorages = null;
                 isBusy = false;
+                StopPolling();
             }
         }
 

@@ -32,14 +32,14 @@ namespace RallaRix
 			logHelper.LogString(LogStringType.Info, portComboBox.SelectedItem.ToString() + StringTable.StringTable.Lookup(18316) + openFileDialog.FileName);
 			BinaryReader reader = new BinaryReader(File.OpenRead(openFileDialog.FileName), Encoding.Default);
 			// The whole file is read in one call, so files over int.MaxValue bytes cannot be
-			// handled; the reader and its stream are not closed here.
+			// handled.
 			byte[] data = reader.ReadBytes((int)reader.BaseStream.Length);
+			reader.Close();
 			List<IExchangeStorage> storages = new List<IExchangeStorage>();
 			try
 			{
 				// When GenerateWriteSequence throws, the error and the file bytes are logged and
-				// execution still falls through, so the partly filled storages list becomes the
-				// pending sequence; only a false return aborts.
+				// the partly filled storages list is dropped, as on a false return.
 				if (!ecuHelper.GenerateWriteSequence(ref storages, data, openFileDialog.FileName))
 				{
 					MessageBox.Show(StringTable.StringTable.Lookup(18268));
@@ -50,6 +50,8 @@ namespace RallaRix
 			{
 				logHelper.LogString(LogStringType.Error, StringTable.StringTable.Lookup(18344) + ex.Message);
 				logHelper.LogBinary(openFileDialog.FileName, data);
+				MessageBox.Show(StringTable.StringTable.Lookup(18268));
+				return;
 			}
 			// Resetting the attempt count and busy flag before publishing the list makes the new
 			// sequence start fresh; the list itself is what the rest of the form picks up.
@@ -143,7 +145,7 @@ namespace RallaRix
 			if (item.IsSelectable)
 			{
 				brush = Brushes.Black;
-				// A new Font is created on every draw call and never disposed.
+				// A new Font is created on every draw call and disposed after drawing.
 				font = new Font(baseFont, FontStyle.Regular);
 			}
 			else if (item.GroupItem)
@@ -167,6 +169,7 @@ namespace RallaRix
 				parent = parent.Parent;
 			}
 			e.Graphics.DrawString(item.ToString(), font, brush, new RectangleF(e.Bounds.X + indent, e.Bounds.Y, e.Bounds.Width - indent, e.Bounds.Height));
+			font.Dispose();
 			e.DrawFocusRectangle();
 		}
 
