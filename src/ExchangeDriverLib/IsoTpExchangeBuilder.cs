@@ -65,7 +65,7 @@ namespace ExchangeDriverLib
 		public IsoTpExchangeBuilder(ISOTPPacket_PacketType packetType, ISOTPPacket_TargetAddressType targetAddressType)
 		{
 			EnsureInitialized();
-			MdVWmJUa6vr6gJgtbIm(this);
+			InitializeBase(this);
 			this.packetType = packetType;
 			this.targetAddressType = targetAddressType;
 		}
@@ -151,6 +151,13 @@ namespace ExchangeDriverLib
 				SetResponse(exchangeData, response);
 			}
 			return exchangeData;
+		}
+
+		/// <summary>
+		/// The obfuscator's base-constructor call; there is nothing for it to do here.
+		/// </summary>
+		internal static void InitializeBase(object instance)
+		{
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

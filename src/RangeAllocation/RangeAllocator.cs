@@ -27,7 +27,7 @@ namespace RangeAllocation
 		public RangeAllocator()
 		{
 			EnsureInitialized();
-			iOvFRGU9UyQIWhWyfJQ(this);
+			InitializeBase(this);
 			segments = new List<Segment>();
 		}
 
@@ -117,6 +117,13 @@ namespace RangeAllocation
 			merged.Offset = newOffset;
 			merged.IsMarked = isMarked;
 			segments.Add(merged);
+		}
+
+		/// <summary>
+		/// The obfuscator's base-constructor call; there is nothing for it to do here.
+		/// </summary>
+		internal static void InitializeBase(object instance)
+		{
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

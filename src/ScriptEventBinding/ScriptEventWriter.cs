@@ -9,7 +9,7 @@ namespace ScriptEventBinding
 		public ScriptEventWriter()
 		{
 			EnsureInitialized();
-			NeYXJxUJggmk25fHC0G(this);
+			InitializeBase(this);
 		}
 
 		/// <summary>
@@ -26,6 +26,13 @@ namespace ScriptEventBinding
 			}
 			AddExchangeItem(storage, scriptableData);
 			return true;
+		}
+
+		/// <summary>
+		/// The obfuscator's base-constructor call; there is nothing for it to do here.
+		/// </summary>
+		internal static void InitializeBase(object instance)
+		{
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
