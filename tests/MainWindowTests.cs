@@ -87,15 +87,15 @@ namespace RallaRix.Tests
                 RallaRix.ComboBoxItem item = Choose(form, ECUHelper.ECUType.EMS3132);
                 Assert.True(Ui.Get<Button>(form, "connectButton").Enabled);
                 Assert.True(Ui.Get<Button>(form, "readButton").Enabled);
-                Assert.True(Ui.Get<Button>(form, "browseButton").Enabled);
-                Assert.False(Ui.Get<Button>(form, "closeButton").Enabled);
+                Assert.True(Ui.Get<Button>(form, "writeButton").Enabled);
+                Assert.False(Ui.Get<Button>(form, "utilitiesButton").Enabled);
                 Assert.Equal(item.HelpPath, Ui.Get<Label>(form, "hintLabel").Text);
                 Choose(form, ECUHelper.ECUType.M7_9_8);
                 Assert.False(Ui.Get<Button>(form, "readButton").Enabled);
-                Assert.True(Ui.Get<Button>(form, "browseButton").Enabled);
+                Assert.True(Ui.Get<Button>(form, "writeButton").Enabled);
                 Ui.Get<ComboBox>(form, "portComboBox").SelectedItem = Items(form).First(i => i.GroupItem);
                 Assert.False(Ui.Get<Button>(form, "connectButton").Enabled);
-                Assert.False(Ui.Get<Button>(form, "browseButton").Enabled);
+                Assert.False(Ui.Get<Button>(form, "writeButton").Enabled);
             });
         }
 
@@ -115,7 +115,7 @@ namespace RallaRix.Tests
                 Assert.True(api.IsConnected);
                 Assert.Equal((int)ECUHelper.ECUType.EMS3120, Properties.Settings.Default.Port);
                 Assert.False(Ui.Get<ComboBox>(form, "portComboBox").Enabled);
-                Assert.Equal(Lookup(26116) + Lookup(25912) + Lookup(25920), Ui.Get<Label>(form, "versionLabel").Text);
+                Assert.Equal(Lookup(26116) + Lookup(25912) + Lookup(25920), Ui.Get<Label>(form, "powerSupplyLabel").Text);
 
                 using (Ui.Dialogs dialogs = Ui.Answer(DialogResult.OK))
                 {
@@ -131,7 +131,7 @@ namespace RallaRix.Tests
                 Ui.Get<ProgressBar>(form, "progressBar").Value = 0;
                 using (Ui.Dialogs dialogs = Ui.Answer(DialogResult.OK))
                 {
-                    Ui.Get<Button>(form, "browseButton").PerformClick();
+                    Ui.Get<Button>(form, "writeButton").PerformClick();
                     Assert.Equal(2, Ui.Get<System.Collections.IList>(form, "exchangeStorages").Count);
                     Ui.PumpUntil(() => Ui.Get<object>(form, "exchangeStorages") == null && dialogs.Texts.Count == 2);
                     Assert.Equal(Lookup(18070), dialogs.Texts[1]);
@@ -142,14 +142,14 @@ namespace RallaRix.Tests
                 Assert.False(api.IsConnected);
                 Assert.True(Ui.Get<ComboBox>(form, "portComboBox").Enabled);
                 Assert.DoesNotContain(Items(form), i => i.IsSelectable);
-                Assert.Equal("", Ui.Get<Label>(form, "versionLabel").Text);
+                Assert.Equal("", Ui.Get<Label>(form, "powerSupplyLabel").Text);
 
                 Choose(form, ECUHelper.ECUType.M7_9_7);
                 Ui.Get<Button>(form, "connectButton").PerformClick();
                 Ui.Get<OpenFileDialog>(form, "openFileDialog").FileName = shortImage;
                 using (Ui.Dialogs dialogs = Ui.Answer(DialogResult.OK))
                 {
-                    Ui.Get<Button>(form, "browseButton").PerformClick();
+                    Ui.Get<Button>(form, "writeButton").PerformClick();
                     Assert.Equal(Lookup(18268), dialogs.Texts.Last());
                 }
                 Assert.Null(Ui.Get<object>(form, "exchangeStorages"));
@@ -169,7 +169,7 @@ namespace RallaRix.Tests
                     Ui.Call(form, "ApplySelectedEcu", form, System.EventArgs.Empty);
                     Choose(form, ECUHelper.ECUType.EMS3120);
                     Ui.Get<Button>(form, "readButton").PerformClick();
-                    Ui.Get<Button>(form, "browseButton").PerformClick();
+                    Ui.Get<Button>(form, "writeButton").PerformClick();
                     Assert.Equal(new[] { Lookup(17096), Lookup(18126), Lookup(18126) }, dialogs.Texts);
                 }
             });
@@ -222,7 +222,7 @@ namespace RallaRix.Tests
             WithForm(form =>
             {
                 Choose(form, ECUHelper.ECUType.M7_9_7);
-                Assert.False(Ui.Get<Button>(form, "closeButton").Enabled);
+                Assert.False(Ui.Get<Button>(form, "utilitiesButton").Enabled);
                 Ui.Get<Button>(form, "connectButton").PerformClick();
                 using (Ui.Dialogs dialogs = Ui.Answer(DialogResult.OK))
                 {
@@ -238,9 +238,9 @@ namespace RallaRix.Tests
         {
             WithForm(form =>
             {
-                Ui.Get<CheckBox>(form, "enableLogCheckBox").Checked = true;
+                Ui.Get<CheckBox>(form, "stayOnTopCheckBox").Checked = true;
                 Assert.True(form.TopMost);
-                Ui.Get<CheckBox>(form, "enableLogCheckBox").Checked = false;
+                Ui.Get<CheckBox>(form, "stayOnTopCheckBox").Checked = false;
                 Assert.False(form.TopMost);
             });
         }
@@ -292,7 +292,7 @@ namespace RallaRix.Tests
                 CoDiagnosticsDevice_ScanMasterCANClass.Voltage = 11.0;
                 Ui.Get<Button>(form, "connectButton").PerformClick();
                 CoDiagnosticsDevice_ScanMasterCANClass.Voltage = 12.5;
-                Assert.Equal(Lookup(25958) + Lookup(25912) + Lookup(25920), Ui.Get<Label>(form, "versionLabel").Text);
+                Assert.Equal(Lookup(25958) + Lookup(25912) + Lookup(25920), Ui.Get<Label>(form, "powerSupplyLabel").Text);
             });
             CarAPIUtilities.CarAPIUtilities api = new CarAPIUtilities.CarAPIUtilities();
             Assert.True(api.OpenDevice(DeviceType.DT_SCANMASTER_CAN, Lookup(16656), ""));

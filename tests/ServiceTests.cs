@@ -57,7 +57,7 @@ namespace RallaRix.Tests
                 Ui.Get<OpenFileDialog>(service, "openFileDialog1").FileName = file;
                 using (Ui.Dialogs dialogs = Ui.Answer(DialogResult.OK))
                 {
-                    Ui.Call(service, "un_Click", service, Click(service, "loadLicenseFile_linkLabel", MouseButtons.Left));
+                    Ui.Call(service, "loadLicenseFile_LinkClicked", service, Click(service, "loadLicenseFile_linkLabel", MouseButtons.Left));
                     Assert.Equal(Lookup(21570), dialogs.Texts[1]);
                     Assert.Equal(2, dialogs.Texts.Count);
                 }
@@ -71,7 +71,7 @@ namespace RallaRix.Tests
             {
                 using (Ui.Dialogs dialogs = Ui.Answer(DialogResult.OK))
                 {
-                    Ui.Call(service, "copy_Click", service, Click(service, "copyLicenseUrl_linkLabel", MouseButtons.Left));
+                    Ui.Call(service, "copyLicenseUrl_LinkClicked", service, Click(service, "copyLicenseUrl_linkLabel", MouseButtons.Left));
                     string url = Lookup(21132) + DongleId() + Lookup(21156);
                     Assert.Equal(url, Clipboard.GetText());
                     Assert.Equal(new[] { Lookup(21162) + url }, dialogs.Texts);
@@ -89,7 +89,7 @@ namespace RallaRix.Tests
                 Assert.Same(Ui.Get<TabPage>(service, "log_tabPage"), Ui.Get<TabControl>(service, "tabControl1").SelectedTab);
                 using (Ui.Dialogs dialogs = Ui.Answer(DialogResult.OK))
                 {
-                    Ui.Call(service, "copy_Click", service, Click(service, "copyLicenseUrl_linkLabel", MouseButtons.Left));
+                    Ui.Call(service, "copyLicenseUrl_LinkClicked", service, Click(service, "copyLicenseUrl_linkLabel", MouseButtons.Left));
                     Assert.Equal(new[] { Lookup(21048) }, dialogs.Texts);
                 }
                 Assert.Equal("before", Clipboard.GetText());
@@ -115,7 +115,7 @@ namespace RallaRix.Tests
                 Ui.Get<SaveFileDialog>(service, "saveFileDialog1").FileName = file;
                 using (Ui.Dialogs dialogs = Ui.Answer(DialogResult.OK))
                 {
-                    Ui.Call(service, "co_LinkClicked", service, Click(service, "saveLog_linkLabel", MouseButtons.Left));
+                    Ui.Call(service, "saveLog_LinkClicked", service, Click(service, "saveLog_linkLabel", MouseButtons.Left));
                     Assert.Equal(Lookup(21878) + file, dialogs.Texts[1]);
                 }
             });
@@ -134,7 +134,7 @@ namespace RallaRix.Tests
             WithService(true, null, service =>
             {
                 // Mono has no shell to open a document with, so the open after the write fails here.
-                Record.Exception(() => Ui.Call(service, "co_LinkClicked", service, Click(service, "saveLog_linkLabel", MouseButtons.Right)));
+                Record.Exception(() => Ui.Call(service, "saveLog_LinkClicked", service, Click(service, "saveLog_linkLabel", MouseButtons.Right)));
             });
             Assert.Contains("right click", File.ReadAllText(Path.Combine(folder, Lookup(21992))));
         }

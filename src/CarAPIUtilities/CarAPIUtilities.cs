@@ -39,7 +39,7 @@ namespace CarAPIUtilities
 		/// <summary>
 		/// The name of the loaded protocol, or "" when none is loaded.
 		/// </summary>
-		public object PropertyName
+		public string ProtocolName
 		{
 			get { return protocolManager.Protocol == null ? "" : ((ECUConfiguratorLib.IProtocol)protocolManager.Protocol).Name; }
 		}

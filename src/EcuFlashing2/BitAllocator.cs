@@ -15,67 +15,67 @@ namespace EcuFlashing2
         /// <summary>
         /// Duplicate IDs throw, so a peripheral is registered exactly once.
         /// </summary>
-        public void AddPeripheral(string ID)
+        public void AddPeripheral(string peripheral)
         {
-            if (peripherals.Keys.Contains(ID))
+            if (peripherals.Keys.Contains(peripheral))
                 throw new Exception();
-            peripherals[ID] = new EntryLib.PageCache();
+            peripherals[peripheral] = new EntryLib.PageCache();
         }
 
-        public bool HasPeripheral(string ECUID)
+        public bool HasPeripheral(string peripheral)
         {
-            return peripherals.ContainsKey(ECUID);
+            return peripherals.ContainsKey(peripheral);
         }
 
-        public void SetRegisterInfo(string ECUID, string ProgrammingBlockName, string ProgrammingBlockSGBDText, bool RAM, bool hashBlock, string dataByteText)
+        public void SetRegisterInfo(string peripheral, string page, string source, bool listed, bool included, string dataByteText)
         {
-            if (!peripherals.Keys.Contains(ECUID))
+            if (!peripherals.Keys.Contains(peripheral))
                 throw new Exception();
-            peripherals[ECUID].AddPage(ProgrammingBlockName, ProgrammingBlockSGBDText, RAM, hashBlock, dataByteText);
+            peripherals[peripheral].AddPage(page, source, listed, included, dataByteText);
         }
 
         /// <summary>
         /// The Reserve methods differ only in the last two AddRule flags; a false return from
         /// AddRule throws.
         /// </summary>
-        public void ReserveBits(string ECUID, string ProgrammingBlockName, string ProgrammingBlockSGBDText, uint Address, uint Length, uint Pagesize, bool eepromBlock)
+        public void ReserveBits(string peripheral, string page, string rule, uint address, uint length, uint offset, bool aligned)
         {
-            if (!peripherals.Keys.Contains(ECUID))
+            if (!peripherals.Keys.Contains(peripheral))
                 throw new Exception();
-            if (!peripherals[ECUID].AddRule(ProgrammingBlockName, ProgrammingBlockSGBDText, Address, Length, Pagesize, eepromBlock, false))
+            if (!peripherals[peripheral].AddRule(page, rule, address, length, offset, aligned, false))
                 throw new Exception();
         }
 
-        public void ReserveBitsAligned(string ECUID, string ProgrammingBlockName, string ProgrammingBlockSGBDText, uint Address, uint Length, uint Pagesize)
+        public void ReserveBitsAligned(string peripheral, string page, string rule, uint address, uint length, uint offset)
         {
-            if (!peripherals.Keys.Contains(ECUID))
+            if (!peripherals.Keys.Contains(peripheral))
                 throw new Exception();
-            if (!peripherals[ECUID].AddRule(ProgrammingBlockName, ProgrammingBlockSGBDText, Address, Length, Pagesize, true, false))
+            if (!peripherals[peripheral].AddRule(page, rule, address, length, offset, true, false))
                 throw new Exception();
         }
 
-        public void ReserveBitsChecked(string ECUID, string ProgrammingBlockName, string ProgrammingBlockSGBDText, uint Address, uint Length, uint Pagesize, bool eepromBlock)
+        public void ReserveBitsChecked(string peripheral, string page, string rule, uint address, uint length, uint offset, bool aligned)
         {
-            if (!peripherals.Keys.Contains(ECUID))
+            if (!peripherals.Keys.Contains(peripheral))
                 throw new Exception();
-            if (!peripherals[ECUID].AddRule(ProgrammingBlockName, ProgrammingBlockSGBDText, Address, Length, Pagesize, eepromBlock, true))
+            if (!peripherals[peripheral].AddRule(page, rule, address, length, offset, aligned, true))
                 throw new Exception();
         }
 
-        public void ReserveBitsStrict(string ECUID, string ProgrammingBlockName, string ProgrammingBlockSGBDText, uint Address, uint Length, uint Pagesize)
+        public void ReserveBitsStrict(string peripheral, string page, string rule, uint address, uint length, uint offset)
         {
-            if (!peripherals.Keys.Contains(ECUID))
+            if (!peripherals.Keys.Contains(peripheral))
                 throw new Exception();
-            if (!peripherals[ECUID].AddRule(ProgrammingBlockName, ProgrammingBlockSGBDText, Address, Length, Pagesize, true, true))
+            if (!peripherals[peripheral].AddRule(page, rule, address, length, offset, true, true))
                 throw new Exception();
         }
 
         /// <summary>
-        /// Scans every peripheral's pages for the key ECUID, not only one peripheral, and spans all
+        /// Scans every peripheral's pages for the key page, not only one peripheral, and spans all
         /// matching rules. Example: rules at 0x1000 len 0x100 and 0x2000 len 0x10 give start
         /// 0x1000, length 0x1010.
         /// </summary>
-        public void GetBitRange(string ECUID, out uint FlashStartAddress, out uint FlashLength)
+        public void GetBitRange(string page, out uint FlashStartAddress, out uint FlashLength)
         {
             uint MinAddress;
             uint MaxAddress;
@@ -83,25 +83,25 @@ namespace EcuFlashing2
             FlashLength = 0;
             MinAddress = UInt32.MaxValue;
             MaxAddress = 0;
-            foreach (var ECU in peripherals.Values)
+            foreach (var cache in peripherals.Values)
             {
-                if (ECU.Pages().ContainsKey(ECUID))
+                if (cache.Pages().ContainsKey(page))
                 {
-                    var PB = ECU.Pages()[ECUID];
-                    foreach (var BLen in PB.rules.Values)
+                    var entry = cache.Pages()[page];
+                    foreach (var rule in entry.rules.Values)
                     {
                         // Zero-length rules are skipped, so they neither widen the range nor cause
                         // underflow in Start + Length - 1.
-                        if (BLen.Length <= 0) continue;
-                        if (BLen.Start < MinAddress)
+                        if (rule.Length <= 0) continue;
+                        if (rule.Start < MinAddress)
                         {
-                            MinAddress = BLen.Start;
+                            MinAddress = rule.Start;
                         }
                         // Start + Length - 1 is the last byte covered; uint arithmetic wraps if a
                         // rule ends past UInt32.MaxValue.
-                        if (BLen.Start + BLen.Length - 1 > MaxAddress)
+                        if (rule.Start + rule.Length - 1 > MaxAddress)
                         {
-                            MaxAddress = BLen.Start + BLen.Length - 1;
+                            MaxAddress = rule.Start + rule.Length - 1;
                         }
                     }
                 }
@@ -122,26 +122,26 @@ namespace EcuFlashing2
         /// <summary>
         /// Throws in the same cases as GetBitRange, since the start address is discarded.
         /// </summary>
-        public uint GetBitWidth(string ECUID)
+        public uint GetBitWidth(string page)
         {
-            uint Laenge = 0;
-            uint Startaddr = 0;
-            GetBitRange(ECUID, out Startaddr, out Laenge);
-            return Laenge;
+            uint length = 0;
+            uint start = 0;
+            GetBitRange(page, out start, out length);
+            return length;
         }
 
         /// <summary>
-        /// First pass only decides needBufferconfig: true as soon as any page in any peripheral has
-        /// a non-empty Source.
+        /// First pass only decides withSources: true as soon as any page in any peripheral has a
+        /// non-empty Source.
         /// </summary>
-        public string[] CollectFieldNames(ref bool needBufferconfig, ref uint[] BlockOffsets)
+        public string[] CollectFieldNames(ref bool withSources, ref uint[] includedIndexes)
         {
             var hasSource = false;
-            foreach (var ECU in peripherals.Values)
+            foreach (var cache in peripherals.Values)
             {
-                foreach (var PB2 in ECU.Pages().Values.ToArray())
+                foreach (var page in cache.Pages().Values.ToArray())
                 {
-                    if (!string.IsNullOrEmpty(PB2.Source))
+                    if (!string.IsNullOrEmpty(page.Source))
                     {
                         hasSource = true;
                         break;
@@ -149,57 +149,57 @@ namespace EcuFlashing2
                 }
                 if (hasSource) break;
             }
-            var FBlockNames = new List<string>();
-            var FBlockOffsets = new List<uint>();
-            uint tmpoff;
-            tmpoff = 0;
-            foreach (var ECU in peripherals.Values)
+            var names = new List<string>();
+            var indexes = new List<uint>();
+            uint index;
+            index = 0;
+            foreach (var cache in peripherals.Values)
             {
-                foreach (var PB2 in ECU.Pages().Values.ToArray())
+                foreach (var page in cache.Pages().Values.ToArray())
                 {
-                    // Only pages with Hidden set are listed; each adds two names, the page name
+                    // Only pages with Listed set are listed; each adds two names, the page name
                     // then its Source or an empty string.
-                    if (!PB2.Hidden) continue;
-                    FBlockNames.Add(PB2.Name);
-                    if (string.IsNullOrEmpty(PB2.Source))
-                        FBlockNames.Add("");
+                    if (!page.Listed) continue;
+                    names.Add(page.Name);
+                    if (string.IsNullOrEmpty(page.Source))
+                        names.Add("");
                     else
-                        FBlockNames.Add(PB2.Source);
-                    // tmpoff counts every listed page, so offsets are indexes among Hidden pages,
-                    // recorded only for Included ones. Example: Hidden pages A, B, C with only B
-                    // and C Included give offsets 1 and 2.
-                    if (PB2.Included)
+                        names.Add(page.Source);
+                    // index counts every listed page, so the indexes are among Listed pages,
+                    // recorded only for Included ones. Example: Listed pages A, B, C with only B
+                    // and C Included give indexes 1 and 2.
+                    if (page.Included)
                     {
-                        FBlockOffsets.Add(tmpoff);
+                        indexes.Add(index);
                     }
-                    tmpoff++;
+                    index++;
                 }
             }
-            needBufferconfig = hasSource;
-            BlockOffsets = FBlockOffsets.ToArray();
-            return FBlockNames.ToArray();
+            withSources = hasSource;
+            includedIndexes = indexes.ToArray();
+            return names.ToArray();
         }
 
-        public void SetDefaultFlags(bool RAM, bool hashBlock)
+        public void SetDefaultFlags(bool listed, bool included)
         {
-            // Included is only allowed together with Hidden; the same rule is enforced in
+            // Included is only allowed together with Listed; the same rule is enforced in
             // SetRegisterFlags and MarkNamesUsed.
-            if (!RAM && hashBlock) throw new Exception();
-            foreach (var ECU2 in peripherals.Values)
+            if (!listed && included) throw new Exception();
+            foreach (var cache in peripherals.Values)
             {
                 uint cnt;
                 cnt = 0;
-                for (; cnt < ECU2.Pages().Count; cnt++)
+                for (; cnt < cache.Pages().Count; cnt++)
                 {
-                    string pbname;
+                    string name;
                     // The entry is read, changed and written back by key, since changes to a
                     // copied entry would not otherwise reach the dictionary.
-                    pbname = ECU2.Pages().ToArray()[cnt].Key;
-                    EntryLib.PageCache.Entry PB;
-                    PB = ECU2.Pages()[pbname];
-                    PB.Hidden = RAM;
-                    PB.Included = hashBlock;
-                    ECU2.Pages()[pbname] = PB;
+                    name = cache.Pages().ToArray()[cnt].Key;
+                    EntryLib.PageCache.Entry entry;
+                    entry = cache.Pages()[name];
+                    entry.Listed = listed;
+                    entry.Included = included;
+                    cache.Pages()[name] = entry;
                 }
             }
         }
@@ -208,18 +208,18 @@ namespace EcuFlashing2
         /// Updates the page with this key in every peripheral that has one; throws only if none has
         /// it.
         /// </summary>
-        public void SetRegisterFlags(string ID, bool RAM, bool hashBlock)
+        public void SetRegisterFlags(string page, bool listed, bool included)
         {
             var ok = false;
-            if (!RAM && hashBlock) throw new Exception();
-            foreach (var ECU in peripherals.Values)
+            if (!listed && included) throw new Exception();
+            foreach (var cache in peripherals.Values)
             {
-                if (ECU.Pages().ContainsKey(ID))
+                if (cache.Pages().ContainsKey(page))
                 {
-                    var PB = ECU.Pages()[ID];
-                    PB.Hidden = RAM;
-                    PB.Included = hashBlock;
-                    ECU.Pages()[ID] = PB;
+                    var entry = cache.Pages()[page];
+                    entry.Listed = listed;
+                    entry.Included = included;
+                    cache.Pages()[page] = entry;
                     ok = true;
                 }
             }
@@ -231,19 +231,19 @@ namespace EcuFlashing2
         /// Throws unless at least one peripheral has both the page and the named rule; all matches
         /// are updated.
         /// </summary>
-        public void SetFieldValue(string ECUOptionID, string ProgrammingBlockName, uint newValue)
+        public void SetFieldValue(string page, string rule, uint limit)
         {
             var ok = false;
-            foreach (var ECU in peripherals.Values)
+            foreach (var cache in peripherals.Values)
             {
-                if (ECU.Pages().ContainsKey(ECUOptionID))
+                if (cache.Pages().ContainsKey(page))
                 {
-                    var PB = ECU.Pages()[ECUOptionID];
-                    if (PB.rules.ContainsKey(ProgrammingBlockName))
+                    var entry = cache.Pages()[page];
+                    if (entry.rules.ContainsKey(rule))
                     {
-                        var BP = PB.rules[ProgrammingBlockName];
-                        BP.Limit = newValue;
-                        PB.rules[ProgrammingBlockName] = BP;
+                        var value = entry.rules[rule];
+                        value.Limit = limit;
+                        entry.rules[rule] = value;
                         ok = true;
                     }
                 }
@@ -252,19 +252,19 @@ namespace EcuFlashing2
 
         }
 
-        public void SetFieldFlag(string ECUOptionID, string ProgrammingBlockName, bool ramSet)
+        public void SetFieldFlag(string page, string rule, bool enabled)
         {
             var ok = false;
-            foreach (var ECU in peripherals.Values)
+            foreach (var cache in peripherals.Values)
             {
-                if (ECU.Pages().ContainsKey(ECUOptionID))
+                if (cache.Pages().ContainsKey(page))
                 {
-                    var PB = ECU.Pages()[ECUOptionID];
-                    if (PB.rules.ContainsKey(ProgrammingBlockName))
+                    var entry = cache.Pages()[page];
+                    if (entry.rules.ContainsKey(rule))
                     {
-                        var BP = PB.rules[ProgrammingBlockName];
-                        BP.Enabled = ramSet;
-                        PB.rules[ProgrammingBlockName] = BP;
+                        var value = entry.rules[rule];
+                        value.Enabled = enabled;
+                        entry.rules[rule] = value;
                         ok = true;
                     }
                 }
@@ -273,42 +273,41 @@ namespace EcuFlashing2
         }
 
         /// <summary>
-        /// Sets Included on every page by whether its key is in CodeBlocks, clearing it for the
-        /// rest; throws if a listed page is not Hidden, possibly after earlier pages were already
-        /// changed.
+        /// Sets Included on every page by whether its key is in names, clearing it for the rest;
+        /// throws if a named page is not Listed, possibly after earlier pages were already changed.
         /// </summary>
-        public void MarkNamesUsed(string[] CodeBlocks)
+        public void MarkNamesUsed(string[] names)
         {
-            foreach (var ECU in peripherals.Values)
+            foreach (var cache in peripherals.Values)
             {
-                for (int cnt = 0; cnt < ECU.Pages().Count; cnt++)
+                for (int cnt = 0; cnt < cache.Pages().Count; cnt++)
                 {
                     string key;
                     // Keys are copied to an array each pass because the dictionary is written to
                     // inside the loop.
-                    key = ECU.Pages().Keys.ToArray()[cnt];
-                    EntryLib.PageCache.Entry PB;
-                    PB = ECU.Pages()[key];
-                    var checkthis = CodeBlocks.Contains(key);
-                    if (checkthis && !PB.Hidden) throw new Exception();
-                    PB.Included = checkthis;
-                    ECU.Pages()[key] = PB;
+                    key = cache.Pages().Keys.ToArray()[cnt];
+                    EntryLib.PageCache.Entry entry;
+                    entry = cache.Pages()[key];
+                    var chosen = names.Contains(key);
+                    if (chosen && !entry.Listed) throw new Exception();
+                    entry.Included = chosen;
+                    cache.Pages()[key] = entry;
                 }
             }
         }
 
         /// <summary>
-        /// Unknown ID yields an empty allocator and empty list rather than an exception.
+        /// An unknown peripheral yields an empty allocator and empty list rather than an exception.
         /// </summary>
-        public void GetRegisterFields(string ID, string PBName, out RangeAllocation.RangeAllocator ProgCode, out List<EntryLib.PageCache.Entry> blocks)
+        public void GetRegisterFields(string peripheral, string path, out RangeAllocation.RangeAllocator ranges, out List<EntryLib.PageCache.Entry> entries)
         {
-            if (peripherals.Keys.Contains(ID))
+            if (peripherals.Keys.Contains(peripheral))
             {
-                peripherals[ID].CollectPages(PBName, out ProgCode, out blocks);
+                peripherals[peripheral].CollectPages(path, out ranges, out entries);
                 return;
             }
-            ProgCode = new RangeAllocation.RangeAllocator();
-            blocks = new List<EntryLib.PageCache.Entry>();
+            ranges = new RangeAllocation.RangeAllocator();
+            entries = new List<EntryLib.PageCache.Entry>();
         }
 
         private Dictionary<string, EntryLib.PageCache> peripherals;

@@ -36,7 +36,7 @@ namespace EntryLib
             /// <summary>
             /// Listed for the user to choose.
             /// </summary>
-            public bool Hidden;
+            public bool Listed;
 
             /// <summary>
             /// Chosen: its enabled rules are read or written.
@@ -57,9 +57,9 @@ namespace EntryLib
             return pages;
         }
 
-        public void AddPage(string name, string source, bool hidden, bool included, string dataByteText)
+        public void AddPage(string name, string source, bool listed, bool included, string dataByteText)
         {
-            pages[name] = new Entry { Name = name, Source = source, Hidden = hidden, Included = included, rules = new Dictionary<string, Rule>() };
+            pages[name] = new Entry { Name = name, Source = source, Listed = listed, Included = included, rules = new Dictionary<string, Rule>() };
         }
 
         public bool AddRule(string page, string name, uint start, uint length, uint offset, bool aligned, bool strict)

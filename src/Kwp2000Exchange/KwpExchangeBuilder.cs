@@ -88,15 +88,15 @@ namespace Kwp2000Exchange
                 // CreateEmptyPositiveResponse is called after the type, SID and additional-length
                 // flag are set, so the response inherits them; reordering these steps would build
                 // it from an unconfigured packet.
-                CoKWP2000Packet ret = (CoKWP2000Packet)CreateResponsePacket(sendPacket);
-                SetPacketData(ret, responseData);
+                CoKWP2000Packet response = (CoKWP2000Packet)CreateResponsePacket(sendPacket);
+                SetPacketData(response, responseData);
                 // The mask is only applied when there is response data; a mask passed with a null
                 // response is dropped.
                 if (responseMask != null)
                 {
-                    SetDataVerificationMask(ret, responseMask);
+                    SetDataVerificationMask(response, responseMask);
                 }
-                SetResponse(exchangeData, ret);
+                SetResponse(exchangeData, response);
             }
             return exchangeData;
         }

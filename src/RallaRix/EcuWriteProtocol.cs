@@ -63,7 +63,7 @@ namespace RallaRix
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool WriteVaz(ref List<IExchangeStorage> storages, byte[] data)
         {
-            storages.Add((IExchangeStorage)new CoExchangeStorageClass());
+            storages.Add(new CoExchangeStorageClass());
             // All three regions go into the storage just added.
             IExchangeStorage storage = storages[storages.Count - 1];
             // dataOffset is the start address minus 0xA0000000, so the image is laid out from that
@@ -87,7 +87,7 @@ namespace RallaRix
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool WriteUaz_M_E3(ref List<IExchangeStorage> storages, byte[] data)
         {
-            storages.Add((IExchangeStorage)new CoExchangeStorageClass());
+            storages.Add(new CoExchangeStorageClass());
             IExchangeStorage storage = storages[storages.Count - 1];
             if (WriteBlock(storage, data, 2684354560u, 2684387327u, 2684387327u, data, 0u, 240u, true, false, 15000.0, 15000.0))
             {
@@ -110,7 +110,7 @@ namespace RallaRix
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool WriteUaz_ME_E3(ref List<IExchangeStorage> storages, byte[] data)
         {
-            storages.Add((IExchangeStorage)new CoExchangeStorageClass());
+            storages.Add(new CoExchangeStorageClass());
             IExchangeStorage storage = storages[storages.Count - 1];
             if (WriteBlock(storage, data, 2684387328u, 2684436479u, 2684432383u, data, 32768u, 240u, true, true, 15000.0, 15000.0))
             {
@@ -135,16 +135,16 @@ namespace RallaRix
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool WriteUaz_M_ME_E4(ref List<IExchangeStorage> storages, byte[] data)
         {
-            storages.Add((IExchangeStorage)new CoExchangeStorageClass());
+            storages.Add(new CoExchangeStorageClass());
             if (WriteBlock(storages[storages.Count - 1], data, 2684387328u, 2684436479u, 2684436479u, data, 32768u, 240u, true, false, 15000.0, 3000.0))
             {
-                storages.Add((IExchangeStorage)new CoExchangeStorageClass());
+                storages.Add(new CoExchangeStorageClass());
                 if (WriteBlock(storages[storages.Count - 1], data, 2684354560u, 2684387327u, 2684387327u, data, 0u, 240u, true, false, 15000.0, 3000.0))
                 {
-                    storages.Add((IExchangeStorage)new CoExchangeStorageClass());
+                    storages.Add(new CoExchangeStorageClass());
                     if (WriteBlock(storages[storages.Count - 1], data, 2684616704u, 2685403135u, 2685403135u, data, 262144u, 240u, true, false, 15000.0, 3000.0))
                     {
-                        storages.Add((IExchangeStorage)new CoExchangeStorageClass());
+                        storages.Add(new CoExchangeStorageClass());
                         if (WriteBlock(storages[storages.Count - 1], data, 2684485632u, 2684616703u, 2684616703u, data, 131072u, 240u, true, false, 15000.0, 3000.0))
                         {
                             return true;
@@ -170,7 +170,7 @@ namespace RallaRix
                     {
                         return true;
                     }
-                    return ri5ofFeg1c(storage, startAddress, writeEndAddress, data, dataOffset, verifyOption, verifyTimeout);
+                    return VerifyChecksum(storage, startAddress, writeEndAddress, data, dataOffset, verifyOption, verifyTimeout);
                 }
             }
             return false;
@@ -293,7 +293,7 @@ namespace RallaRix
         /// check waits up to verifyTimeout.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ri5ofFeg1c(IExchangeStorage storage, uint startAddress, uint endAddress, byte[] data, uint dataOffset, bool verifyOption, double verifyTimeout)
+        private bool VerifyChecksum(IExchangeStorage storage, uint startAddress, uint endAddress, byte[] data, uint dataOffset, bool verifyOption, double verifyTimeout)
         {
             if (!IsAddressRangeValid(startAddress, endAddress))
             {

@@ -14,22 +14,22 @@ namespace RallaRix
             GenerateSequence
         }
 
-        private TaskType hhEnWr2IuW;
+        private TaskType taskTypeValue;
 
         public TaskType taskType
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return hhEnWr2IuW;
+                return taskTypeValue;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
             {
-                hhEnWr2IuW = value;
+                taskTypeValue = value;
             }
         }
-        private float fh7nHSTxPw;
+        private float progressValue;
 
         /// <summary>
         /// Passed through unchanged; no range is enforced here.
@@ -39,12 +39,12 @@ namespace RallaRix
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return fh7nHSTxPw;
+                return progressValue;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
             {
-                fh7nHSTxPw = value;
+                progressValue = value;
             }
         }
 
@@ -67,34 +67,34 @@ namespace RallaRix
             GeneralError
         }
 
-        private ErrorType LxFnhgy92c;
+        private ErrorType typeValue;
 
         public ErrorType type
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return LxFnhgy92c;
+                return typeValue;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
             {
-                LxFnhgy92c = value;
+                typeValue = value;
             }
         }
 
-        private string R4WnESJ3Sg;
+        private string descriptionValue;
         public string description
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return R4WnESJ3Sg;
+                return descriptionValue;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
             {
-                R4WnESJ3Sg = value;
+                descriptionValue = value;
             }
         }
 

@@ -15,14 +15,14 @@ namespace RallaRix
             this.portComboBox = new ComboBox();
             this.connectButton = new Button();
             this.readButton = new Button();
-            this.browseButton = new Button();
-            this.closeButton = new Button();
+            this.writeButton = new Button();
+            this.utilitiesButton = new Button();
             this.progressBar = new ProgressBar();
             this.statusLabel = new Label();
             this.infoLabel = new Label();
             this.hintLabel = new Label();
-            this.versionLabel = new Label();
-            this.enableLogCheckBox = new CheckBox();
+            this.powerSupplyLabel = new Label();
+            this.stayOnTopCheckBox = new CheckBox();
             this.helpLinkLabel = new LinkLabel();
             this.statusLink = new LinkLabel();
             this.helpBrowser = new WebBrowser();
@@ -36,7 +36,7 @@ namespace RallaRix
             this.portComboBox.Size = new Size(272, 21);
             this.portComboBox.DrawItem += new DrawItemEventHandler(this.OnComboBoxDrawItem);
             this.portComboBox.SelectedIndexChanged += new System.EventHandler(this.OnFunctionSelectionChanged);
-            this.portComboBox.DropDownClosed += new System.EventHandler(this.OnDeferredInvoke);
+            this.portComboBox.DropDownClosed += new System.EventHandler(this.OnDropDownClosed);
             this.portComboBox.KeyPress += new KeyPressEventHandler(this.OnKeyPress);
             this.connectButton.Location = new Point(6, 32);
             this.connectButton.Size = new Size(66, 23);
@@ -46,14 +46,14 @@ namespace RallaRix
             this.readButton.Size = new Size(66, 23);
             this.readButton.Enabled = false;
             this.readButton.Click += new System.EventHandler(this.OnSaveClick);
-            this.browseButton.Location = new Point(142, 32);
-            this.browseButton.Size = new Size(66, 23);
-            this.browseButton.Enabled = false;
-            this.browseButton.Click += new System.EventHandler(this.OnWriteClicked);
-            this.closeButton.Location = new Point(210, 32);
-            this.closeButton.Size = new Size(68, 23);
-            this.closeButton.Enabled = false;
-            this.closeButton.Click += new System.EventHandler(this.OnUtilitiesClicked);
+            this.writeButton.Location = new Point(142, 32);
+            this.writeButton.Size = new Size(66, 23);
+            this.writeButton.Enabled = false;
+            this.writeButton.Click += new System.EventHandler(this.OnWriteClicked);
+            this.utilitiesButton.Location = new Point(210, 32);
+            this.utilitiesButton.Size = new Size(68, 23);
+            this.utilitiesButton.Enabled = false;
+            this.utilitiesButton.Click += new System.EventHandler(this.OnUtilitiesClicked);
             this.progressBar.Location = new Point(6, 60);
             this.progressBar.Size = new Size(272, 10);
             this.statusLabel.Location = new Point(6, 72);
@@ -63,11 +63,11 @@ namespace RallaRix
             this.infoLabel.TextAlign = ContentAlignment.TopRight;
             this.hintLabel.Location = new Point(6, 87);
             this.hintLabel.Size = new Size(272, 15);
-            this.versionLabel.Location = new Point(6, 102);
-            this.versionLabel.Size = new Size(180, 15);
-            this.enableLogCheckBox.Location = new Point(190, 101);
-            this.enableLogCheckBox.Size = new Size(16, 16);
-            this.enableLogCheckBox.CheckedChanged += new System.EventHandler(this.OnCheckBoxChanged);
+            this.powerSupplyLabel.Location = new Point(6, 102);
+            this.powerSupplyLabel.Size = new Size(180, 15);
+            this.stayOnTopCheckBox.Location = new Point(190, 101);
+            this.stayOnTopCheckBox.Size = new Size(16, 16);
+            this.stayOnTopCheckBox.CheckedChanged += new System.EventHandler(this.OnCheckBoxChanged);
             this.helpLinkLabel.Location = new Point(210, 102);
             this.helpLinkLabel.Size = new Size(16, 15);
             this.helpLinkLabel.Text = "?";
@@ -82,7 +82,7 @@ namespace RallaRix
             this.pollTimer.Tick += new System.EventHandler(this.OnElapsedTimerTick);
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             this.MaximizeBox = false;
-            this.Controls.AddRange(new Control[] { this.portComboBox, this.connectButton, this.readButton, this.browseButton, this.closeButton, this.progressBar, this.statusLabel, this.infoLabel, this.hintLabel, this.versionLabel, this.enableLogCheckBox, this.helpLinkLabel, this.statusLink, this.helpBrowser });
+            this.Controls.AddRange(new Control[] { this.portComboBox, this.connectButton, this.readButton, this.writeButton, this.utilitiesButton, this.progressBar, this.statusLabel, this.infoLabel, this.hintLabel, this.powerSupplyLabel, this.stayOnTopCheckBox, this.helpLinkLabel, this.statusLink, this.helpBrowser });
             this.ResumeLayout(false);
         }
     }

@@ -29,11 +29,11 @@ namespace RallaRix
 
             // Only the first item of the current storage is read, so each storage must hold at
             // least one exchange. An empty one stops the sequence here without a message.
-            if (0 >= exchangeStorages[attemptCount].Count)
+            if (0 >= exchangeStorages[storageIndex].Count)
                 return;
 
             // Time the sequence from its first exchange.
-            if (attemptCount == 0)
+            if (storageIndex == 0)
             {
                 // The timer restarts only on the first exchange, so the elapsed time covers the
                 // whole sequence rather than a single exchange.
@@ -43,7 +43,7 @@ namespace RallaRix
             pollTimer.Enabled = true;
 
             // Get the current exchange.
-            CarExchangeStorageLib.IExchangeData exchange = (CarExchangeStorageLib.IExchangeData)exchangeStorages[attemptCount][0];
+            CarExchangeStorageLib.IExchangeData exchange = (CarExchangeStorageLib.IExchangeData)exchangeStorages[storageIndex][0];
 
             // A script packet carries the exchange data to send.
             if (CarExchangeStorageLib.Packet_PacketType.C_PACKET_SCRIPT == exchange.PacketType)
@@ -82,17 +82,17 @@ namespace RallaRix
 
             if (bSent)
             {
-                // For example, attemptCount 2 of 5 storages shows "3" and "5", since the count
+                // For example, storageIndex 2 of 5 storages shows "3" and "5", since the count
                 // shown is one-based.
-                infoLabel.Text = (attemptCount + 1) + StringTable.StringTable.Lookup(17924) + exchangeStorages.Count;
+                infoLabel.Text = (storageIndex + 1) + StringTable.StringTable.Lookup(17924) + exchangeStorages.Count;
                 isBusy = true;
             }
             else
             {
-                string serviceName = (string)carApiUtilities.PropertyName;
-                // The service name is appended only when it is not empty.
-                string messageToShow = StringTable.StringTable.Lookup(17844) + (attemptCount + 1) + StringTable.StringTable.Lookup(17902) + exchangeStorages.Count
-                    + ("" == serviceName ? "" : StringTable.StringTable.Lookup(17914) + serviceName);
+                string protocolName = carApiUtilities.ProtocolName;
+                // The protocol name is appended only when it is not empty.
+                string messageToShow = StringTable.StringTable.Lookup(17844) + (storageIndex + 1) + StringTable.StringTable.Lookup(17902) + exchangeStorages.Count
+                    + ("" == protocolName ? "" : StringTable.StringTable.Lookup(17914) + protocolName);
                 MessageBox.Show(messageToShow);
 
                 // Abort the sequence to stop sending all other messages in the list.
@@ -121,7 +121,7 @@ namespace RallaRix
             var kwp2000Exchanger = (CarAPILib.IKWP2000Exchange)connectionControl.ProtocolExchange;
 
             // Send the exchange.
-            bSuccess = kwp2000Exchanger.SendKWP2000Exchange((CarAPILib.IExchangeStorage)exchangeStorages[attemptCount], StringTable.StringTable.Lookup(17930), false, kwp2000Helper.RequestCANAddr, kwp2000Helper.ResponseCANAddr);
+            bSuccess = kwp2000Exchanger.SendKWP2000Exchange((CarAPILib.IExchangeStorage)exchangeStorages[storageIndex], StringTable.StringTable.Lookup(17930), false, kwp2000Helper.RequestCANAddr, kwp2000Helper.ResponseCANAddr);
 
             // Return whether or not the exchange was sent.
             return bSuccess;
@@ -142,7 +142,7 @@ namespace RallaRix
             var isotpHelper = (CarAPILib.IISOTP)connectionControl.ProtocolExchange;
 
             // Send the exchange.
-            bSuccess = isotpHelper.SendISOTPExchange((CarAPILib.IExchangeStorage)exchangeStorages[attemptCount], StringTable.StringTable.Lookup(17930), false, iso15765helper.RequestCANAddr, iso15765helper.ResponseCANAddr);
+            bSuccess = isotpHelper.SendISOTPExchange((CarAPILib.IExchangeStorage)exchangeStorages[storageIndex], StringTable.StringTable.Lookup(17930), false, iso15765helper.RequestCANAddr, iso15765helper.ResponseCANAddr);
 
             // Return whether or not the exchange was sent.
             return bSuccess;
@@ -163,7 +163,7 @@ namespace RallaRix
             var scriptExchange = (CarAPILib.IScriptExchange)connectionControl.ProtocolExchange;
 
             // Send the exchange.
-            bSuccess = scriptExchange.SendScriptExchange((CarAPILib.IExchangeStorage)exchangeStorages[attemptCount], StringTable.StringTable.Lookup(17930), false);
+            bSuccess = scriptExchange.SendScriptExchange((CarAPILib.IExchangeStorage)exchangeStorages[storageIndex], StringTable.StringTable.Lookup(17930), false);
 
             // Return whether or not the exchange was sent.
             return bSuccess;
@@ -257,9 +257,9 @@ namespace RallaRix
                     StopPolling();
                     MessageBox.Show(StringTable.StringTable.Lookup(18070));
                 }
-                else if (exchangeStorages.Count - 1 > attemptCount)
+                else if (exchangeStorages.Count - 1 > storageIndex)
                 {
-                    attemptCount++;
+                    storageIndex++;
                     // Clearing isBusy lets the next RunExchange send the following storage.
                     isBusy = false;
                 }
@@ -278,16 +278,16 @@ namespace RallaRix
             {
                 // Timing and polling stop on any failure, before the user is asked anything.
                 StopPolling();
-                string serviceName = (string)carApiUtilities.PropertyName;
+                string protocolName = carApiUtilities.ProtocolName;
 
                 if (null == exchangeStorages)
                 {
-                    MessageBox.Show(StringTable.StringTable.Lookup(18014) + ("" == serviceName ? "" : StringTable.StringTable.Lookup(17914) + serviceName));
+                    MessageBox.Show(StringTable.StringTable.Lookup(18014) + ("" == protocolName ? "" : StringTable.StringTable.Lookup(17914) + protocolName));
                 }
                 else
                 {
-                    string messageToShow = StringTable.StringTable.Lookup(17844) + (attemptCount + 1) + StringTable.StringTable.Lookup(17902) + exchangeStorages.Count
-                        + ("" == serviceName ? "" : StringTable.StringTable.Lookup(17914) + serviceName) + StringTable.StringTable.Lookup(17954);
+                    string messageToShow = StringTable.StringTable.Lookup(17844) + (storageIndex + 1) + StringTable.StringTable.Lookup(17902) + exchangeStorages.Count
+                        + ("" == protocolName ? "" : StringTable.StringTable.Lookup(17914) + protocolName) + StringTable.StringTable.Lookup(17954);
 
                     // On Yes, a Service is run on the same connection before the sequence is
                     // dropped.
@@ -342,7 +342,7 @@ namespace RallaRix
                     {
                         // A new sequence always starts at its first storage with nothing in
                         // flight.
-                        attemptCount = 0;
+                        storageIndex = 0;
                         isBusy = false;
                         exchangeStorages = exchanges;
                     }

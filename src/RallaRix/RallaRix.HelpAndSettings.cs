@@ -12,16 +12,16 @@ namespace RallaRix
 {
   public partial class RallaRix: Form
   {
-    private void NavigateToItem(ComboBoxItem e)
+    private void NavigateToItem(ComboBoxItem item)
     {
-      string o;
+      string url;
       if(helpBrowser.Visible)
       {
-        o=StringTable.StringTable.Lookup(18516)+Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,StringTable.StringTable.Lookup(18548)))+e.ToString();
+        url=StringTable.StringTable.Lookup(18516)+Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,StringTable.StringTable.Lookup(18548)))+item.ToString();
         // Navigate only when the page differs, so choosing the same item again does not reload it.
-        if((null==helpBrowser.Url)||(helpBrowser.Url.ToString()!=o))
+        if((null==helpBrowser.Url)||(helpBrowser.Url.ToString()!=url))
         {
-          helpBrowser.Navigate(o);
+          helpBrowser.Navigate(url);
           // Pump messages until loading finishes, so the document is ready for element lookups
           // when this returns.
           while(helpBrowser.ReadyState != WebBrowserReadyState.Complete)
@@ -31,42 +31,42 @@ namespace RallaRix
         }
       }
     }
-    private void SetElementValue(string e)
+    private void SetElementValue(string value)
     {
-      HtmlElement o;
+      HtmlElement element;
       if(null!=helpBrowser.Document)
       {
-        o=helpBrowser.Document.GetElementById(StringTable.StringTable.Lookup(18646));
-        if(null!=o)
+        element=helpBrowser.Document.GetElementById(StringTable.StringTable.Lookup(18646));
+        if(null!=element)
         {
-          o.InnerText=e;
+          element.InnerText=value;
         }
       }
     }
-    private void OnItemSelectionChanged(object e)
+    private void SaveSelectedItem(object item)
     {
-      Properties.Settings.Default.Port=(int)GetItemValue((ComboBoxItem)e);
+      Properties.Settings.Default.Port=(int)GetItemValue(item);
       Properties.Settings.Default.Save();
     }
-    private void CollectMatchingItems()
+    private void RestoreSelectedItem()
     {
-      int e=Properties.Settings.Default.Port;
-      foreach(object o in portComboBox.Items)
+      int savedPort=Properties.Settings.Default.Port;
+      foreach(object item in portComboBox.Items)
       {
         // The first item matching the saved port is selected; with no match the selection stays as
         // it was.
-        if((int)GetItemValue((ComboBoxItem)o)==e)
+        if((int)GetItemValue(item)==savedPort)
         {
-          portComboBox.SelectedItem=o;
+          portComboBox.SelectedItem=item;
           break;
         }
       }
     }
-    private void OnElapsedTimerTick(object e,EventArgs o)
+    private void OnElapsedTimerTick(object sender,EventArgs e)
     {
-      TimeSpan Qz6ViEFVO=elapsedTimer.Elapsed;
+      TimeSpan elapsed=elapsedTimer.Elapsed;
       // Hours leave out whole days, so 26 hours elapsed shows as 2.
-      hintLabel.Text=String.Format(StringTable.StringTable.Lookup(18660),Qz6ViEFVO.Hours,Qz6ViEFVO.Minutes,Qz6ViEFVO.Seconds);
+      hintLabel.Text=String.Format(StringTable.StringTable.Lookup(18660),elapsed.Hours,elapsed.Minutes,elapsed.Seconds);
     }
     protected override void Dispose(bool disposing)
     {

@@ -169,7 +169,7 @@ namespace RallaRix
             {
                 progressBar.Value = 0;
             }
-            versionLabel.Text = (string)CheckCarPowerSupply(carApiUtilities);
+            powerSupplyLabel.Text = (string)CheckCarPowerSupply(carApiUtilities);
         }
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace RallaRix
         /// </summary>
         private void InitializeSession()
         {
-            CollectMatchingItems();
+            RestoreSelectedItem();
             Application.Idle += OnApplicationIdle;
             Disposed += (sender, e) => Application.Idle -= OnApplicationIdle;
         }
@@ -223,7 +223,7 @@ namespace RallaRix
                 return;
             }
             ecuHelper = helper;
-            OnItemSelectionChanged(item);
+            SaveSelectedItem(item);
             RunInitialization();
             RefreshControls();
         }

@@ -19,7 +19,7 @@ namespace RallaRix
 		/// </summary>
 		static RallaRix()
 		{
-			ReleaseResources();
+			InitializeHost();
 			IsLoaded = false;
 			carApiUtilities = new CarAPIUtilities.CarAPIUtilities();
 			connectionControl = null;
@@ -31,7 +31,7 @@ namespace RallaRix
 			BuildEntryReport();
 		}
 
-		internal static void ReleaseResources()
+		internal static void InitializeHost()
 		{
 			Diagnostics2.HostInitializer.Initialize();
 		}

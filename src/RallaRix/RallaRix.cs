@@ -34,7 +34,7 @@ namespace RallaRix
 
         private List<CarExchangeStorageLib.IExchangeStorage> exchangeStorages;
 
-        private int attemptCount;
+        private int storageIndex;
 
         private bool isBusy;
 
@@ -46,17 +46,17 @@ namespace RallaRix
 
         private ProgressBar progressBar;
 
-        private Button browseButton;
+        private Button writeButton;
 
         private OpenFileDialog openFileDialog;
 
         private ComboBox portComboBox;
 
-        private Label versionLabel;
+        private Label powerSupplyLabel;
 
         private Label infoLabel;
 
-        private CheckBox enableLogCheckBox;
+        private CheckBox stayOnTopCheckBox;
 
         private LinkLabel helpLinkLabel;
 
@@ -72,7 +72,7 @@ namespace RallaRix
 
         private Timer pollTimer;
 
-        private Button closeButton;
+        private Button utilitiesButton;
 
         /// <summary>
         /// Builds the form, then sets the window title from the settings file before loading the

@@ -55,7 +55,7 @@ namespace RallaRix
 			}
 			// Resetting the attempt count and busy flag before publishing the list makes the new
 			// sequence start fresh; the list itself is what the rest of the form picks up.
-			attemptCount = 0;
+			storageIndex = 0;
 			isBusy = false;
 			exchangeStorages = storages;
 		}
@@ -74,7 +74,7 @@ namespace RallaRix
 				MessageBox.Show(StringTable.StringTable.Lookup(18268));
 				return;
 			}
-			attemptCount = 0;
+			storageIndex = 0;
 			isBusy = false;
 			exchangeStorages = storages;
 		}
@@ -182,21 +182,21 @@ namespace RallaRix
 				ECUHelper helper = CreateHelper((ECUHelper.ECUType)item.Value);
 				if (helper != null)
 				{
-					browseButton.Enabled = false;
+					writeButton.Enabled = false;
 					readButton.Enabled = false;
-					closeButton.Enabled = false;
+					utilitiesButton.Enabled = false;
 					ECUHelper.ECUFunctions[] functions = helper.GetFunctions();
-					// Each function the helper reports enables one button; closeButton is the one
+					// Each function the helper reports enables one button; utilitiesButton is the one
 					// tied to Utilities.
 					for (int i = 0; i < functions.Length; i++)
 					{
 						switch (functions[i])
 						{
 							case ECUHelper.ECUFunctions.Utilities:
-								closeButton.Enabled = true;
+								utilitiesButton.Enabled = true;
 								break;
 							case ECUHelper.ECUFunctions.Write:
-								browseButton.Enabled = true;
+								writeButton.Enabled = true;
 								break;
 							case ECUHelper.ECUFunctions.Read:
 								readButton.Enabled = true;
@@ -208,15 +208,15 @@ namespace RallaRix
 			else
 			{
 				connectButton.Enabled = false;
-				browseButton.Enabled = false;
+				writeButton.Enabled = false;
 				readButton.Enabled = false;
-				closeButton.Enabled = false;
+				utilitiesButton.Enabled = false;
 			}
 			LoadHelp(item);
 			UpdateStatus(item);
 		}
 
-		private void OnDeferredInvoke(object sender, EventArgs e)
+		private void OnDropDownClosed(object sender, EventArgs e)
 		{
 			ComboBoxSelectionHandler handler = new ComboBoxSelectionHandler();
 			handler.sender = sender;

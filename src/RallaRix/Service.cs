@@ -133,7 +133,7 @@ namespace RallaRix
             this.loadLicenseFile_linkLabel.TabIndex = 11;
             this.loadLicenseFile_linkLabel.TabStop = true;
             this.loadLicenseFile_linkLabel.Text = StringTable.StringTable.Lookup(20168);
-            this.loadLicenseFile_linkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.un_Click);
+            this.loadLicenseFile_linkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.loadLicenseFile_LinkClicked);
             // 
             // licenseFileState_label
             // 
@@ -153,7 +153,7 @@ namespace RallaRix
             this.copyLicenseUrl_linkLabel.TabIndex = 10;
             this.copyLicenseUrl_linkLabel.TabStop = true;
             this.copyLicenseUrl_linkLabel.Text = StringTable.StringTable.Lookup(20308);
-            this.copyLicenseUrl_linkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.copy_Click);
+            this.copyLicenseUrl_linkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.copyLicenseUrl_LinkClicked);
             // 
             // licenseFileState_text
             // 
@@ -202,7 +202,7 @@ namespace RallaRix
             this.saveLog_linkLabel.TabIndex = 7;
             this.saveLog_linkLabel.TabStop = true;
             this.saveLog_linkLabel.Text = StringTable.StringTable.Lookup(20554);
-            this.saveLog_linkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.co_LinkClicked);
+            this.saveLog_linkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.saveLog_LinkClicked);
             // 
             // Service
             // 
@@ -320,7 +320,7 @@ namespace RallaRix
         /// Loads a licence update file chosen by the user, verifies it against the dongle and
         /// uploads it only when the check reports a complete file.
         /// </summary>
-        private void un_Click(object sender, LinkLabelLinkClickedEventArgs e)
+        private void loadLicenseFile_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             if (openFileDialog1.ShowDialog() != DialogResult.OK)
             {
@@ -402,7 +402,7 @@ namespace RallaRix
             }
         }
 
-        private void copy_Click(object sender, LinkLabelLinkClickedEventArgs e)
+        private void copyLicenseUrl_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             // The ID label holds the same placeholder string whenever no serial was read, so
             // comparing against it tells whether there is an ID to build the request link from.
@@ -416,7 +416,7 @@ namespace RallaRix
 
             MessageBox.Show(StringTable.StringTable.Lookup(21162) + url);
         }
-        private void co_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void saveLog_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             // A right click skips the save dialog and writes the log to a fixed location, then
             // opens it.

@@ -13,16 +13,16 @@ namespace ScriptEventBinding
 		}
 
 		/// <summary>
-		/// An empty or null event name still stores a scriptable item, just without a script event,
-		/// and the call returns true.
+		/// An empty or null script still stores a scriptable item, just without a script event, and
+		/// the call returns true.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public bool AddScriptEvent(IExchangeStorage storage, string eventName)
+		public bool AddScriptEvent(IExchangeStorage storage, string script)
 		{
 			CoScriptableExchangeData scriptableData = new CoScriptableExchangeDataClass();
-			if (!IsEmptyName(eventName))
+			if (!IsNullOrEmpty(script))
 			{
-				SetScriptEvent(scriptableData, StringTable.StringTable.Lookup(4840), eventName);
+				SetScriptEvent(scriptableData, StringTable.StringTable.Lookup(4840), script);
 			}
 			AddExchangeItem(storage, scriptableData);
 			return true;
@@ -45,15 +45,15 @@ namespace ScriptEventBinding
 		/// Treats null and "" alike.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool IsEmptyName(object name)
+		internal static bool IsNullOrEmpty(object text)
 		{
-			return string.IsNullOrEmpty((string)name);
+			return string.IsNullOrEmpty((string)text);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetScriptEvent(object scriptableData, object eventKey, object eventName)
+		internal static void SetScriptEvent(object scriptableData, object eventName, object script)
 		{
-			((IScriptableExchangeData)scriptableData).SetScriptEventByName((string)eventKey, (string)eventName);
+			((IScriptableExchangeData)scriptableData).SetScriptEventByName((string)eventName, (string)script);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
