@@ -33,10 +33,10 @@ namespace EcuDataAccess
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public override bool OnECUConnected(out string text)
+		public override bool OnECUConnected(out string errorMessage)
 		{
-			// The out text is always null, whether or not the connection is accepted.
-			text = null;
+			// The error message is always null, whether or not the connection is accepted.
+			errorMessage = null;
 			if (api == null)
 			{
 				return false;
@@ -70,7 +70,7 @@ namespace EcuDataAccess
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public bool BuildSequenceList(ref List<IExchangeStorage> exchanges, object rom)
+		public bool BuildSequenceList(ref List<IExchangeStorage> exchanges, object fileName)
 		{
 			// No exchange is added when the list is null.
 			if (exchanges == null)
@@ -89,12 +89,12 @@ namespace EcuDataAccess
 				request[2] = GetByte(address, 1);
 				request[3] = GetByte(address, 0);
 				request[4] = 16;
-				if (!SendFrame(exchangeBuilder, exchange, 53, request, new byte[0], null, true))
+				if (!StoreExchangeData(exchangeBuilder, exchange, 53, request, new byte[0], null, true))
 				{
 					return false;
 				}
 				// Script events attach to the exchange item just appended, so they must follow its
-				// SendFrame call.
+				// StoreExchangeData call.
 				IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)GetItemAt(exchange, GetItemCount(exchange) - 1U);
 				SetScriptEvent(scriptableExchangeData, StringTable.StringTable.Lookup(4492), ConcatText(StringTable.StringTable.Lookup(4526), FormatText(StringTable.StringTable.Lookup(4548), address), StringTable.StringTable.Lookup(4566)));
 				SetScriptEvent(scriptableExchangeData, StringTable.StringTable.Lookup(4574), StringTable.StringTable.Lookup(4602));
@@ -103,7 +103,7 @@ namespace EcuDataAccess
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public override bool GenerateReadSequence(ref List<IExchangeStorage> exchanges, object rom)
+		public override bool GenerateReadSequence(ref List<IExchangeStorage> exchanges, object fileName)
 		{
 			if (exchanges == null)
 			{
@@ -120,7 +120,7 @@ namespace EcuDataAccess
 			parts[3] = (string)FormatText(StringTable.StringTable.Lookup(4548), romSize);
 			parts[4] = StringTable.StringTable.Lookup(4812);
 			string range = (string)JoinText(parts);
-			if (!CheckExchange(exchangeBuilder, exchange))
+			if (!AddEmptyExchange(exchangeBuilder, exchange))
 			{
 				return false;
 			}
@@ -128,25 +128,25 @@ namespace EcuDataAccess
 			SetScriptEvent(scriptableExchangeData, StringTable.StringTable.Lookup(4840), ConcatText(StringTable.StringTable.Lookup(4868), range, StringTable.StringTable.Lookup(4894)));
 			// The four single-byte requests are sent in this fixed order before any chunk read. A
 			// failure of any one stops the whole sequence.
-			if (!SendFrame(exchangeBuilder, exchange, 33, new byte[] { 240 }, new byte[0], null, true))
+			if (!StoreExchangeData(exchangeBuilder, exchange, 33, new byte[] { 240 }, new byte[0], null, true))
 			{
 				return false;
 			}
 			scriptableExchangeData = (IScriptableExchangeData)GetItemAt(exchange, GetItemCount(exchange) - 1U);
 			SetScriptEvent(scriptableExchangeData, StringTable.StringTable.Lookup(4492), StringTable.StringTable.Lookup(4902));
-			if (!SendFrame(exchangeBuilder, exchange, 33, new byte[] { 241 }, new byte[0], null, true))
+			if (!StoreExchangeData(exchangeBuilder, exchange, 33, new byte[] { 241 }, new byte[0], null, true))
 			{
 				return false;
 			}
 			scriptableExchangeData = (IScriptableExchangeData)GetItemAt(exchange, GetItemCount(exchange) - 1U);
 			SetScriptEvent(scriptableExchangeData, StringTable.StringTable.Lookup(4492), StringTable.StringTable.Lookup(5030));
-			if (!SendFrame(exchangeBuilder, exchange, 33, new byte[] { 254 }, new byte[0], null, true))
+			if (!StoreExchangeData(exchangeBuilder, exchange, 33, new byte[] { 254 }, new byte[0], null, true))
 			{
 				return false;
 			}
 			scriptableExchangeData = (IScriptableExchangeData)GetItemAt(exchange, GetItemCount(exchange) - 1U);
 			SetScriptEvent(scriptableExchangeData, StringTable.StringTable.Lookup(4492), StringTable.StringTable.Lookup(5158));
-			if (!SendFrame(exchangeBuilder, exchange, 33, new byte[] { 255 }, new byte[0], null, true))
+			if (!StoreExchangeData(exchangeBuilder, exchange, 33, new byte[] { 255 }, new byte[0], null, true))
 			{
 				return false;
 			}
@@ -168,7 +168,7 @@ namespace EcuDataAccess
 				}
 				// An empty exchange is inserted before each chunk so its script event, with the
 				// chunk's inclusive address range, runs before the read.
-				if (!CheckExchange(exchangeBuilder, exchange))
+				if (!AddEmptyExchange(exchangeBuilder, exchange))
 				{
 					return false;
 				}
@@ -181,7 +181,7 @@ namespace EcuDataAccess
 					(string)FormatText(StringTable.StringTable.Lookup(4548), address + chunk - 1U),
 					StringTable.StringTable.Lookup(5546)
 				}));
-				if (!ExecuteCheck(exchangeBuilder, exchange, 53, new byte[] { 128 }, new byte[0], true))
+				if (!StoreExchange(exchangeBuilder, exchange, 53, new byte[] { 128 }, new byte[0], true))
 				{
 					return false;
 				}
@@ -191,13 +191,13 @@ namespace EcuDataAccess
 				SetScriptEvent(scriptableExchangeData, StringTable.StringTable.Lookup(4574), StringTable.StringTable.Lookup(5980));
 				address += chunk;
 			}
-			if (!CheckExchange(exchangeBuilder, exchange))
+			if (!AddEmptyExchange(exchangeBuilder, exchange))
 			{
 				return false;
 			}
 			scriptableExchangeData = (IScriptableExchangeData)GetItemAt(exchange, GetItemCount(exchange) - 1U);
-			// The closing event carries the ROM range and the rom text after the replacement. rom
-			// must be a non-null string or the cast and Replace throw.
+			// The closing event carries the ROM range and the file name after the replacement.
+			// fileName must be a non-null string or the cast and Replace throw.
 			SetScriptEvent(scriptableExchangeData, StringTable.StringTable.Lookup(4840), JoinText(new string[]
 			{
 				StringTable.StringTable.Lookup(6500),
@@ -205,7 +205,7 @@ namespace EcuDataAccess
 				StringTable.StringTable.Lookup(6540),
 				(string)FormatText(StringTable.StringTable.Lookup(4548), romSize),
 				StringTable.StringTable.Lookup(6548),
-				(string)ReplaceText((string)rom, StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)),
+				(string)ReplaceText((string)fileName, StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)),
 				StringTable.StringTable.Lookup(6558)
 			}));
 			return true;
@@ -216,7 +216,7 @@ namespace EcuDataAccess
 		/// the routine and the configuration area.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchanges, byte[] data, object rom)
+		public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchanges, byte[] data, object fileName)
 		{
 			if (exchanges == null)
 			{
@@ -227,38 +227,38 @@ namespace EcuDataAccess
 				ShowMessage(FormatText(StringTable.StringTable.Lookup(7254), romSize), StringTable.StringTable.Lookup(6718));
 				return false;
 			}
-			return AppendWriteBlock(ref exchanges, data, rom) && AppendReadBlock(ref exchanges, data, rom);
+			return WriteProgramArea(ref exchanges, data, fileName) && WriteCalibrationArea(ref exchanges, data, fileName);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public bool AppendWriteBlock(ref List<IExchangeStorage> exchanges, byte[] mask, object rom)
+		public bool WriteProgramArea(ref List<IExchangeStorage> exchanges, byte[] data, object fileName)
 		{
 			IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
 			exchanges.Add(exchangeStorage);
 			// The preparation step for the area must succeed before any data frame is queued for
 			// it.
-			if (!cYBXSljM6(exchangeStorage, MemoryArea.Program, 45000.0))
+			if (!EraseArea(exchangeStorage, MemoryArea.Program, 45000.0))
 			{
 				return false;
 			}
-			// offset equals programStart, so mask is indexed by absolute address and must be at
+			// offset equals programStart, so data is indexed by absolute address and must be at
 			// least programStart + programSize bytes long.
-			return WriteMemory(exchangeStorage, MemoryArea.Program, programStart, programStart + programSize - 1U, mask, programStart, 128U, false, true);
+			return WriteMemory(exchangeStorage, MemoryArea.Program, programStart, programStart + programSize - 1U, data, programStart, 128U, false, true);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public bool AppendReadBlock(ref List<IExchangeStorage> exchanges, byte[] mask, object rom)
+		public bool WriteCalibrationArea(ref List<IExchangeStorage> exchanges, byte[] data, object fileName)
 		{
 			IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
 			exchanges.Add(exchangeStorage);
-			if (!cYBXSljM6(exchangeStorage, MemoryArea.Calibration, 45000.0))
+			if (!EraseArea(exchangeStorage, MemoryArea.Calibration, 45000.0))
 			{
 				return false;
 			}
 			// The order is calibration data, then the routine, then the configuration area. Each
 			// step returns false at the first failure and leaves the earlier exchanges in the
 			// list.
-			if (!WriteMemory(exchangeStorage, MemoryArea.Calibration, calibrationStart, calibrationStart + calibrationSize - 1U, mask, calibrationStart, 128U, false, true))
+			if (!WriteMemory(exchangeStorage, MemoryArea.Calibration, calibrationStart, calibrationStart + calibrationSize - 1U, data, calibrationStart, 128U, false, true))
 			{
 				return false;
 			}
@@ -275,62 +275,62 @@ namespace EcuDataAccess
 			// high_address is inclusive. A high below low wraps the unsigned length to a huge
 			// value.
 			uint totalLength = high_address - low_address + 1U;
-			uint num = 0U;
-			while (num < totalLength)
+			uint position = 0U;
+			while (position < totalLength)
 			{
-				uint blockLength = totalLength - num;
+				uint blockLength = totalLength - position;
 				if (max_data_length < blockLength)
 				{
 					blockLength = max_data_length;
 				}
-				bool flag = false;
+				bool send = false;
 				// When skipping is on, a block whose bytes are all zero sends nothing but still
 				// advances the position. Empty areas therefore produce no frames.
 				if (!skip_empty_blocks)
 				{
-					flag = true;
+					send = true;
 				}
 				else
 				{
-					for (uint num3 = 0U; num3 < blockLength; num3 += 1U)
+					for (uint i = 0U; i < blockLength; i += 1U)
 					{
-						if (data[offset + num + num3] != 0)
+						if (data[offset + position + i] != 0)
 						{
-							flag = true;
+							send = true;
 							break;
 						}
 					}
 				}
-				if (flag)
+				if (send)
 				{
-					uint num2 = low_address + num;
+					uint address = low_address + position;
 					// Frame layout: area, three address bytes, length, data, then a two-byte CRC.
 					// That is 5 header bytes plus 2 for the CRC. A 128-byte block gives a 135-byte
 					// frame.
-					byte[] array = new byte[7U + blockLength];
-					array[0] = (byte)area;
-					array[1] = GetByte(num2, 2);
-					array[2] = GetByte(num2, 1);
-					array[3] = GetByte(num2, 0);
+					byte[] frame = new byte[7U + blockLength];
+					frame[0] = (byte)area;
+					frame[1] = GetByte(address, 2);
+					frame[2] = GetByte(address, 1);
+					frame[3] = GetByte(address, 0);
 					// The length fits in one byte only while max_data_length stays at or below
 					// 255. Callers here pass 128 and 48.
-					array[4] = (byte)blockLength;
-					CopyArray(data, num + offset, array, 5L, blockLength);
+					frame[4] = (byte)blockLength;
+					CopyArray(data, position + offset, frame, 5L, blockLength);
 					// The CRC is first seeded with the byte 52, the service sent below, then run
 					// over header and data. The final XOR is 65535, and the two trailing bytes are
 					// excluded. Both sides must include that leading byte for the check to match.
 					ushort crc = ComputeCrc16(65535, new byte[] { 52 }, 1, 0);
-					crc = ComputeCrc16(crc, array, array.Length - 2, 65535);
+					crc = ComputeCrc16(crc, frame, frame.Length - 2, 65535);
 					// The CRC is stored with index 0 first, then index 1.
-					array[array.Length - 2] = GetByte(crc, 0);
-					array[array.Length - 1] = GetByte(crc, 1);
+					frame[frame.Length - 2] = GetByte(crc, 0);
+					frame[frame.Length - 1] = GetByte(crc, 1);
 					// Each data frame is expected to answer with the single byte 2.
-					if (!ExecuteCheck(exchangeBuilder, exchange, 52, array, new byte[] { 2 }, create_log_entry))
+					if (!StoreExchange(exchangeBuilder, exchange, 52, frame, new byte[] { 2 }, create_log_entry))
 					{
 						return false;
 					}
 				}
-				num += blockLength;
+				position += blockLength;
 			}
 			return true;
 		}
@@ -339,9 +339,9 @@ namespace EcuDataAccess
 		/// Prepares an area for its data frames: erases it, waiting up to the timeout.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool cYBXSljM6(IExchangeStorage exchange, MemoryArea area, double timeout)
+		private bool EraseArea(IExchangeStorage exchange, MemoryArea area, double timeout)
 		{
-			if (!ExecuteCheck(exchangeBuilder, exchange, 49, new byte[] { 129, (byte)area }, new byte[] { 129 }, true))
+			if (!StoreExchange(exchangeBuilder, exchange, 49, new byte[] { 129, (byte)area }, new byte[] { 129 }, true))
 			{
 				return false;
 			}
@@ -355,11 +355,11 @@ namespace EcuDataAccess
 		{
 			// The first call expects the response bytes 130, 1. The second sends those same bytes
 			// as its request.
-			if (!ExecuteCheck(exchangeBuilder, exchange, 49, new byte[] { 130, 0 }, new byte[] { 130, 1 }, false))
+			if (!StoreExchange(exchangeBuilder, exchange, 49, new byte[] { 130, 0 }, new byte[] { 130, 1 }, false))
 			{
 				return false;
 			}
-			if (!ExecuteCheck(exchangeBuilder, exchange, 49, new byte[] { 130, 1 }, new byte[0], true))
+			if (!StoreExchange(exchangeBuilder, exchange, 49, new byte[] { 130, 1 }, new byte[0], true))
 			{
 				return false;
 			}
@@ -375,8 +375,8 @@ namespace EcuDataAccess
 		{
 			// All 48 bytes are zero. Skipping is off here, so the block is still sent, as one
 			// 48-byte frame with a log entry.
-			byte[] array = new byte[48];
-			if (!WriteMemory(exchange, MemoryArea.Configuration, 0U, 47U, array, 0U, 48U, true, false))
+			byte[] configuration = new byte[48];
+			if (!WriteMemory(exchange, MemoryArea.Configuration, 0U, 47U, configuration, 0U, 48U, true, false))
 			{
 				return false;
 			}
@@ -396,28 +396,28 @@ namespace EcuDataAccess
 			{
 				throw new Exception(StringTable.StringTable.Lookup(7178));
 			}
-			ushort num = initial;
+			ushort crc = initial;
 			for (int i = 0; i < length; i++)
 			{
 				byte b = data[i];
-				for (int num2 = 0; num2 < 8; num2++)
+				for (int bit = 0; bit < 8; bit++)
 				{
 					// The CRC is processed least significant bit first with the reflected
 					// polynomial 0x8408 (33800).
-					if (((num ^ b) & 1) == 0)
+					if (((crc ^ b) & 1) == 0)
 					{
-						num >>= 1;
+						crc >>= 1;
 					}
 					else
 					{
-						num = (ushort)(num >> 1 ^ 33800);
+						crc = (ushort)(crc >> 1 ^ 33800);
 					}
 					b >>= 1;
 				}
 			}
 			// The final XOR is applied once, after all bytes. The first call passes 0 so its
 			// result can seed the second call unchanged.
-			return (ushort)(num ^ final_xor);
+			return (ushort)(crc ^ final_xor);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -437,7 +437,7 @@ namespace EcuDataAccess
 		/// at the caller.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool SendFrame(object builder, object exchange, byte service, object request, object response, object mask, bool createLogEntry)
+		internal static bool StoreExchangeData(object builder, object exchange, byte service, object request, object response, object mask, bool createLogEntry)
 		{
 			return ((IsoTpExchangeBuilder)builder).StoreExchangeData((IExchangeStorage)exchange, service, (byte[])request, (byte[])response, (byte[])mask, createLogEntry);
 		}
@@ -482,13 +482,13 @@ namespace EcuDataAccess
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool CheckExchange(object builder, object exchange)
+		internal static bool AddEmptyExchange(object builder, object exchange)
 		{
 			return ((IsoTpExchangeBuilder)builder).AddEmptyExchange((IExchangeStorage)exchange);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool ExecuteCheck(object builder, object exchange, byte service, object request, object response, bool createLogEntry)
+		internal static bool StoreExchange(object builder, object exchange, byte service, object request, object response, bool createLogEntry)
 		{
 			return ((IsoTpExchangeBuilder)builder).StoreExchange((IExchangeStorage)exchange, service, (byte[])request, (byte[])response, createLogEntry);
 		}
@@ -500,7 +500,7 @@ namespace EcuDataAccess
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object FormatText3(object format, object arg0, object arg1)
+		internal static object FormatText(object format, object arg0, object arg1)
 		{
 			return string.Format((string)format, arg0, arg1);
 		}
