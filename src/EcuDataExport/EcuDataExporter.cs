@@ -24,14 +24,14 @@ namespace EcuDataExport
 {
     partial class EcuDataExporter : ECUHelper
     {
-        private object scriptEventWriter = new ScriptEventWriter(), exchangeBuilder = new KwpExchangeBuilder(default(KWP2000Packet_PacketType)), sessionObject;
+        private object scriptEventWriter = new ScriptEventWriter(), exchangeBuilder = new KwpExchangeBuilder(default(KWP2000Packet_PacketType)), bitAllocator;
 
         /// <summary>
         /// limitedSegmentStart, limitedSegmentLength and availableLength together decide whether
-        /// one segment is read only in part. dataBaseAddress is where dataBlock and the segment
+        /// one segment is read only in part. mailboxAddress is where dataBlock and the segment
         /// request of the Lookup(7818) block are addressed.
         /// </summary>
-        private uint setting1, setting2, limitedSegmentStart, limitedSegmentLength, availableLength, setting3, setting4, setting5, setting6, dataBaseAddress;
+        private uint flashStart, flashLength, limitedSegmentStart, limitedSegmentLength, availableLength, routineAddress, setting4, setting5, setting6, mailboxAddress;
         private object helperObject1, helperObject2, dataBlock;
 
         public override ECUHelper.ECUFunctions[] ecuFunctions
@@ -39,9 +39,9 @@ namespace EcuDataExport
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                ECUHelper.ECUFunctions[] eCUFunctions = new ECUHelper.ECUFunctions[2];
-                eCUFunctions[0] = ECUHelper.ECUFunctions.Write;
-                return eCUFunctions;
+                ECUHelper.ECUFunctions[] functions = new ECUHelper.ECUFunctions[2];
+                functions[0] = ECUHelper.ECUFunctions.Write;
+                return functions;
             }
         }
 
@@ -61,28 +61,28 @@ namespace EcuDataExport
             error = null;
             if (api == null)
                 return false;
-            if (sessionObject != null)
+            if (bitAllocator != null)
                 return true;
             // Chosen map: 1.5 MiB of flash from 0; a 0x5000-byte protected area at 0x1000,
             // served through the buffer at 0xFFB000, of which 0x4000 bytes are read; the
             // routine's mailbox at 0xFFA000 and its entry at 0xFFA100.
-            setting1 = 0x000000;
-            setting2 = 0x180000;
+            flashStart = 0x000000;
+            flashLength = 0x180000;
             limitedSegmentStart = 0x1000;
             limitedSegmentLength = 0x4000;
             availableLength = 0x5000;
-            dataBaseAddress = 0xFFA000;
-            setting3 = 0xFFA100;
+            mailboxAddress = 0xFFA000;
+            routineAddress = 0xFFA100;
             // The mailbox is cleared before the first request; a request is 17 bytes.
             dataBlock = new byte[17];
             BitAllocator allocator = new BitAllocator();
-            SetScriptText(allocator, StringTable.StringTable.Lookup(64));
-            SetScriptInfo(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
-            SetScriptNumbers(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(104), setting1, setting2, 0);
-            SetScriptText(allocator, StringTable.StringTable.Lookup(7818));
-            SetScriptInfo(allocator, StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
-            SetScriptNumbers(allocator, StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(104), limitedSegmentStart, availableLength, 0);
-            sessionObject = allocator;
+            AddPeripheral(allocator, StringTable.StringTable.Lookup(64));
+            SetRegisterInfo(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
+            ReserveBitsAligned(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(104), flashStart, flashLength, 0);
+            AddPeripheral(allocator, StringTable.StringTable.Lookup(7818));
+            SetRegisterInfo(allocator, StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
+            ReserveBitsAligned(allocator, StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(7818), StringTable.StringTable.Lookup(104), limitedSegmentStart, availableLength, 0);
+            bitAllocator = allocator;
             return true;
         }
 
@@ -94,16 +94,16 @@ namespace EcuDataExport
         {
             if (storages == null)
                 return false;
-            BitAllocator allocator = (BitAllocator)sessionObject;
-            SetScriptFlags(allocator, true, true);
+            BitAllocator allocator = (BitAllocator)bitAllocator;
+            SetDefaultFlags(allocator, true, true);
             bool twoColumns = false;
             uint[] selection = null;
             string[] names = allocator.CollectFieldNames(ref twoColumns, ref selection);
             uint[] widths = twoColumns ? new uint[] { 70u, 30u } : new uint[] { 100u };
-            string chosen = (string)ShowCheckList3(new CoScriptUtilitiesClass(), StringTable.StringTable.Lookup(222), StringTable.StringTable.Lookup(268), widths, names, selection, true, StringTable.StringTable.Lookup(348));
+            string chosen = (string)ShowCheckList(new CoScriptUtilitiesClass(), StringTable.StringTable.Lookup(222), StringTable.StringTable.Lookup(268), widths, names, selection, true, StringTable.StringTable.Lookup(348));
             if (IsNullOrEmpty(chosen))
                 return true;
-            SetScriptLines(allocator, SplitText(chosen, new char[] { '|' }));
+            MarkNamesUsed(allocator, SplitText(chosen, new char[] { '|' }));
             return BuildExchanges(ref storages, allocator, (string)fileName, StringTable.StringTable.Lookup(64), 128)
                 && BuildExchanges(ref storages, allocator, (string)fileName, StringTable.StringTable.Lookup(7818), 128);
         }
@@ -116,22 +116,22 @@ namespace EcuDataExport
         {
             if (storages == null)
                 return false;
-            if (GetFileLength(new FileInfo((string)fileName)) != setting2)
+            if (GetFileLength(new FileInfo((string)fileName)) != flashLength)
             {
-                ShowMessage(FormatValue(StringTable.StringTable.Lookup(7254), setting2));
+                ShowMessage(FormatValue(StringTable.StringTable.Lookup(7254), flashLength));
                 return false;
             }
             IExchangeStorage storage = new CoExchangeStorageClass();
             storages.Add(storage);
-            return WriteDataBlock(storage, setting1, data, 240);
+            return WriteDataBlock(storage, flashStart, data, 240);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        bool BuildExchanges(ref List<IExchangeStorage> storages, BitAllocator allocator, string sectionName, string blockName, uint chunkSize)
+        bool BuildExchanges(ref List<IExchangeStorage> storages, BitAllocator allocator, string fileName, string blockName, uint chunkSize)
         {
             RangeAllocator ranges = null;
             List<PageCache.Entry> entries = null;
-            allocator.GetRegisterFields(blockName, sectionName, out ranges, out entries);
+            allocator.GetRegisterFields(blockName, fileName, out ranges, out entries);
             // If there are no segments and no entries, nothing is added to storages and the call
             // still counts as success.
             if (GetSegmentCount(ranges.segments) <= 0 && GetRecordCount(entries) <= 0)
@@ -141,21 +141,21 @@ namespace EcuDataExport
             // false return the list holds a partly filled storage.
             IExchangeStorage storage = new CoExchangeStorageClass();
             storages.Add(storage);
-            if (!WriteStorageEntry(scriptEventWriter, storage, StringTable.StringTable.Lookup(354)))
+            if (!AddScriptEvent(scriptEventWriter, storage, StringTable.StringTable.Lookup(354)))
                 return false;
 
             if (GetSegmentCount(ranges.segments) > 0)
             {
-                if (!WriteStorageEntry(scriptEventWriter, storage, ConcatPath(StringTable.StringTable.Lookup(414), blockName, StringTable.StringTable.Lookup(450))))
+                if (!AddScriptEvent(scriptEventWriter, storage, ConcatThree(StringTable.StringTable.Lookup(414), blockName, StringTable.StringTable.Lookup(450))))
                     return false;
                 // For the block named by Lookup(7818), dataBlock is written once, before any
                 // segment, in pieces of at most 240 bytes.
-                if (IsEqualText(StringTable.StringTable.Lookup(7818), blockName) && !WriteDataBlock(storage, dataBaseAddress, (byte[])dataBlock, 240))
+                if (IsEqualText(StringTable.StringTable.Lookup(7818), blockName) && !WriteDataBlock(storage, mailboxAddress, (byte[])dataBlock, 240))
                     return false;
 
                 foreach (RangeAllocator.Segment segment in ranges.segments)
                 {
-                    if (!WriteStorageEntry(scriptEventWriter, storage, ConcatStrings(new string[]
+                    if (!AddScriptEvent(scriptEventWriter, storage, ConcatStrings(new string[]
                     {
                         StringTable.StringTable.Lookup(10396),
                         blockName,
@@ -167,7 +167,7 @@ namespace EcuDataExport
                     })))
                         return false;
 
-                    if (IsEqualText(StringTable.StringTable.Lookup(7818), blockName) && !SendSegmentRequest(storage, dataBaseAddress, 225, segment.Start, segment.Length, 0, 0, 0, 0))
+                    if (IsEqualText(StringTable.StringTable.Lookup(7818), blockName) && !SendSegmentRequest(storage, mailboxAddress, 225, segment.Start, segment.Length, 0, 0, 0, 0))
                         return false;
 
                     uint length = segment.Length;
@@ -197,7 +197,7 @@ namespace EcuDataExport
                         // The request is three big-endian address bytes and one length byte. Only
                         // the low 8 bits of count are kept, so a chunkSize above 255 no longer
                         // matches the length byte.
-                        if (!EncryptChunk(exchangeBuilder, storage, 35, new byte[]
+                        if (!StoreExchange(exchangeBuilder, storage, 35, new byte[]
                         {
                             (byte)(requestAddress >> 16 & 0xFF),
                             (byte)(requestAddress >> 8 & 0xFF),
@@ -248,14 +248,14 @@ namespace EcuDataExport
                     // and any placeholder in that text throws FormatException. In the entry's
                     // Target, every Lookup(1512) is replaced by Lookup(1518) before it is
                     // embedded.
-                    if (!WriteStorageEntry(scriptEventWriter, storage, ConcatFour(rulesText, FormatArguments(ConcatPath(StringTable.StringTable.Lookup(414), blockName, StringTable.StringTable.Lookup(1182)), new object[0]), ReplaceText(entry.Target, StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)), StringTable.StringTable.Lookup(1526))))
+                    if (!AddScriptEvent(scriptEventWriter, storage, ConcatFour(rulesText, FormatArguments(ConcatThree(StringTable.StringTable.Lookup(414), blockName, StringTable.StringTable.Lookup(1182)), new object[0]), ReplaceText(entry.Target, StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)), StringTable.StringTable.Lookup(1526))))
                         return false;
                 }
             }
 
             // The closing event is written whenever the storage was created, whether it holds
             // segments, entries or both.
-            return WriteStorageEntry(scriptEventWriter, storage, StringTable.StringTable.Lookup(1580));
+            return AddScriptEvent(scriptEventWriter, storage, StringTable.StringTable.Lookup(1580));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -279,7 +279,7 @@ namespace EcuDataExport
                 request[2] = (byte)(address & 0xFF);
                 request[3] = chunkLength;
                 CopyArrayRange(data, offset, request, 4, chunkLength);
-                if (!EncryptChunk(exchangeBuilder, storage, 61, request, new byte[0], false))
+                if (!StoreExchange(exchangeBuilder, storage, 61, request, new byte[0], false))
                     return false;
             }
             return true;
@@ -307,7 +307,7 @@ namespace EcuDataExport
             request[body.Length + 1] = GetByte(crc, 2);
             request[body.Length + 2] = GetByte(crc, 1);
             request[body.Length + 3] = GetByte(crc, 0);
-            return WriteDataBlock(storage, mailboxAddress, request, 240) && SendAddressRequest(storage, setting3);
+            return WriteDataBlock(storage, mailboxAddress, request, 240) && SendAddressRequest(storage, routineAddress);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -318,7 +318,7 @@ namespace EcuDataExport
             request[0] = (byte)(address >> 16 & 0xFF);
             request[1] = (byte)(address >> 8 & 0xFF);
             request[2] = (byte)(address & 0xFF);
-            if (!EncryptChunk(exchangeBuilder, storage, 56, request, new byte[0], false))
+            if (!StoreExchange(exchangeBuilder, storage, 56, request, new byte[0], false))
                 return false;
             return true;
         }
@@ -390,27 +390,27 @@ namespace EcuDataExport
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetScriptText(object allocator, object name)
+        internal static void AddPeripheral(object allocator, object name)
         {
             ((BitAllocator)allocator).AddPeripheral((string)name);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetScriptInfo(object allocator, object first, object second, object third, bool firstFlag, bool secondFlag, object fourth)
+        internal static void SetRegisterInfo(object allocator, object ecuId, object blockName, object blockText, bool ram, bool hashBlock, object dataByteText)
         {
-            ((BitAllocator)allocator).SetRegisterInfo((string)first, (string)second, (string)third, firstFlag, secondFlag, (string)fourth);
+            ((BitAllocator)allocator).SetRegisterInfo((string)ecuId, (string)blockName, (string)blockText, ram, hashBlock, (string)dataByteText);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetScriptNumbers(object allocator, object first, object second, object third, uint firstValue, uint secondValue, uint thirdValue)
+        internal static void ReserveBitsAligned(object allocator, object ecuId, object blockName, object blockText, uint address, uint length, uint pageSize)
         {
-            ((BitAllocator)allocator).ReserveBitsAligned((string)first, (string)second, (string)third, firstValue, secondValue, thirdValue);
+            ((BitAllocator)allocator).ReserveBitsAligned((string)ecuId, (string)blockName, (string)blockText, address, length, pageSize);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetScriptValue(object allocator, object first, object second, uint value)
+        internal static void SetFieldValue(object allocator, object optionId, object blockName, uint value)
         {
-            ((BitAllocator)allocator).SetFieldValue((string)first, (string)second, value);
+            ((BitAllocator)allocator).SetFieldValue((string)optionId, (string)blockName, value);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -420,21 +420,21 @@ namespace EcuDataExport
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetScriptFlags(object allocator, bool firstFlag, bool secondFlag)
+        internal static void SetDefaultFlags(object allocator, bool ram, bool hashBlock)
         {
-            ((BitAllocator)allocator).SetDefaultFlags(firstFlag, secondFlag);
+            ((BitAllocator)allocator).SetDefaultFlags(ram, hashBlock);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetScriptOptions(object allocator, object name, bool firstFlag, bool secondFlag)
+        internal static void SetRegisterFlags(object allocator, object name, bool ram, bool hashBlock)
         {
-            ((BitAllocator)allocator).SetRegisterFlags((string)name, firstFlag, secondFlag);
+            ((BitAllocator)allocator).SetRegisterFlags((string)name, ram, hashBlock);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object ShowCheckList3(object utilities, object title, object message, object items, object selection, object states, bool flag, object caption)
+        internal static object ShowCheckList(object utilities, object title, object text, object columnWidths, object names, object selection, bool multiSelect, object header)
         {
-            return ((ScriptAPILib.IScriptUtilities)utilities).ShowCheckList((string)title, (string)message, items, selection, states, flag, (string)caption);
+            return ((ScriptAPILib.IScriptUtilities)utilities).ShowCheckList((string)title, (string)text, columnWidths, names, selection, multiSelect, (string)header);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -450,7 +450,7 @@ namespace EcuDataExport
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetScriptLines(object allocator, object names)
+        internal static void MarkNamesUsed(object allocator, object names)
         {
             ((BitAllocator)allocator).MarkNamesUsed((string[])names);
         }
@@ -469,13 +469,13 @@ namespace EcuDataExport
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool WriteStorageEntry(object writer, object storage, object text)
+        internal static bool AddScriptEvent(object writer, object storage, object text)
         {
             return ((ScriptEventWriter)writer).AddScriptEvent((IExchangeStorage)storage, (string)text);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object ConcatPath(object first, object second, object third)
+        internal static object ConcatThree(object first, object second, object third)
         {
             return string.Concat((string)first, (string)second, (string)third);
         }
@@ -500,11 +500,11 @@ namespace EcuDataExport
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool EncryptChunk(object builder, object storage, byte service, object request, object response, bool flag)
+        internal static bool StoreExchange(object builder, object storage, byte service, object request, object response, bool scriptable)
         {
             // The boolean is passed through unchanged. Read requests pass true, while data and
             // address writes pass false.
-            return ((KwpExchangeBuilder)builder).StoreExchange((IExchangeStorage)storage, service, (byte[])request, (byte[])response, flag);
+            return ((KwpExchangeBuilder)builder).StoreExchange((IExchangeStorage)storage, service, (byte[])request, (byte[])response, scriptable);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
