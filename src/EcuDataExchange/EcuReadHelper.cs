@@ -27,11 +27,11 @@ namespace EcuDataExchange
         private object bitAllocator;
         // Chosen map for every Delphi unit here: a 1 MiB flash image, and the page 7750 (0x1000
         // bytes at 0x100000).
-        private System.UInt32 value1 = 0x100000;
-        private System.UInt32 value2 = 0x0;
-        private System.UInt32 value3 = 0x100000;
-        private System.UInt32 value4 = 0x100000;
-        private System.UInt32 value5 = 0x1000;
+        private System.UInt32 imageSize = 0x100000;
+        private System.UInt32 flashStart = 0x0;
+        private System.UInt32 flashLength = 0x100000;
+        private System.UInt32 pageStart = 0x100000;
+        private System.UInt32 pageLength = 0x1000;
         private System.UInt32 value6;
         private System.UInt32 value7;
 
@@ -70,9 +70,9 @@ namespace EcuDataExchange
             BitAllocator allocator = new BitAllocator();
             allocator.AddPeripheral("");
             allocator.SetRegisterInfo("", Strings.Lookup(8574), Strings.Lookup(78), true, true, Strings.Lookup(92));
-            allocator.ReserveBitsAligned("", Strings.Lookup(8574), Strings.Lookup(104), value2, value3, 0);
+            allocator.ReserveBitsAligned("", Strings.Lookup(8574), Strings.Lookup(104), flashStart, flashLength, 0);
             allocator.SetRegisterInfo("", Strings.Lookup(7750), Strings.Lookup(144), true, true, Strings.Lookup(170));
-            allocator.ReserveBitsAligned("", Strings.Lookup(7750), Strings.Lookup(8522), value4, value5, 0);
+            allocator.ReserveBitsAligned("", Strings.Lookup(7750), Strings.Lookup(8522), pageStart, pageLength, 0);
             bitAllocator = allocator;
             return true;
         }
@@ -81,16 +81,16 @@ namespace EcuDataExchange
         /// Checks the image size, lets the user pick the areas, then adds one exchange storage
         /// holding the write events for them.
         /// </summary>
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> iExchangeStorages, byte[] data, object opaqueFunction)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> iExchangeStorages, byte[] data, object fileName)
         {
             if (iExchangeStorages == null)
                 return false;
 
             BitAllocator allocator = (BitAllocator)this.bitAllocator;
             allocator.SetDefaultFlags(false, false);
-            if (new FileInfo((string)opaqueFunction).Length != value1)
+            if (new FileInfo((string)fileName).Length != imageSize)
             {
-                MessageBox.Show(string.Format(Strings.Lookup(7254), value1));
+                MessageBox.Show(string.Format(Strings.Lookup(7254), imageSize));
                 return false;
             }
             allocator.SetRegisterFlags(Strings.Lookup(8574), true, true);
@@ -104,20 +104,20 @@ namespace EcuDataExchange
                 return true;
 
             allocator.MarkNamesUsed(chosen.Split(new char[] { '|' }));
-            return this.ProcessWriteProtocol(ref iExchangeStorages, allocator, (string)opaqueFunction, "", 0x200);
+            return this.ProcessWriteProtocol(ref iExchangeStorages, allocator, (string)fileName, "", 0x200);
         }
 
         /// <summary>
         /// Asks the user which units to read, then adds one exchange storage holding the read
         /// events for the chosen fields.
         /// </summary>
-        public override bool GenerateReadSequence(ref List<IExchangeStorage> iExchangeStorages, object opaqueFunction)
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> iExchangeStorages, object fileName)
         {
             bool success = false;
             uint[] indices = null;
             string[] paramNames = null;
-            uint[] timeOuts = null;
-            string protocol = null;
+            uint[] widths = null;
+            string chosen = null;
 
             // Without a list there is nowhere to put the storages, so the call fails at once.
             if (iExchangeStorages == null)
@@ -129,43 +129,43 @@ namespace EcuDataExchange
             allocator.SetDefaultFlags(true, true);
 
             paramNames = allocator.CollectFieldNames(ref success, ref indices);
-            // The timeout list has two entries when field names were collected and one otherwise.
+            // The width list has two entries when field names were collected and one otherwise.
             if (success)
-                timeOuts = new uint[] { 70, 30 };
+                widths = new uint[] { 70, 30 };
             else
-                timeOuts = new uint[] { 100 };
+                widths = new uint[] { 100 };
 
             CoScriptUtilities scriptUtils = new CoScriptUtilities();
-            protocol = (string)scriptUtils.ShowCheckList("Read ECU Diagnostic Information",
-                                                         "Please note the device indices according to Diagnostic Interface Manager DCM or the card slot.\r\n" +
-                                                         "For DCM indices concatenate them with ';'. Select all the ECUs you want to read.", timeOuts, paramNames, indices, true, "Read ECU Diagnostic Information");
+            chosen = (string)scriptUtils.ShowCheckList("Read ECU Diagnostic Information",
+                                                       "Please note the device indices according to Diagnostic Interface Manager DCM or the card slot.\r\n" +
+                                                       "For DCM indices concatenate them with ';'. Select all the ECUs you want to read.", widths, paramNames, indices, true, "Read ECU Diagnostic Information");
             // An empty or cancelled selection is not an error: nothing is read and the method
             // reports success.
-            if (string.IsNullOrEmpty(protocol))
+            if (string.IsNullOrEmpty(chosen))
                 return true;
 
             // The selection comes back as one string with the chosen names separated by '|'.
-            allocator.MarkNamesUsed(protocol.Split(new char[] { '|' }));
+            allocator.MarkNamesUsed(chosen.Split(new char[] { '|' }));
 
-            // The opaque function object must hold a string, otherwise this cast throws; the read
-            // is built for an empty parameter name with chunks of at most 0x200 bytes.
-            return this.ProcessProtocol(ref iExchangeStorages, allocator, (string)opaqueFunction, "", 0x200);
+            // The file name object must hold a string, otherwise this cast throws; the read is
+            // built for an empty parameter name with chunks of at most 0x200 bytes.
+            return this.ProcessProtocol(ref iExchangeStorages, allocator, (string)fileName, "", 0x200);
         }
 
         /// <summary>
         /// Writes the segment reads, chunked to maxBlockSize, and then the parameter entries with
         /// their rules, ending with a closing event.
         /// </summary>
-        private bool ProcessProtocol(ref List<IExchangeStorage> iExchangeStorages, BitAllocator pobjProtocol, string protocol, string paramName, uint maxBlockSize)
+        private bool ProcessProtocol(ref List<IExchangeStorage> iExchangeStorages, BitAllocator allocator, string fileName, string paramName, uint maxBlockSize)
         {
-            RangeAllocator pobjBlock = null;
+            RangeAllocator ranges = null;
             List<PageCache.Entry> dataBlocks = null;
 
-            pobjProtocol.GetRegisterFields(paramName, protocol, out pobjBlock, out dataBlocks);
+            allocator.GetRegisterFields(paramName, fileName, out ranges, out dataBlocks);
 
             // When there is nothing to read, no storage is added and the call still counts as a
             // success.
-            if (pobjBlock.segments.Count == 0 && dataBlocks.Count == 0)
+            if (ranges.segments.Count == 0 && dataBlocks.Count == 0)
                 return true;
 
             // The storage joins the caller's list before any event is written, so a later failure
@@ -180,12 +180,12 @@ namespace EcuDataExchange
             if (!writer.AddScriptEvent(iExchangeStorage, Strings.Lookup(8826)))
                 return false;
 
-            if (pobjBlock.segments.Count > 0)
+            if (ranges.segments.Count > 0)
             {
                 if (!writer.AddScriptEvent(iExchangeStorage, Strings.Lookup(414) + paramName + Strings.Lookup(450)))
                     return false;
 
-                foreach (RangeAllocator.Segment block in pobjBlock.segments)
+                foreach (RangeAllocator.Segment block in ranges.segments)
                 {
                     // Each segment is announced once with its start and length, and again with its
                     // start and last offset (length minus one), before its chunks are written; a
@@ -246,14 +246,14 @@ namespace EcuDataExchange
         /// Mirrors the read path in the opposite order: entries and their rules come first, then
         /// each segment with its chunks.
         /// </summary>
-        private bool ProcessWriteProtocol(ref List<IExchangeStorage> iExchangeStorages, BitAllocator pobjProtocol, string protocol, string paramName, uint maxBlockSize)
+        private bool ProcessWriteProtocol(ref List<IExchangeStorage> iExchangeStorages, BitAllocator allocator, string fileName, string paramName, uint maxBlockSize)
         {
-            RangeAllocator pobjBlock = null;
+            RangeAllocator ranges = null;
             List<PageCache.Entry> dataBlocks = null;
 
-            pobjProtocol.GetRegisterFields(paramName, protocol, out pobjBlock, out dataBlocks);
+            allocator.GetRegisterFields(paramName, fileName, out ranges, out dataBlocks);
 
-            if (pobjBlock.segments.Count == 0 && dataBlocks.Count == 0)
+            if (ranges.segments.Count == 0 && dataBlocks.Count == 0)
                 return true;
 
             IExchangeStorage iExchangeStorage = new CoExchangeStorageClass();
@@ -280,9 +280,9 @@ namespace EcuDataExchange
                 }
             }
 
-            if (pobjBlock.segments.Count > 0)
+            if (ranges.segments.Count > 0)
             {
-                foreach (RangeAllocator.Segment block in pobjBlock.segments)
+                foreach (RangeAllocator.Segment block in ranges.segments)
                 {
                     // The segment header uses the same start and length triple format as the chunk
                     // events that follow it.
