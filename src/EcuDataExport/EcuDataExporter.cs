@@ -396,21 +396,21 @@ namespace EcuDataExport
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetRegisterInfo(object allocator, object ecuId, object blockName, object blockText, bool ram, bool hashBlock, object dataByteText)
+        internal static void SetRegisterInfo(object allocator, object peripheral, object page, object source, bool listed, bool included, object dataByteText)
         {
-            ((BitAllocator)allocator).SetRegisterInfo((string)ecuId, (string)blockName, (string)blockText, ram, hashBlock, (string)dataByteText);
+            ((BitAllocator)allocator).SetRegisterInfo((string)peripheral, (string)page, (string)source, listed, included, (string)dataByteText);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void ReserveBitsAligned(object allocator, object ecuId, object blockName, object blockText, uint address, uint length, uint pageSize)
+        internal static void ReserveBitsAligned(object allocator, object peripheral, object page, object rule, uint address, uint length, uint offset)
         {
-            ((BitAllocator)allocator).ReserveBitsAligned((string)ecuId, (string)blockName, (string)blockText, address, length, pageSize);
+            ((BitAllocator)allocator).ReserveBitsAligned((string)peripheral, (string)page, (string)rule, address, length, offset);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetFieldValue(object allocator, object optionId, object blockName, uint value)
+        internal static void SetFieldValue(object allocator, object page, object rule, uint limit)
         {
-            ((BitAllocator)allocator).SetFieldValue((string)optionId, (string)blockName, value);
+            ((BitAllocator)allocator).SetFieldValue((string)page, (string)rule, limit);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -420,15 +420,15 @@ namespace EcuDataExport
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetDefaultFlags(object allocator, bool ram, bool hashBlock)
+        internal static void SetDefaultFlags(object allocator, bool listed, bool included)
         {
-            ((BitAllocator)allocator).SetDefaultFlags(ram, hashBlock);
+            ((BitAllocator)allocator).SetDefaultFlags(listed, included);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetRegisterFlags(object allocator, object name, bool ram, bool hashBlock)
+        internal static void SetRegisterFlags(object allocator, object page, bool listed, bool included)
         {
-            ((BitAllocator)allocator).SetRegisterFlags((string)name, ram, hashBlock);
+            ((BitAllocator)allocator).SetRegisterFlags((string)page, listed, included);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
