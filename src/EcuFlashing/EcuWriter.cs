@@ -12,7 +12,7 @@ namespace EcuFlashing
     /// </summary>
     internal class EcuWriter : RallaRix.ECUHelper
     {
-        private readonly object scriptProvider = new IsoTpExchangeBuilder(default(ISOTPPacket_PacketType), default(ISOTPPacket_TargetAddressType));
+        private readonly object exchangeBuilder = new IsoTpExchangeBuilder(default(ISOTPPacket_PacketType), default(ISOTPPacket_TargetAddressType));
 
         public override RallaRix.ECUHelper.ECUFunctions[] ecuFunctions
         {
@@ -31,9 +31,9 @@ namespace EcuFlashing
         /// Only the M7_9_8 unit type is handled; any other type, or a null list, yields false and
         /// no sequence.
         /// </summary>
-        public override bool GenerateWriteSequence(ref List<CarExchangeStorageLib.IExchangeStorage> eeprom, byte[] data, object ScriptProvider)
+        public override bool GenerateWriteSequence(ref List<CarExchangeStorageLib.IExchangeStorage> exchangeStorages, byte[] data, object fileName)
         {
-            if (eeprom == null)
+            if (exchangeStorages == null)
             {
                 return (false);
             }
@@ -42,7 +42,7 @@ namespace EcuFlashing
             switch (base.ecuType)
             {
                 case RallaRix.ECUHelper.ECUType.M7_9_8:
-                    retAll = noseq_write_core(ref eeprom, data); 
+                    retAll = noseq_write_core(ref exchangeStorages, data); 
 
                     break;
                 default:
@@ -55,13 +55,13 @@ namespace EcuFlashing
         /// Builds the full command sequence into a new storage entry. The region at 0xA0000 is
         /// always written; the other three regions are written only when writeAll is set.
         /// </summary>
-        private bool noseq_write_core(ref List<IExchangeStorage> eeprom, byte[] data)
+        private bool noseq_write_core(ref List<IExchangeStorage> exchangeStorages, byte[] data)
         {
             bool bootAreaUsed = false;
             bool writeAll = false;
             IExchangeStorage exchangeStorage = null;
 
-            if (eeprom == null)
+            if (exchangeStorages == null)
             {
                 return (false);
             }
@@ -94,9 +94,9 @@ namespace EcuFlashing
                 }
             }
 
-            eeprom.Add((IExchangeStorage)new CoExchangeStorageClass());
+            exchangeStorages.Add((IExchangeStorage)new CoExchangeStorageClass());
             // Commands are stored in the entry just added.
-            exchangeStorage = eeprom[eeprom.Count - 1];
+            exchangeStorage = exchangeStorages[exchangeStorages.Count - 1];
 
             // Each region is erased before it is programmed, and regions go in ascending address
             // order.
@@ -106,7 +106,7 @@ namespace EcuFlashing
                 {
                     return (false);
                 }
-                if (noseq_write_unlock(exchangeStorage, 0x00000, 0x07FFF, data, 0x00000, 0xFE) == false)
+                if (noseq_write_download(exchangeStorage, 0x00000, 0x07FFF, data, 0x00000, 0xFE) == false)
                 {
                     return (false);
                 }
@@ -114,7 +114,7 @@ namespace EcuFlashing
                 {
                     return (false);
                 }
-                if (noseq_write_unlock(exchangeStorage, 0x18000, 0x9FFFF, data, 0x18000, 0xFE) == false)
+                if (noseq_write_download(exchangeStorage, 0x18000, 0x9FFFF, data, 0x18000, 0xFE) == false)
                 {
                     return (false);
                 }
@@ -124,7 +124,7 @@ namespace EcuFlashing
             {
                 return (false);
             }
-            if (noseq_write_unlock(exchangeStorage, 0xA0000, 0xBFFFF, data, 0xA0000, 0xFE) == false)
+            if (noseq_write_download(exchangeStorage, 0xA0000, 0xBFFFF, data, 0xA0000, 0xFE) == false)
             {
                 return (false);
             }
@@ -135,7 +135,7 @@ namespace EcuFlashing
                 {
                     return (false);
                 }
-                if (noseq_write_unlock(exchangeStorage, 0xC0000, 0xCFFFF, data, 0xC0000, 0xFE) == false)
+                if (noseq_write_download(exchangeStorage, 0xC0000, 0xCFFFF, data, 0xC0000, 0xFE) == false)
                 {
                     return (false);
                 }
@@ -152,7 +152,7 @@ namespace EcuFlashing
         /// Stores an erase command for one known region, then attaches a timeout event to the last
         /// stored item, which is the erase command just added.
         /// </summary>
-        private bool noseq_write_erase(IExchangeStorage eeprom, uint flashStartAddress, uint flashEndAddress, double eraseTimeout)
+        private bool noseq_write_erase(IExchangeStorage exchangeStorage, uint flashStartAddress, uint flashEndAddress, double eraseTimeout)
         {
             ushort eraseCalcValue = 0;
 
@@ -163,12 +163,12 @@ namespace EcuFlashing
 
             // The region code is sent high byte first, so 0x0100 goes out as 0x01, 0x00, and the
             // reply is expected to echo the high byte.
-            if (SendExchangeCommand(eeprom, 0x31, new byte[] { GetByte(eraseCalcValue, 1), GetByte(eraseCalcValue, 0) }, new byte[] { GetByte(eraseCalcValue, 1) }, true) == false)
+            if (SendExchangeCommand(exchangeStorage, 0x31, new byte[] { GetByte(eraseCalcValue, 1), GetByte(eraseCalcValue, 0) }, new byte[] { GetByte(eraseCalcValue, 1) }, true) == false)
             {
                 return (false);
             }
 
-            IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)eeprom.get_Items(eeprom.count - 1u);
+            IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)exchangeStorage.get_Items(exchangeStorage.count - 1u);
 
             scriptableExchangeData.SetScriptEventByName(StringTable.StringTable.Lookup(4840), StringTable.StringTable.Lookup(6930) + eraseTimeout + StringTable.StringTable.Lookup(5546));
 
@@ -179,7 +179,7 @@ namespace EcuFlashing
         /// Stores a download request for one region, then the region data in chunks of at most
         /// segmentByte bytes, then the transfer exit.
         /// </summary>
-        private bool noseq_write_unlock(IExchangeStorage eeprom, uint flashStartAddress, uint flashEndAddress, byte[] data, uint dataStartAddres, uint segmentByte)
+        private bool noseq_write_download(IExchangeStorage exchangeStorage, uint flashStartAddress, uint flashEndAddress, byte[] data, uint dataStartAddress, uint segmentByte)
         {
             // The end address is inclusive. For example, 0xA0000 to 0xBFFFF gives 0x20000 bytes,
             // which is 516 chunks of 0xFE plus one chunk of 8.
@@ -210,7 +210,7 @@ namespace EcuFlashing
             requestPara[5] = GetByte(flashBlockSize, 1);
             requestPara[6] = GetByte(flashBlockSize, 0);
 
-            if (SendExchangeCommand(eeprom, 0x34, requestPara, new byte[] { 0xFE }, false) == false)
+            if (SendExchangeCommand(exchangeStorage, 0x34, requestPara, new byte[] { 0xFE }, false) == false)
             {
                 return (false);
             }
@@ -228,11 +228,11 @@ namespace EcuFlashing
 
                 byte[] eepData = new byte[size];
 
-                // The source offset is the region offset plus dataStartAddres, so the image is
+                // The source offset is the region offset plus dataStartAddress, so the image is
                 // indexed by flash address.
-                Array.Copy(data, tmpAddr + dataStartAddres, eepData, 0L, size);
+                Array.Copy(data, tmpAddr + dataStartAddress, eepData, 0L, size);
 
-                if (SendExchangeCommand(eeprom, 0x36, eepData, new byte[0], false) == false)
+                if (SendExchangeCommand(exchangeStorage, 0x36, eepData, new byte[0], false) == false)
                 {
                     return (false);
                 }
@@ -240,7 +240,7 @@ namespace EcuFlashing
                 tmpAddr += (int)size;
             }
 
-            if (SendExchangeCommand(eeprom, 0x37, new byte[0], new byte[0], false) == false)
+            if (SendExchangeCommand(exchangeStorage, 0x37, new byte[0], new byte[0], false) == false)
             {
                 return (false);
             }
@@ -248,10 +248,10 @@ namespace EcuFlashing
             return (true);
         }
 
-        private bool SetWriteFinished(IExchangeStorage eeprom)
+        private bool SetWriteFinished(IExchangeStorage exchangeStorage)
         {
             // A reset command is stored once all regions are written.
-            if (SendExchangeCommand(eeprom, 0x11, new byte[] { 0x01 }, new byte[0] { }, false) == false)
+            if (SendExchangeCommand(exchangeStorage, 0x11, new byte[] { 0x01 }, new byte[0] { }, false) == false)
             {
                 return (false);
             }
@@ -291,9 +291,9 @@ namespace EcuFlashing
             return (false);
         }
 
-        private bool SendExchangeCommand(IExchangeStorage eeprom, byte serviceId, byte[] request, byte[] response, bool longOperation)
+        private bool SendExchangeCommand(IExchangeStorage exchangeStorage, byte serviceId, byte[] request, byte[] response, bool scriptable)
         {
-            return ((IsoTpExchangeBuilder)scriptProvider).StoreExchange(eeprom, serviceId, request, response, longOperation);
+            return ((IsoTpExchangeBuilder)exchangeBuilder).StoreExchange(exchangeStorage, serviceId, request, response, scriptable);
         }
     }
 }
