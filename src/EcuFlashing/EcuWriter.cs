@@ -94,7 +94,7 @@ namespace EcuFlashing
                 }
             }
 
-            exchangeStorages.Add((IExchangeStorage)new CoExchangeStorageClass());
+            exchangeStorages.Add(new CoExchangeStorageClass());
             // Commands are stored in the entry just added.
             exchangeStorage = exchangeStorages[exchangeStorages.Count - 1];
 
