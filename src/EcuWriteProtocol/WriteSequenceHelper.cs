@@ -16,7 +16,7 @@ namespace EcuWriteProtocol
     /// </summary>
     class WriteSequenceHelper : ECUHelper
     {
-        private object m_Security = new KwpExchangeBuilder(default(KWP2000Packet_PacketType));
+        private object m_ExchangeBuilder = new KwpExchangeBuilder(default(KWP2000Packet_PacketType));
 
         public override ECUFunctions[] ecuFunctions => new ECUFunctions[]{ECUFunctions.Write};
 
@@ -25,7 +25,7 @@ namespace EcuWriteProtocol
             return RallaRix.Properties.Resources.FOLDER_CONTAINER_MAIN;
         }
 
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> frames, byte[] newFlash,object err)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> frames, byte[] newFlash,object fileName)
         {
             IExchangeStorage activeFrame;
             if (frames == null) return false;
@@ -57,14 +57,14 @@ namespace EcuWriteProtocol
             // dropped. IsValidRange keeps values at or below 0xCFFFF.
             byte[] args = { 0x02, GetByte(from, 2), GetByte(from, 1), GetByte(from, 0),
                               GetByte(to, 2), GetByte(to, 1), GetByte(to, 0) }; // addr from + addr to
-            if (!((KwpExchangeBuilder)m_Security).StoreExchange(activeFrame, 0x31, args, new byte[] { 0x02 }, true)) return false;
+            if (!((KwpExchangeBuilder)m_ExchangeBuilder).StoreExchange(activeFrame, 0x31, args, new byte[] { 0x02 }, true)) return false;
 
             // The timeout script goes on the exchange just added (the last item), so it has to
             // follow that StoreExchange call directly.
             var request = (IScriptableExchangeData)activeFrame.get_Items(activeFrame.count - 1);
             request.SetScriptEventByName(StringTable.StringTable.Lookup(4840), StringTable.StringTable.Lookup(6930) + timeout + StringTable.StringTable.Lookup(5546));
 
-            if (!((KwpExchangeBuilder)m_Security).StoreExchange(activeFrame, 0x33, new byte[] { 0x02 }, new byte[] { 0x02 }, true)) return false;
+            if (!((KwpExchangeBuilder)m_ExchangeBuilder).StoreExchange(activeFrame, 0x33, new byte[] { 0x02 }, new byte[] { 0x02 }, true)) return false;
 
             request = (IScriptableExchangeData)activeFrame.get_Items(activeFrame.count - 1);
             request.SetScriptEventByName(StringTable.StringTable.Lookup(4574), StringTable.StringTable.Lookup(7514));
@@ -84,7 +84,7 @@ namespace EcuWriteProtocol
             byte[] args = {GetByte(from,2),GetByte(from, 1),GetByte(from, 0),
                             0,
                             GetByte(len, 2),GetByte(len, 1),GetByte(len, 0)}; // addr +len
-            if (!((KwpExchangeBuilder)m_Security).StoreExchange(activeFrame, 0x34, args, new byte[] { 0xFE }, false)) return false; // request download
+            if (!((KwpExchangeBuilder)m_ExchangeBuilder).StoreExchange(activeFrame, 0x34, args, new byte[] { 0xFE }, false)) return false; // request download
 
             int offset = 0;
             while (offset < len)
@@ -96,12 +96,12 @@ namespace EcuWriteProtocol
                 // The source index is offset + infoff, while the target address comes from `from`.
                 // The two are related only through the caller's arguments.
                 Array.Copy(data, offset + infoff, block, 0, chunk);
-                if (!((KwpExchangeBuilder)m_Security).StoreExchange(activeFrame, 0x36, block, new byte[0], false)) return false; // transfer data
+                if (!((KwpExchangeBuilder)m_ExchangeBuilder).StoreExchange(activeFrame, 0x36, block, new byte[0], false)) return false; // transfer data
 
                 offset += (int)chunk;
             }
 
-            return ((KwpExchangeBuilder)m_Security).StoreExchange(activeFrame, 0x37, new byte[0], new byte[0], false); // transfer exit
+            return ((KwpExchangeBuilder)m_ExchangeBuilder).StoreExchange(activeFrame, 0x37, new byte[0], new byte[0], false); // transfer exit
         }
 
         bool ExecuteChecksum_InternalBlock(IExchangeStorage activeFrame, uint from, uint to, byte[] data, uint infoff)
@@ -114,8 +114,8 @@ namespace EcuWriteProtocol
                               GetByte(to, 2),GetByte(to, 1),GetByte(to, 0),
                               GetByte(crc, 3),GetByte(crc, 2),GetByte(crc, 1),GetByte(crc, 0)}; // addr from + addr to + crc
 
-            if (!((KwpExchangeBuilder)m_Security).StoreExchange(activeFrame, 0x31, args, new byte[] { 0x01 }, false)) return false;
-            if (!((KwpExchangeBuilder)m_Security).StoreExchange(activeFrame, 0x33, new byte[] { 0x01 }, new byte[] { 0x01 }, true)) return false;
+            if (!((KwpExchangeBuilder)m_ExchangeBuilder).StoreExchange(activeFrame, 0x31, args, new byte[] { 0x01 }, false)) return false;
+            if (!((KwpExchangeBuilder)m_ExchangeBuilder).StoreExchange(activeFrame, 0x33, new byte[] { 0x01 }, new byte[] { 0x01 }, true)) return false;
 
             var request = (IScriptableExchangeData)activeFrame.get_Items(activeFrame.count - 1);
             request.SetScriptEventByName(StringTable.StringTable.Lookup(4574), StringTable.StringTable.Lookup(7514));
