@@ -17,7 +17,7 @@ namespace EcuWriting
 {
 	internal partial class EcuWriteHelper : ECUHelper
 	{
-		private object context = new IsoTpExchangeBuilder(default(ISOTPPacket_PacketType), default(ISOTPPacket_TargetAddressType));
+		private object exchangeBuilder = new IsoTpExchangeBuilder(default(ISOTPPacket_PacketType), default(ISOTPPacket_TargetAddressType));
 		private object allocator;
 		private uint expectedFileSize;
 		private uint baseAddress;
@@ -35,9 +35,9 @@ namespace EcuWriting
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				ECUHelper.ECUFunctions[] obj = new ECUHelper.ECUFunctions[1];
-				obj[0] = ECUHelper.ECUFunctions.Write;
-				return obj;
+				ECUHelper.ECUFunctions[] functions = new ECUHelper.ECUFunctions[1];
+				functions[0] = ECUHelper.ECUFunctions.Write;
+				return functions;
 			}
 		}
 		/// <summary>
@@ -82,13 +82,13 @@ namespace EcuWriting
 			thirdRangeStart = 12910592u;
 			thirdRangeLength = 786432u;
 			allocator = new BitAllocator();
-			SendLine(allocator, StringTable.StringTable.Lookup(64));
-			ConfigureSession(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
+			AddPeripheral(allocator, StringTable.StringTable.Lookup(64));
+			SetRegisterInfo(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
 			// All three ranges are registered under the same peripheral and register names that
 			// were set up just above. Only the field name differs.
-			WriteRange(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(7206), firstRangeStart, firstRangeLength, firstRangeStart - baseAddress);
-			WriteRange(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(7222), secondRangeStart, secondRangeLength, secondRangeStart - baseAddress);
-			WriteRange(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(7238), thirdRangeStart, thirdRangeLength, thirdRangeStart - baseAddress);
+			ReserveBitsAligned(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(7206), firstRangeStart, firstRangeLength, firstRangeStart - baseAddress);
+			ReserveBitsAligned(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(7222), secondRangeStart, secondRangeLength, secondRangeStart - baseAddress);
+			ReserveBitsAligned(allocator, StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(7238), thirdRangeStart, thirdRangeLength, thirdRangeStart - baseAddress);
 			return true;
 		}
 
@@ -104,7 +104,7 @@ namespace EcuWriting
 			long fileLength = GetFileLength(new FileInfo((string)fileName));
 			// The default flags are cleared before the size check, so they stay cleared even when
 			// the size check rejects the file.
-			SetFlags(allocator, false, false);
+			SetDefaultFlags(allocator, false, false);
 			// Only an exact byte count is accepted. A larger or smaller file shows the expected
 			// size and produces no sequence.
 			if (fileLength != expectedFileSize)
@@ -114,10 +114,10 @@ namespace EcuWriting
 			}
 			// The shared register's flags are set here, before its field names are collected for
 			// the checklist.
-			BeginWrite(allocator, StringTable.StringTable.Lookup(64), true, true);
+			SetRegisterFlags(allocator, StringTable.StringTable.Lookup(64), true, true);
 			bool hasValues = false;
-			uint[] fieldValues = null;
-			string[] fieldNames = ((BitAllocator)allocator).CollectFieldNames(ref hasValues, ref fieldValues);
+			uint[] tickedRows = null;
+			string[] fieldNames = ((BitAllocator)allocator).CollectFieldNames(ref hasValues, ref tickedRows);
 			// Without values there is a single column at full width. With values, the names get 70
 			// and the values get 30.
 			uint[] columnWidths = new uint[1];
@@ -129,7 +129,7 @@ namespace EcuWriting
 				columnWidths[1] = 30u;
 			}
 			CoScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-			string selection = (string)PromptCheckList(scriptUtilities, StringTable.StringTable.Lookup(1832), StringTable.StringTable.Lookup(1878), columnWidths, fieldNames, fieldValues, true, StringTable.StringTable.Lookup(348));
+			string selection = (string)PromptCheckList(scriptUtilities, StringTable.StringTable.Lookup(1832), StringTable.StringTable.Lookup(1878), columnWidths, fieldNames, tickedRows, true, StringTable.StringTable.Lookup(348));
 			// If the user cancels or ticks nothing, the method still returns true, but no
 			// exchanges are added to the sequence.
 			if (IsEmptyText(selection))
@@ -138,8 +138,8 @@ namespace EcuWriting
 			}
 			// The checklist joins the ticked names with '|'. Only the split names are marked used
 			// before the sequence is built.
-			LoadEntries(allocator, SplitText(selection, new char[] { '|' }));
-			return WJY5U6yScY(ref sequence, (BitAllocator)allocator, (string)fileName, StringTable.StringTable.Lookup(64), 128u, 256u);
+			MarkNamesUsed(allocator, SplitText(selection, new char[] { '|' }));
+			return BuildWriteStorage(ref sequence, (BitAllocator)allocator, (string)fileName, StringTable.StringTable.Lookup(64), 128u, 256u);
 		}
 
 		/// <summary>
@@ -148,12 +148,12 @@ namespace EcuWriting
 		/// the range in frames of frameLength bytes (service 54) and the transfer exit (service 55).
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool WJY5U6yScY(ref List<IExchangeStorage> sequence, BitAllocator bitAllocator, string fileName, string peripheral, uint frameLength, uint blockLength)
+		private bool BuildWriteStorage(ref List<IExchangeStorage> sequence, BitAllocator bitAllocator, string fileName, string peripheral, uint frameLength, uint blockLength)
 		{
 			RangeAllocator ranges;
 			List<PageCache.Entry> entries;
 			bitAllocator.GetRegisterFields(peripheral, fileName, out ranges, out entries);
-			if (CountEntries(ranges.segments) <= 0 && CountRecords(entries) <= 0)
+			if (CountSegments(ranges.segments) <= 0 && CountEntries(entries) <= 0)
 			{
 				return true;
 			}
@@ -174,19 +174,19 @@ namespace EcuWriting
 				request[4] = GetByte(segment.Length, 2);
 				request[5] = GetByte(segment.Length, 1);
 				request[6] = GetByte(segment.Length, 0);
-				if (!WriteSegment(context, storage, 52, request, new byte[] { GetByte(blockLength, 1), GetByte(blockLength, 0) }, false))
+				if (!StoreExchange(exchangeBuilder, storage, 52, request, new byte[] { GetByte(blockLength, 1), GetByte(blockLength, 0) }, false))
 				{
 					return false;
 				}
 				for (uint offset = 0u; offset < segment.Length; offset += frameLength)
 				{
 					uint length = Math.Min(frameLength, segment.Length - offset);
-					if (!WriteSegment(context, storage, 54, ReadMemory(memory, segment.Start + offset, length, false), new byte[0], false))
+					if (!StoreExchange(exchangeBuilder, storage, 54, ReadMemory(memory, segment.Start + offset, length, false), new byte[0], false))
 					{
 						return false;
 					}
 				}
-				if (!WriteSegment(context, storage, 55, new byte[0], new byte[0], false))
+				if (!StoreExchange(exchangeBuilder, storage, 55, new byte[0], new byte[0], false))
 				{
 					return false;
 				}
@@ -195,7 +195,7 @@ namespace EcuWriting
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ShutdownLibrary()
+		internal static void InitializeHost()
 		{
 			HostInitializer.Initialize();
 		}
@@ -207,13 +207,13 @@ namespace EcuWriting
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool IsEnabled()
+		internal static bool AlwaysTrue()
 		{
 			return true;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool IsDisabled()
+		internal static bool AlwaysFalse()
 		{
 			return false;
 		}
@@ -225,19 +225,19 @@ namespace EcuWriting
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SendLine(object target, object name)
+		internal static void AddPeripheral(object target, object name)
 		{
 			((BitAllocator)target).AddPeripheral((string)name);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ConfigureSession(object target, object peripheral, object register, object description, bool readable, bool writable, object info)
+		internal static void SetRegisterInfo(object target, object peripheral, object register, object description, bool readable, bool writable, object info)
 		{
 			((BitAllocator)target).SetRegisterInfo((string)peripheral, (string)register, (string)description, readable, writable, (string)info);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteRange(object target, object peripheral, object register, object field, uint start, uint length, uint offset)
+		internal static void ReserveBitsAligned(object target, object peripheral, object register, object field, uint start, uint length, uint offset)
 		{
 			((BitAllocator)target).ReserveBitsAligned((string)peripheral, (string)register, (string)field, start, length, offset);
 		}
@@ -249,13 +249,13 @@ namespace EcuWriting
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetFlags(object target, bool first, bool second)
+		internal static void SetDefaultFlags(object target, bool first, bool second)
 		{
 			((BitAllocator)target).SetDefaultFlags(first, second);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void BeginWrite(object target, object register, bool first, bool second)
+		internal static void SetRegisterFlags(object target, object register, bool first, bool second)
 		{
 			((BitAllocator)target).SetRegisterFlags((string)register, first, second);
 		}
@@ -274,9 +274,9 @@ namespace EcuWriting
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object PromptCheckList(object utilities, object title, object caption, object columnWidths, object names, object values, bool multiSelect, object separator)
+		internal static object PromptCheckList(object utilities, object title, object caption, object columnWidths, object names, object tickedRows, bool multiSelect, object header)
 		{
-			return ((IScriptUtilities)utilities).ShowCheckList((string)title, (string)caption, columnWidths, names, values, multiSelect, (string)separator);
+			return ((IScriptUtilities)utilities).ShowCheckList((string)title, (string)caption, columnWidths, names, tickedRows, multiSelect, (string)header);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -293,19 +293,19 @@ namespace EcuWriting
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void LoadEntries(object target, object names)
+		internal static void MarkNamesUsed(object target, object names)
 		{
 			((BitAllocator)target).MarkNamesUsed((string[])names);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int CountEntries(object list)
+		internal static int CountSegments(object list)
 		{
 			return ((List<RangeAllocator.Segment>)list).Count;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int CountRecords(object list)
+		internal static int CountEntries(object list)
 		{
 			return ((List<PageCache.Entry>)list).Count;
 		}
@@ -335,9 +335,9 @@ namespace EcuWriting
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool WriteSegment(object builder, object storage, byte serviceId, object header, object data, bool last)
+		internal static bool StoreExchange(object builder, object storage, byte serviceId, object request, object response, bool scriptable)
 		{
-			return ((IsoTpExchangeBuilder)builder).StoreExchange((IExchangeStorage)storage, serviceId, (byte[])header, (byte[])data, last);
+			return ((IsoTpExchangeBuilder)builder).StoreExchange((IExchangeStorage)storage, serviceId, (byte[])request, (byte[])response, scriptable);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
