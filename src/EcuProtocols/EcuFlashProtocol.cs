@@ -83,22 +83,22 @@ namespace EcuProtocols
 			{
 				return false;
 			}
-			uint[] selection;
-			string[] data;
+			uint[] tickedRows;
+			string[] fieldNames;
 			uint[] columnWidths;
-			string empty;
-			bool success;
+			string selection;
+			bool hasValues;
 			
 			allocator.SetDefaultFlags(true, true);
-			success = false;
-			selection = null;
-			data = allocator.CollectFieldNames(ref success, ref selection);
+			hasValues = false;
+			tickedRows = null;
+			fieldNames = allocator.CollectFieldNames(ref hasValues, ref tickedRows);
 			uint[] singleColumn = new uint[1];
 			singleColumn[0] = 100u;
 			columnWidths = singleColumn;
-			// When CollectFieldNames reports success, the checklist shows two columns split 70/30.
+			// When CollectFieldNames reports values, the checklist shows two columns split 70/30.
 			// Otherwise it shows one full-width column.
-			if (success)
+			if (hasValues)
 			{
 				uint[] twoColumns = new uint[2];
 				twoColumns[0] = 70u;
@@ -106,15 +106,15 @@ namespace EcuProtocols
 				columnWidths = twoColumns;
 			}
 			CoScriptUtilities scriptUtilities = new CoScriptUtilities();
-			empty = (string)scriptUtilities.ShowCheckList(Lookup(222), Lookup(268), columnWidths, data, selection, true, Lookup(348));
+			selection = (string)scriptUtilities.ShowCheckList(Lookup(222), Lookup(268), columnWidths, fieldNames, tickedRows, true, Lookup(348));
 			// If the checklist returns null or empty, no storage is generated, and this is still
 			// treated as success.
-			if (string.IsNullOrEmpty(empty))
+			if (string.IsNullOrEmpty(selection))
 			{
 				return true;
 			}
 			// The checklist result is a '|'-separated list of the chosen names.
-			allocator.MarkNamesUsed(empty.Split('|'));
+			allocator.MarkNamesUsed(selection.Split('|'));
 			if (!BuildReadStorages(ref exchangeStorages, allocator, (string)fileInfoPath, Lookup(64), 4096u))
 			{
 				return false;
@@ -129,11 +129,11 @@ namespace EcuProtocols
 				return false;
 			}
 			long fileSize;
-			bool success;
-			uint[] selection;
-			string[] data;
+			bool hasValues;
+			uint[] tickedRows;
+			string[] fieldNames;
 			uint[] columnWidths;
-			string ecuVariant;
+			string selection;
 			
 			fileSize = new FileInfo((string)fileInfoPath).Length;
 			// All register flags are cleared first, so that only the register matched by the file
@@ -155,13 +155,13 @@ namespace EcuProtocols
 				ShowMessage(string.Format(Lookup(1664), firstLength, secondLength + thirdLength));
 				return false;
 			}
-			success = false;
-			selection = null;
-			data = allocator.CollectFieldNames(ref success, ref selection);
+			hasValues = false;
+			tickedRows = null;
+			fieldNames = allocator.CollectFieldNames(ref hasValues, ref tickedRows);
 			uint[] singleColumn = new uint[1];
 			singleColumn[0] = 100u;
 			columnWidths = singleColumn;
-			if (success)
+			if (hasValues)
 			{
 				uint[] twoColumns = new uint[2];
 				twoColumns[0] = 70u;
@@ -169,12 +169,12 @@ namespace EcuProtocols
 				columnWidths = twoColumns;
 			}
 			CoScriptUtilities scriptUtilities = new CoScriptUtilities();
-			ecuVariant = (string)scriptUtilities.ShowCheckList(Lookup(1832), Lookup(1878), columnWidths, data, selection, true, Lookup(348));
-			if (string.IsNullOrEmpty(ecuVariant))
+			selection = (string)scriptUtilities.ShowCheckList(Lookup(1832), Lookup(1878), columnWidths, fieldNames, tickedRows, true, Lookup(348));
+			if (string.IsNullOrEmpty(selection))
 			{
 				return true;
 			}
-			allocator.MarkNamesUsed(ecuVariant.Split('|'));
+			allocator.MarkNamesUsed(selection.Split('|'));
 			// Write scripts erase in 32768-byte blocks and transfer in 4096-byte blocks.
 			if (!BuildWriteStorages(ref exchangeStorages, allocator, (string)fileInfoPath, Lookup(64), 32768u, 4096u))
 			{
@@ -183,11 +183,11 @@ namespace EcuProtocols
 			return true;
 		}
 		
-		private bool BuildReadStorages(ref List<IExchangeStorage> exchangeStorages, BitAllocator bitAllocator, string filePath, string protocol, uint blockSize)
+		private bool BuildReadStorages(ref List<IExchangeStorage> exchangeStorages, BitAllocator bitAllocator, string filePath, string peripheral, uint blockSize)
 		{
 			RangeAllocator ranges = null;
 			List<PageCache.Entry> entries = null;
-			bitAllocator.GetRegisterFields(protocol, filePath, out ranges, out entries);
+			bitAllocator.GetRegisterFields(peripheral, filePath, out ranges, out entries);
 			// When there are neither ranges nor entries, no storage is added and the call counts
 			// as success.
 			if (ranges.segments.Count <= 0 && entries.Count <= 0)
@@ -204,7 +204,7 @@ namespace EcuProtocols
 			}
 			if (ranges.segments.Count > 0)
 			{
-				if (!scriptEventWriter.AddScriptEvent(storage, Lookup(414) + protocol + Lookup(450)))
+				if (!scriptEventWriter.AddScriptEvent(storage, Lookup(414) + peripheral + Lookup(450)))
 				{
 					return false;
 				}
@@ -218,7 +218,7 @@ namespace EcuProtocols
 						// remainder. With a length of 10000 and blockSize 4096, requests start at
 						// offsets 0, 4096 and 8192 with lengths 4096, 4096 and 1808.
 						uint length = ((segment.Length - offset < blockSize) ? (segment.Length - offset) : blockSize);
-						if (!scriptEventWriter.AddScriptEvent(storage, string.Format(Lookup(476) + protocol + Lookup(508), address, length)))
+						if (!scriptEventWriter.AddScriptEvent(storage, string.Format(Lookup(476) + peripheral + Lookup(508), address, length)))
 						{
 							return false;
 						}
@@ -230,16 +230,16 @@ namespace EcuProtocols
 			{
 				foreach (PageCache.Entry entry in entries)
 				{
-					string text = Lookup(598);
+					string eventText = Lookup(598);
 					int index = 0;
 					foreach (PageCache.Rule rule in entry.rules.Values)
 					{
 						// Each rule adds one fragment indexed from 0, in the dictionary's
 						// enumeration order of entry.rules.
-						text = text + string.Format(Lookup(976), new object[] { index, rule.Start, rule.Length, rule.Limit });
+						eventText = eventText + string.Format(Lookup(976), new object[] { index, rule.Start, rule.Length, rule.Limit });
 						index++;
 					}
-					if (!scriptEventWriter.AddScriptEvent(storage, text + string.Format(Lookup(414) + protocol + Lookup(1182), new object[0]) + entry.Target.Replace(Lookup(1512), Lookup(1518)) + Lookup(1526)))
+					if (!scriptEventWriter.AddScriptEvent(storage, eventText + string.Format(Lookup(414) + peripheral + Lookup(1182), new object[0]) + entry.Target.Replace(Lookup(1512), Lookup(1518)) + Lookup(1526)))
 					{
 						return false;
 					}
@@ -250,11 +250,11 @@ namespace EcuProtocols
 			return scriptEventWriter.AddScriptEvent(storage, Lookup(1580));
 		}
 
-        private bool BuildWriteStorages(ref List<IExchangeStorage> exchangeStorages, BitAllocator bitAllocator, string filePath, string protocol, uint eraseBlockSize, uint transferBlockSize)
+        private bool BuildWriteStorages(ref List<IExchangeStorage> exchangeStorages, BitAllocator bitAllocator, string filePath, string peripheral, uint eraseBlockSize, uint transferBlockSize)
 		{
 			RangeAllocator ranges = null;
 			List<PageCache.Entry> entries = null;
-			bitAllocator.GetRegisterFields(protocol, filePath, out ranges, out entries);
+			bitAllocator.GetRegisterFields(peripheral, filePath, out ranges, out entries);
 			if (ranges.segments.Count <= 0 && entries.Count <= 0)
 			{
 				return true;
@@ -269,7 +269,7 @@ namespace EcuProtocols
 			// put the ranges first. Keep this order when adding steps.
 			if (entries.Count > 0)
 			{
-				if (!scriptEventWriter.AddScriptEvent(storage, Lookup(414) + protocol + Lookup(450)))
+				if (!scriptEventWriter.AddScriptEvent(storage, Lookup(414) + peripheral + Lookup(450)))
 				{
 					return false;
 				}
@@ -280,7 +280,7 @@ namespace EcuProtocols
 						// The rule fields are passed in the order Limit, Length, Start. This is
 						// the reverse of the read path, and it must match the placeholders in the
 						// format string.
-						if (!scriptEventWriter.AddScriptEvent(storage, string.Format(Lookup(414) + protocol + Lookup(1960), new object[] { entry.Key.Replace(Lookup(1512), Lookup(1518)), rule.Limit, rule.Length, rule.Start })))
+						if (!scriptEventWriter.AddScriptEvent(storage, string.Format(Lookup(414) + peripheral + Lookup(1960), new object[] { entry.Key.Replace(Lookup(1512), Lookup(1518)), rule.Limit, rule.Length, rule.Start })))
 						{
 							return false;
 						}
@@ -311,7 +311,7 @@ namespace EcuProtocols
 							// the transfer chunk size. With 32768 and a 40000-byte segment, the
 							// lengths are 32768 and 7232.
 							uint eraseLength = ((segment.Length - eraseOffset < eraseBlockSize) ? (segment.Length - eraseOffset) : eraseBlockSize);
-							if (!scriptEventWriter.AddScriptEvent(storage, string.Format(Lookup(2300) + protocol + Lookup(508), eraseAddress, eraseLength)))
+							if (!scriptEventWriter.AddScriptEvent(storage, string.Format(Lookup(2300) + peripheral + Lookup(508), eraseAddress, eraseLength)))
 							{
 								return false;
 							}
@@ -328,7 +328,7 @@ namespace EcuProtocols
 						// A transfer chunk is bounded by transferBlockSize and is clipped at the
 						// segment end just like the erase chunk.
 						uint length = ((segment.Length - offset < transferBlockSize) ? (segment.Length - offset) : transferBlockSize);
-						if (!scriptEventWriter.AddScriptEvent(storage, string.Format(Lookup(2334) + protocol + Lookup(508), address, length)))
+						if (!scriptEventWriter.AddScriptEvent(storage, string.Format(Lookup(2334) + peripheral + Lookup(508), address, length)))
 						{
 							return false;
 						}
@@ -364,7 +364,7 @@ namespace EcuProtocols
 			return scriptEventWriter.AddScriptEvent(storage, Lookup(23312));
 		}
 		
-		internal static void ResetTransport()
+		internal static void InitializeHost()
 		{
             Diagnostics2.HostInitializer.Initialize();
         }
@@ -399,24 +399,24 @@ namespace EcuProtocols
 			((BitAllocator)target).AddPeripheral((string)name);
 		}
 
-		internal static void SendRequest(object target, object first, object second, object third, bool firstFlag, bool secondFlag, object fourth)
+		internal static void SetRegisterInfo(object target, object peripheral, object register, object description, bool readable, bool writable, object info)
 		{
-			((BitAllocator)target).SetRegisterInfo((string)first, (string)second, (string)third, firstFlag, secondFlag, (string)fourth);
+			((BitAllocator)target).SetRegisterInfo((string)peripheral, (string)register, (string)description, readable, writable, (string)info);
 		}
 
-		internal static void SendDataRequest(object target, object first, object second, object third, uint start, uint length, uint alignment)
+		internal static void ReserveBitsAligned(object target, object peripheral, object register, object field, uint start, uint length, uint offset)
 		{
-			((BitAllocator)target).ReserveBitsAligned((string)first, (string)second, (string)third, start, length, alignment);
+			((BitAllocator)target).ReserveBitsAligned((string)peripheral, (string)register, (string)field, start, length, offset);
 		}
 
-		internal static void SetFlags(object target, bool firstFlag, bool secondFlag)
+		internal static void SetDefaultFlags(object target, bool firstFlag, bool secondFlag)
 		{
 			((BitAllocator)target).SetDefaultFlags(firstFlag, secondFlag);
 		}
 
-		internal static object ShowSelectionList(object utilities, object text, object caption, object columns, object items, object selection, bool multiSelect, object extra)
+		internal static object ShowSelectionList(object utilities, object text, object caption, object columns, object items, object selection, bool multiSelect, object header)
 		{
-			return ((IScriptUtilities)utilities).ShowCheckList((string)text, (string)caption, columns, items, selection, multiSelect, (string)extra);
+			return ((IScriptUtilities)utilities).ShowCheckList((string)text, (string)caption, columns, items, selection, multiSelect, (string)header);
 		}
 
 		internal static bool IsNullOrEmptyString(object value)
@@ -429,22 +429,22 @@ namespace EcuProtocols
 			return ((string)value).Split((char[])separators);
 		}
 
-		internal static void AddItems(object target, object names)
+		internal static void MarkNamesUsed(object target, object names)
 		{
 			((BitAllocator)target).MarkNamesUsed((string[])names);
 		}
 
-		internal static int CountEntries(object list)
+		internal static int CountSegments(object list)
 		{
 			return ((List<RangeAllocator.Segment>)list).Count;
 		}
 
-		internal static int CountStorages(object list)
+		internal static int CountEntries(object list)
 		{
 			return ((List<PageCache.Entry>)list).Count;
 		}
 
-		internal static bool MatchesStorage(object writer, object storage, object text)
+		internal static bool AddScriptEvent(object writer, object storage, object text)
 		{
 			return ((ScriptEventWriter)writer).AddScriptEvent((CarExchangeStorageLib.IExchangeStorage)storage, (string)text);
 		}
@@ -474,7 +474,7 @@ namespace EcuProtocols
 			return ((string)value).Replace((string)oldText, (string)newText);
 		}
 
-		internal static object BuildPath(object first, object second, object third, object fourth)
+		internal static object ConcatStrings(object first, object second, object third, object fourth)
 		{
 			return string.Concat((string)first, (string)second, (string)third, (string)fourth);
 		}
@@ -484,7 +484,7 @@ namespace EcuProtocols
 			return ((FileInfo)fileInfo).Length;
 		}
 
-		internal static void SetStorageOptions(object target, object name, bool firstFlag, bool secondFlag)
+		internal static void SetRegisterFlags(object target, object name, bool firstFlag, bool secondFlag)
 		{
 			((BitAllocator)target).SetRegisterFlags((string)name, firstFlag, secondFlag);
 		}
