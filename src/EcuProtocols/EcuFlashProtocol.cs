@@ -93,17 +93,15 @@ namespace EcuProtocols
 			hasValues = false;
 			tickedRows = null;
 			fieldNames = allocator.CollectFieldNames(ref hasValues, ref tickedRows);
-			uint[] singleColumn = new uint[1];
-			singleColumn[0] = 100u;
-			columnWidths = singleColumn;
+			columnWidths = new uint[1];
+			columnWidths[0] = 100u;
 			// When CollectFieldNames reports values, the checklist shows two columns split 70/30.
 			// Otherwise it shows one full-width column.
 			if (hasValues)
 			{
-				uint[] twoColumns = new uint[2];
-				twoColumns[0] = 70u;
-				twoColumns[1] = 30u;
-				columnWidths = twoColumns;
+				columnWidths = new uint[2];
+				columnWidths[0] = 70u;
+				columnWidths[1] = 30u;
 			}
 			CoScriptUtilities scriptUtilities = new CoScriptUtilities();
 			selection = (string)scriptUtilities.ShowCheckList(Lookup(222), Lookup(268), columnWidths, fieldNames, tickedRows, true, Lookup(348));
@@ -158,15 +156,13 @@ namespace EcuProtocols
 			hasValues = false;
 			tickedRows = null;
 			fieldNames = allocator.CollectFieldNames(ref hasValues, ref tickedRows);
-			uint[] singleColumn = new uint[1];
-			singleColumn[0] = 100u;
-			columnWidths = singleColumn;
+			columnWidths = new uint[1];
+			columnWidths[0] = 100u;
 			if (hasValues)
 			{
-				uint[] twoColumns = new uint[2];
-				twoColumns[0] = 70u;
-				twoColumns[1] = 30u;
-				columnWidths = twoColumns;
+				columnWidths = new uint[2];
+				columnWidths[0] = 70u;
+				columnWidths[1] = 30u;
 			}
 			CoScriptUtilities scriptUtilities = new CoScriptUtilities();
 			selection = (string)scriptUtilities.ShowCheckList(Lookup(1832), Lookup(1878), columnWidths, fieldNames, tickedRows, true, Lookup(348));
@@ -291,10 +287,10 @@ namespace EcuProtocols
 			{
 				foreach (RangeAllocator.Segment segment in ranges.segments)
 				{
-					// A segment with exactly this start and length gets the fixed event sequence
-					// from AddSpecialSegmentEvents instead of per-block erase requests. Its
-					// transfer requests below are still emitted.
-					if (segment.Start == 2684354560u && segment.Length == 1540096u)
+					// A segment with exactly the first register's start and length gets the fixed
+					// event sequence from AddSpecialSegmentEvents instead of per-block erase
+					// requests. Its transfer requests below are still emitted.
+					if (segment.Start == firstOffset && segment.Length == firstLength)
 					{
 						if (!AddSpecialSegmentEvents(storage))
 						{
