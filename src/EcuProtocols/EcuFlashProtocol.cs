@@ -395,19 +395,19 @@ namespace EcuProtocols
 			((BitAllocator)target).AddPeripheral((string)name);
 		}
 
-		internal static void SetRegisterInfo(object target, object peripheral, object register, object description, bool readable, bool writable, object info)
+		internal static void SetRegisterInfo(object target, object peripheral, object page, object source, bool listed, bool included, object dataByteText)
 		{
-			((BitAllocator)target).SetRegisterInfo((string)peripheral, (string)register, (string)description, readable, writable, (string)info);
+			((BitAllocator)target).SetRegisterInfo((string)peripheral, (string)page, (string)source, listed, included, (string)dataByteText);
 		}
 
-		internal static void ReserveBitsAligned(object target, object peripheral, object register, object field, uint start, uint length, uint offset)
+		internal static void ReserveBitsAligned(object target, object peripheral, object page, object rule, uint address, uint length, uint offset)
 		{
-			((BitAllocator)target).ReserveBitsAligned((string)peripheral, (string)register, (string)field, start, length, offset);
+			((BitAllocator)target).ReserveBitsAligned((string)peripheral, (string)page, (string)rule, address, length, offset);
 		}
 
-		internal static void SetDefaultFlags(object target, bool firstFlag, bool secondFlag)
+		internal static void SetDefaultFlags(object target, bool listed, bool included)
 		{
-			((BitAllocator)target).SetDefaultFlags(firstFlag, secondFlag);
+			((BitAllocator)target).SetDefaultFlags(listed, included);
 		}
 
 		internal static object ShowSelectionList(object utilities, object text, object caption, object columns, object items, object selection, bool multiSelect, object header)
@@ -480,9 +480,9 @@ namespace EcuProtocols
 			return ((FileInfo)fileInfo).Length;
 		}
 
-		internal static void SetRegisterFlags(object target, object name, bool firstFlag, bool secondFlag)
+		internal static void SetRegisterFlags(object target, object page, bool listed, bool included)
 		{
-			((BitAllocator)target).SetRegisterFlags((string)name, firstFlag, secondFlag);
+			((BitAllocator)target).SetRegisterFlags((string)page, listed, included);
 		}
 
 		internal static System.Windows.Forms.DialogResult ShowMessage(object text)

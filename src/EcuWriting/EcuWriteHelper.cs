@@ -231,15 +231,15 @@ namespace EcuWriting
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetRegisterInfo(object target, object peripheral, object register, object description, bool readable, bool writable, object info)
+		internal static void SetRegisterInfo(object target, object peripheral, object page, object source, bool listed, bool included, object dataByteText)
 		{
-			((BitAllocator)target).SetRegisterInfo((string)peripheral, (string)register, (string)description, readable, writable, (string)info);
+			((BitAllocator)target).SetRegisterInfo((string)peripheral, (string)page, (string)source, listed, included, (string)dataByteText);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ReserveBitsAligned(object target, object peripheral, object register, object field, uint start, uint length, uint offset)
+		internal static void ReserveBitsAligned(object target, object peripheral, object page, object rule, uint address, uint length, uint offset)
 		{
-			((BitAllocator)target).ReserveBitsAligned((string)peripheral, (string)register, (string)field, start, length, offset);
+			((BitAllocator)target).ReserveBitsAligned((string)peripheral, (string)page, (string)rule, address, length, offset);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -249,15 +249,15 @@ namespace EcuWriting
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetDefaultFlags(object target, bool first, bool second)
+		internal static void SetDefaultFlags(object target, bool listed, bool included)
 		{
-			((BitAllocator)target).SetDefaultFlags(first, second);
+			((BitAllocator)target).SetDefaultFlags(listed, included);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetRegisterFlags(object target, object register, bool first, bool second)
+		internal static void SetRegisterFlags(object target, object page, bool listed, bool included)
 		{
-			((BitAllocator)target).SetRegisterFlags((string)register, first, second);
+			((BitAllocator)target).SetRegisterFlags((string)page, listed, included);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
