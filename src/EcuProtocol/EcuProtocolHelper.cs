@@ -68,13 +68,13 @@ namespace EcuProtocol
                 return true;
             }
             BitAllocator bitAllocator = new BitAllocator();
-            SetHeaderText(bitAllocator, Strings.Lookup(64));
-            ConfigureTransfer(bitAllocator, Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(78), true, true, Strings.Lookup(92));
-            SetBlockParameters(bitAllocator, Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(194), rangeStart, rangeEnd - rangeStart, 0u);
-            ConfigureTransfer(bitAllocator, Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(144), true, true, Strings.Lookup(170));
-            SetBlockParameters(bitAllocator, Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(104), rangeEnd, secondaryImageSize, 0u);
-            ConfigureTransfer(bitAllocator, Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(144), true, true, Strings.Lookup(170));
-            SetBlockParameters(bitAllocator, Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(208), primaryImageSize, 0x800u, 0u);
+            AddPeripheral(bitAllocator, Strings.Lookup(64));
+            SetRegisterInfo(bitAllocator, Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(78), true, true, Strings.Lookup(92));
+            ReserveBitsAligned(bitAllocator, Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(194), rangeStart, rangeEnd - rangeStart, 0u);
+            SetRegisterInfo(bitAllocator, Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(144), true, true, Strings.Lookup(170));
+            ReserveBitsAligned(bitAllocator, Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(104), rangeEnd, secondaryImageSize, 0u);
+            SetRegisterInfo(bitAllocator, Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(144), true, true, Strings.Lookup(170));
+            ReserveBitsAligned(bitAllocator, Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(208), primaryImageSize, 0x800u, 0u);
             allocator = bitAllocator;
             return true;
         }
@@ -82,10 +82,10 @@ namespace EcuProtocol
         /// Builds a sequence of exchange packet lists based on a function to perform
         /// </summary>
         /// <param name="packets">Ref to list of sequenced packets to exchange with the ECU</param>
-        /// <param name="function">Function to generate packet data for</param>
+        /// <param name="fileName">Path of the file for the read data</param>
         /// <returns>Success/Fail</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool GenerateReadSequence(ref List<IExchangeStorage> packets, Object function)
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> packets, Object fileName)
         {
             // A null packet list fails straight away, before any allocator state is changed.
             if (packets == null)
@@ -93,24 +93,23 @@ namespace EcuProtocol
                 return false;
             }
             SetFieldValue(allocator, Strings.Lookup(116), Strings.Lookup(104), 0u);
-            SetFlags(allocator, true, true);
-            SetOptions(allocator, Strings.Lookup(7750), true, false);
+            SetDefaultFlags(allocator, true, true);
+            SetRegisterFlags(allocator, Strings.Lookup(7750), true, false);
             bool extended = false;
             uint[] values = null;
             string[] names = ((BitAllocator)allocator).CollectFieldNames(ref extended, ref values);
             uint[] weights = new uint[1];
             weights[0] = 100u;
-            uint[] selected = weights;
             // When the allocator reports extended fields, the checklist gets two weights, 70 and
             // 30, instead of a single 100. Both splits add up to 100.
             if (extended)
             {
-                selected = new uint[2];
-                selected[0] = 70u;
-                selected[1] = 30u;
+                weights = new uint[2];
+                weights[0] = 70u;
+                weights[1] = 30u;
             }
-            CoScriptUtilities script_utils = new CoScriptUtilitiesClass();
-            string result = (string)ShowCheckList(script_utils, Strings.Lookup(222), Strings.Lookup(268), selected, names, values, true, Strings.Lookup(348));
+            CoScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
+            string result = (string)ShowCheckList(scriptUtilities, Strings.Lookup(222), Strings.Lookup(268), weights, names, values, true, Strings.Lookup(348));
             // An empty or null selection means the user picked nothing. This is treated as success
             // with no packets added, not as a failure.
             if (IsEmptyString(result))
@@ -119,23 +118,23 @@ namespace EcuProtocol
             }
             // The dialog returns the chosen names joined by '|'. They are marked as used before
             // the requests are built from them.
-            AppendLines(allocator, SplitString(result, new char[] { '|' }));
+            MarkNamesUsed(allocator, SplitString(result, new char[] { '|' }));
             // Read requests are chunked at 4096 bytes.
-            return GenerateReadRequests(ref packets, (BitAllocator)allocator, (string)function, Strings.Lookup(64), 4096u);
+            return GenerateReadRequests(ref packets, (BitAllocator)allocator, (string)fileName, Strings.Lookup(64), 4096u);
         }
         /// <summary>
         /// Adds the chunked read requests of the selected memory ranges to the packet list
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool GenerateReadRequests(ref List<IExchangeStorage> packets, BitAllocator bitAllocator, string function, string section, uint chunkSize)
+        private bool GenerateReadRequests(ref List<IExchangeStorage> packets, BitAllocator bitAllocator, string fileName, string section, uint chunkSize)
         {
             RangeAllocator ranges = null;
             List<PageCache.Entry> entries = null;
-            bitAllocator.GetRegisterFields(section, function, out ranges, out entries);
+            bitAllocator.GetRegisterFields(section, fileName, out ranges, out entries);
             // Nothing is added to packets when there are neither segments nor page entries, and
             // this still counts as success. Both lists must be non-null here, because they are
             // counted straight away.
-            if (0 >= CountBlocks(ranges.segments) && 0 >= CountExchanges(entries))
+            if (0 >= CountSegments(ranges.segments) && 0 >= CountEntries(entries))
             {
                 return true;
             }
@@ -143,13 +142,13 @@ namespace EcuProtocol
             // fails, a partly filled storage stays in the list and false is returned.
             IExchangeStorage storage = new CoExchangeStorageClass();
             packets.Add(storage);
-            if (!ProcessStorageItem(eventWriter, storage, Strings.Lookup(354)))
+            if (!AddScriptEvent(eventWriter, storage, Strings.Lookup(354)))
             {
                 return false;
             }
-            if (0 < CountBlocks(ranges.segments))
+            if (0 < CountSegments(ranges.segments))
             {
-                if (!ProcessStorageItem(eventWriter, storage, ConcatThree(Strings.Lookup(414), section, Strings.Lookup(450))))
+                if (!AddScriptEvent(eventWriter, storage, ConcatThree(Strings.Lookup(414), section, Strings.Lookup(450))))
                 {
                     return false;
                 }
@@ -164,7 +163,7 @@ namespace EcuProtocol
                         // 4096, 4096 and 1808. Requests never cross the segment end, and since
                         // each length is at least 1 while offset < Length, the loop always ends.
                         uint length = segment.Length - offset >= chunkSize ? chunkSize : segment.Length - offset;
-                        if (!ProcessStorageItem(eventWriter, storage, FormatText(ConcatThree(Strings.Lookup(476), section, Strings.Lookup(508)), address, length)))
+                        if (!AddScriptEvent(eventWriter, storage, FormatText(ConcatThree(Strings.Lookup(476), section, Strings.Lookup(508)), address, length)))
                         {
                             return false;
                         }
@@ -173,7 +172,7 @@ namespace EcuProtocol
                 }
             }
             // In the read path the page entries come after all segment chunk requests.
-            if (0 < CountExchanges(entries))
+            if (0 < CountEntries(entries))
             {
                 foreach (PageCache.Entry entry in entries)
                 {
@@ -192,7 +191,7 @@ namespace EcuProtocol
                         }));
                         index++;
                     }
-                    if (!ProcessStorageItem(eventWriter, storage, ConcatFour(text, FormatWithArgs(ConcatThree(Strings.Lookup(414), section, Strings.Lookup(1182)), new object[0]), ReplaceText(entry.Target, Strings.Lookup(1512), Strings.Lookup(1518)), Strings.Lookup(1526))))
+                    if (!AddScriptEvent(eventWriter, storage, ConcatFour(text, FormatWithArgs(ConcatThree(Strings.Lookup(414), section, Strings.Lookup(1182)), new object[0]), ReplaceText(entry.Target, Strings.Lookup(1512), Strings.Lookup(1518)), Strings.Lookup(1526))))
                     {
                         return false;
                     }
@@ -200,17 +199,17 @@ namespace EcuProtocol
             }
             // The closing event is only written when every earlier step succeeded, so a failed
             // sequence never gets it.
-            return ProcessStorageItem(eventWriter, storage, Strings.Lookup(1580));
+            return AddScriptEvent(eventWriter, storage, Strings.Lookup(1580));
         }
         /// <summary>
         /// Builds a sequence of exchange packet lists for writing a flash file to the ECU
         /// </summary>
         /// <param name="packets">Ref to list of sequenced packets to exchange with the ECU</param>
         /// <param name="buffer">Flash data buffer</param>
-        /// <param name="ecu_file_object">Path of the flash file</param>
+        /// <param name="fileName">Path of the flash file</param>
         /// <returns>Success/Fail</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> packets, byte[] buffer, Object ecu_file_object)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> packets, byte[] buffer, Object fileName)
         {
             // A null packet list fails before the file is touched or any allocator state is
             // changed.
@@ -218,25 +217,25 @@ namespace EcuProtocol
             {
                 return false;
             }
-            // The file length is read from the path given in ecu_file_object. The buffer parameter
+            // The file length is read from the path given in fileName. The buffer parameter
             // is not consulted when choosing the image kind.
-            long fileLength = GetFileLength(new FileInfo((string)ecu_file_object));
+            long fileLength = GetFileLength(new FileInfo((string)fileName));
             // The default flags are cleared here, whereas the read path sets both of them to true.
-            SetFlags(allocator, false, false);
+            SetDefaultFlags(allocator, false, false);
             // The file size must exactly match one of the two known image sizes. Any other length
             // shows a message and writes nothing. Each size sets up different register options
             // before the selection dialog opens.
             if (fileLength == primaryImageSize)
             {
-                SetOptions(allocator, Strings.Lookup(64), true, true);
-                SetOptions(allocator, Strings.Lookup(116), true, false);
+                SetRegisterFlags(allocator, Strings.Lookup(64), true, true);
+                SetRegisterFlags(allocator, Strings.Lookup(116), true, false);
                 // For the primary image the field is set to rangeEnd - rangeStart. This is
                 // unsigned arithmetic, so it wraps around if rangeEnd is below rangeStart.
                 SetFieldValue(allocator, Strings.Lookup(116), Strings.Lookup(104), rangeEnd - rangeStart);
             }
             else if (fileLength == secondaryImageSize)
             {
-                SetOptions(allocator, Strings.Lookup(116), true, true);
+                SetRegisterFlags(allocator, Strings.Lookup(116), true, true);
                 // For the secondary image the same field is reset to 0, as in the read path.
                 SetFieldValue(allocator, Strings.Lookup(116), Strings.Lookup(104), 0u);
             }
@@ -250,47 +249,46 @@ namespace EcuProtocol
             string[] names = ((BitAllocator)allocator).CollectFieldNames(ref extended, ref values);
             uint[] weights = new uint[1];
             weights[0] = 100u;
-            uint[] selected = weights;
             if (extended)
             {
-                selected = new uint[2];
-                selected[0] = 70u;
-                selected[1] = 30u;
+                weights = new uint[2];
+                weights[0] = 70u;
+                weights[1] = 30u;
             }
-            CoScriptUtilities script = new CoScriptUtilitiesClass();
-            string result = (string)ShowCheckList(script, Strings.Lookup(1832), Strings.Lookup(1878), selected, names, values, true, Strings.Lookup(348));
+            CoScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
+            string result = (string)ShowCheckList(scriptUtilities, Strings.Lookup(1832), Strings.Lookup(1878), weights, names, values, true, Strings.Lookup(348));
             if (IsEmptyString(result))
             {
                 return true;
             }
-            AppendLines(allocator, SplitString(result, new char[] { '|' }));
+            MarkNamesUsed(allocator, SplitString(result, new char[] { '|' }));
             // Writes are split into blocks of 32768 bytes and chunks of 4096 bytes.
-            return GenerateWriteRequests(ref packets, (BitAllocator)allocator, (string)ecu_file_object, Strings.Lookup(64), 32768u, 4096u);
+            return GenerateWriteRequests(ref packets, (BitAllocator)allocator, (string)fileName, Strings.Lookup(64), 32768u, 4096u);
         }
         /// <summary>
         /// Adds the block and chunk write requests of the selected memory ranges to the packet list
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool GenerateWriteRequests(ref List<IExchangeStorage> packets, BitAllocator bitAllocator, string function, string section, uint blockSize, uint chunkSize)
+        private bool GenerateWriteRequests(ref List<IExchangeStorage> packets, BitAllocator bitAllocator, string fileName, string section, uint blockSize, uint chunkSize)
         {
             RangeAllocator ranges = null;
             List<PageCache.Entry> entries = null;
-            bitAllocator.GetRegisterFields(section, function, out ranges, out entries);
-            if (0 >= CountBlocks(ranges.segments) && 0 >= CountExchanges(entries))
+            bitAllocator.GetRegisterFields(section, fileName, out ranges, out entries);
+            if (0 >= CountSegments(ranges.segments) && 0 >= CountEntries(entries))
             {
                 return true;
             }
             IExchangeStorage storage = new CoExchangeStorageClass();
             packets.Add(storage);
-            if (!ProcessStorageItem(eventWriter, storage, Strings.Lookup(354)))
+            if (!AddScriptEvent(eventWriter, storage, Strings.Lookup(354)))
             {
                 return false;
             }
             // In the write path the page entries are emitted before the segment data. The read
             // path uses the opposite order.
-            if (0 < CountExchanges(entries))
+            if (0 < CountEntries(entries))
             {
-                if (!ProcessStorageItem(eventWriter, storage, ConcatThree(Strings.Lookup(414), section, Strings.Lookup(450))))
+                if (!AddScriptEvent(eventWriter, storage, ConcatThree(Strings.Lookup(414), section, Strings.Lookup(450))))
                 {
                     return false;
                 }
@@ -298,7 +296,7 @@ namespace EcuProtocol
                 {
                     foreach (PageCache.Rule rule in entry.rules.Values)
                     {
-                        if (!ProcessStorageItem(eventWriter, storage, FormatWithArgs(ConcatThree(Strings.Lookup(414), section, Strings.Lookup(1960)), new object[]
+                        if (!AddScriptEvent(eventWriter, storage, FormatWithArgs(ConcatThree(Strings.Lookup(414), section, Strings.Lookup(1960)), new object[]
                         {
                             ReplaceText(entry.Key, Strings.Lookup(1512), Strings.Lookup(1518)),
                             rule.Limit,
@@ -313,11 +311,11 @@ namespace EcuProtocol
             }
             // This event always sits between the page-entry requests and the segment block and
             // chunk requests, whether or not either group is present.
-            if (!ProcessStorageItem(eventWriter, storage, Strings.Lookup(22514)))
+            if (!AddScriptEvent(eventWriter, storage, Strings.Lookup(22514)))
             {
                 return false;
             }
-            if (0 < CountBlocks(ranges.segments))
+            if (0 < CountSegments(ranges.segments))
             {
                 foreach (RangeAllocator.Segment segment in ranges.segments)
                 {
@@ -334,7 +332,7 @@ namespace EcuProtocol
                             // what remains. For a 40000-byte segment with a 32768 block size this
                             // gives blocks of 32768 and 7232.
                             uint length = segment.Length - offset >= blockSize ? blockSize : segment.Length - offset;
-                            if (!ProcessStorageItem(eventWriter, storage, FormatText(ConcatThree(Strings.Lookup(2300), section, Strings.Lookup(508)), address, length)))
+                            if (!AddScriptEvent(eventWriter, storage, FormatText(ConcatThree(Strings.Lookup(2300), section, Strings.Lookup(508)), address, length)))
                             {
                                 return false;
                             }
@@ -352,7 +350,7 @@ namespace EcuProtocol
                         // size, the 40000-byte segment becomes nine chunks of 4096 and one of
                         // 3136.
                         uint chunkLength = segment.Length - position >= chunkSize ? chunkSize : segment.Length - position;
-                        if (!ProcessStorageItem(eventWriter, storage, FormatText(ConcatThree(Strings.Lookup(2334), section, Strings.Lookup(508)), chunkAddress, chunkLength)))
+                        if (!AddScriptEvent(eventWriter, storage, FormatText(ConcatThree(Strings.Lookup(2334), section, Strings.Lookup(508)), chunkAddress, chunkLength)))
                         {
                             return false;
                         }
@@ -361,7 +359,7 @@ namespace EcuProtocol
                 }
             }
             // The closing event is only written when every earlier step succeeded.
-            return ProcessStorageItem(eventWriter, storage, Strings.Lookup(1580));
+            return AddScriptEvent(eventWriter, storage, Strings.Lookup(1580));
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void RaiseErrorEvent(object helper, object args)
@@ -429,39 +427,39 @@ namespace EcuProtocol
             return (string)left == (string)right;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetHeaderText(object target, object text)
+        internal static void AddPeripheral(object target, object section)
         {
-            ((BitAllocator)target).AddPeripheral((string)text);
+            ((BitAllocator)target).AddPeripheral((string)section);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void ConfigureTransfer(object target, object section, object name, object mode, bool first, bool second, object description)
+        internal static void SetRegisterInfo(object target, object section, object page, object source, bool hidden, bool included, object description)
         {
-            ((BitAllocator)target).SetRegisterInfo((string)section, (string)name, (string)mode, first, second, (string)description);
+            ((BitAllocator)target).SetRegisterInfo((string)section, (string)page, (string)source, hidden, included, (string)description);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetBlockParameters(object target, object section, object name, object mode, uint start, uint length, uint alignment)
+        internal static void ReserveBitsAligned(object target, object section, object page, object rule, uint start, uint length, uint offset)
         {
-            ((BitAllocator)target).ReserveBitsAligned((string)section, (string)name, (string)mode, start, length, alignment);
+            ((BitAllocator)target).ReserveBitsAligned((string)section, (string)page, (string)rule, start, length, offset);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetFieldValue(object target, object section, object name, uint value)
+        internal static void SetFieldValue(object target, object page, object rule, uint value)
         {
-            ((BitAllocator)target).SetFieldValue((string)section, (string)name, value);
+            ((BitAllocator)target).SetFieldValue((string)page, (string)rule, value);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetFlags(object target, bool first, bool second)
+        internal static void SetDefaultFlags(object target, bool hidden, bool included)
         {
-            ((BitAllocator)target).SetDefaultFlags(first, second);
+            ((BitAllocator)target).SetDefaultFlags(hidden, included);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetOptions(object target, object name, bool first, bool second)
+        internal static void SetRegisterFlags(object target, object page, bool hidden, bool included)
         {
-            ((BitAllocator)target).SetRegisterFlags((string)name, first, second);
+            ((BitAllocator)target).SetRegisterFlags((string)page, hidden, included);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object ShowCheckList(object utilities, object title, object fileName, object weights, object names, object values, bool multiSelect, object message)
+        internal static object ShowCheckList(object utilities, object title, object text, object weights, object names, object values, bool multiSelect, object header)
         {
-            return ((IScriptUtilities)utilities).ShowCheckList((string)title, (string)fileName, weights, names, values, multiSelect, (string)message);
+            return ((IScriptUtilities)utilities).ShowCheckList((string)title, (string)text, weights, names, values, multiSelect, (string)header);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool IsEmptyString(object text)
@@ -474,17 +472,17 @@ namespace EcuProtocol
             return ((string)text).Split((char[])separators);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void AppendLines(object target, object names)
+        internal static void MarkNamesUsed(object target, object names)
         {
             ((BitAllocator)target).MarkNamesUsed((string[])names);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static int CountBlocks(object segments)
+        internal static int CountSegments(object segments)
         {
             return ((List<RangeAllocator.Segment>)segments).Count;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static int CountExchanges(object entries)
+        internal static int CountEntries(object entries)
         {
             return ((List<PageCache.Entry>)entries).Count;
         }
@@ -493,7 +491,7 @@ namespace EcuProtocol
         /// caller's sequence.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool ProcessStorageItem(object writer, object storage, object text)
+        internal static bool AddScriptEvent(object writer, object storage, object text)
         {
             return ((ScriptEventWriter)writer).AddScriptEvent((IExchangeStorage)storage, (string)text);
         }
