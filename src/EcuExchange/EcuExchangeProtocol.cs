@@ -35,40 +35,40 @@ namespace EcuExchange
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override bool OnECUConnected(out string protocolData)
+        public override bool OnECUConnected(out string errorMessage)
         {
-            protocolData = null;
+            errorMessage = null;
             // Without an api connection the unit counts as not connected. A BitAllocator that
             // already exists is reused, so the range setup below runs only once per instance.
             if (api == null)
             {
                 return false;
             }
-            if (dspApi != null)
+            if (allocator != null)
             {
                 return true;
             }
-            dspApi = new BitAllocator();
-            dspApi.AddPeripheral(StringTable.StringTable.Lookup(64));
-            dspApi.SetRegisterInfo(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
+            allocator = new BitAllocator();
+            allocator.AddPeripheral(StringTable.StringTable.Lookup(64));
+            allocator.SetRegisterInfo(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
             // The second reservation below is placed at offset 98304, so the two areas are set at
             // fixed offsets rather than by where the first one ends.
-            dspApi.ReserveBitsAligned(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(23450), firstRangeStart, firstRangeLength, 0u);
-            dspApi.ReserveBitsAligned(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(23464), secondRangeStart, secondRangeLength, 98304u);
+            allocator.ReserveBitsAligned(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(23450), firstRangeStart, firstRangeLength, 0u);
+            allocator.ReserveBitsAligned(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(23464), secondRangeStart, secondRangeLength, 98304u);
             return true;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override bool GenerateReadSequence(ref List<IExchangeStorage> lStorages, object pOptions)
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> lStorages, object fileName)
         {
             if (lStorages == null)
             {
                 return false;
             }
-            dspApi.SetDefaultFlags(true, true);
+            allocator.SetDefaultFlags(true, true);
             bool twoColumns = false;
             uint[] selection = null;
-            string[] names = dspApi.CollectFieldNames(ref twoColumns, ref selection);
+            string[] names = allocator.CollectFieldNames(ref twoColumns, ref selection);
             uint[] widths = new uint[]
             {
                 100u
@@ -82,21 +82,21 @@ namespace EcuExchange
                 };
             }
             IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string text = (string)scriptUtilities.ShowCheckList(StringTable.StringTable.Lookup(222), StringTable.StringTable.Lookup(268), widths, names, selection, true, StringTable.StringTable.Lookup(348));
+            string result = (string)scriptUtilities.ShowCheckList(StringTable.StringTable.Lookup(222), StringTable.StringTable.Lookup(268), widths, names, selection, true, StringTable.StringTable.Lookup(348));
             // An empty or cancelled checklist is treated as success with nothing generated, not as
             // an error.
-            if (string.IsNullOrEmpty(text))
+            if (string.IsNullOrEmpty(result))
             {
                 return true;
             }
             // The checklist returns the chosen names joined by '|'. They are split here so each
             // one can be marked as used.
-            string[] array = text.Split(new char[]
+            string[] selectedNames = result.Split(new char[]
             {
                 '|'
             });
-            dspApi.MarkNamesUsed(array);
-            if (!ReadRegions(ref lStorages, dspApi, (string)pOptions, StringTable.StringTable.Lookup(64), 4096u))
+            allocator.MarkNamesUsed(selectedNames);
+            if (!ReadRegions(ref lStorages, allocator, (string)fileName, StringTable.StringTable.Lookup(64), 4096u))
             {
                 return false;
             }
@@ -104,14 +104,14 @@ namespace EcuExchange
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool ReadRegions(ref List<IExchangeStorage> lStorages, BitAllocator dspApi, string dataSupplier, string instructionContainer, uint maxData)
+        private bool ReadRegions(ref List<IExchangeStorage> lStorages, BitAllocator allocator, string fileName, string register, uint maxData)
         {
-            RangeAllocator metaData;
-            List<PageCache.Entry> list;
-            dspApi.GetRegisterFields(instructionContainer, dataSupplier, out metaData, out list);
+            RangeAllocator ranges;
+            List<PageCache.Entry> entries;
+            allocator.GetRegisterFields(register, fileName, out ranges, out entries);
             // Nothing selected produces no storage at all and still counts as success. This lets
             // an empty selection pass without an empty sequence being added.
-            if (0 >= metaData.segments.Count && 0 >= list.Count)
+            if (0 >= ranges.segments.Count && 0 >= entries.Count)
             {
                 return true;
             }
@@ -123,37 +123,37 @@ namespace EcuExchange
             {
                 return false;
             }
-            if (0 < metaData.segments.Count)
+            if (0 < ranges.segments.Count)
             {
-                if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(414) + instructionContainer + StringTable.StringTable.Lookup(450)))
+                if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(414) + register + StringTable.StringTable.Lookup(450)))
                 {
                     return false;
                 }
-                foreach (RangeAllocator.Segment memoryRegion in metaData.segments)
+                foreach (RangeAllocator.Segment memoryRegion in ranges.segments)
                 {
-                    uint num = 0u;
-                    // A zero-length region adds no read steps. Each pass advances num by a nonzero
-                    // chunk while num is below Length, so the loop ends without passing the region
-                    // end.
-                    while (memoryRegion.Length > num)
+                    uint offset = 0u;
+                    // A zero-length region adds no read steps. Each pass advances offset by a
+                    // nonzero chunk while offset is below Length, so the loop ends without passing
+                    // the region end.
+                    while (memoryRegion.Length > offset)
                     {
-                        uint address = memoryRegion.Start + num;
+                        uint address = memoryRegion.Start + offset;
                         // Chunk length is the smaller of maxData and what remains, so only the
                         // last chunk of a region can be short. Example with maxData 4096 and a
                         // region of length 10000: chunks of 4096, 4096 and 1808 at offsets 0, 4096
                         // and 8192.
-                        uint num2 = (memoryRegion.Length - num >= maxData) ? maxData : (memoryRegion.Length - num);
-                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(476) + instructionContainer + StringTable.StringTable.Lookup(508), address, num2)))
+                        uint length = (memoryRegion.Length - offset >= maxData) ? maxData : (memoryRegion.Length - offset);
+                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(476) + register + StringTable.StringTable.Lookup(508), address, length)))
                         {
                             return false;
                         }
-                        num += num2;
+                        offset += length;
                     }
                 }
             }
-            if (0 < list.Count)
+            if (0 < entries.Count)
             {
-                foreach (PageCache.Entry entry in list)
+                foreach (PageCache.Entry entry in entries)
                 {
                     string text = StringTable.StringTable.Lookup(598);
                     int index = 0;
@@ -164,7 +164,7 @@ namespace EcuExchange
                         text += string.Format(StringTable.StringTable.Lookup(976), index, rule.Start, rule.Length, rule.Limit);
                         index++;
                     }
-                    if (!scriptEventWriter.AddScriptEvent(exchangeStorage, text + string.Format(StringTable.StringTable.Lookup(414) + instructionContainer + StringTable.StringTable.Lookup(1182), new object[0]) + entry.Target.Replace(StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)) + StringTable.StringTable.Lookup(1526)))
+                    if (!scriptEventWriter.AddScriptEvent(exchangeStorage, text + string.Format(StringTable.StringTable.Lookup(414) + register + StringTable.StringTable.Lookup(1182), new object[0]) + entry.Target.Replace(StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)) + StringTable.StringTable.Lookup(1526)))
                     {
                         return false;
                     }
@@ -190,7 +190,7 @@ namespace EcuExchange
             // here, before any size message is shown.
             long fileLength = new FileInfo((string)fwFile).Length;
             // The default flags are cleared here, unlike the read path which sets them.
-            dspApi.SetDefaultFlags(false, false);
+            allocator.SetDefaultFlags(false, false);
             // The file size must match exactly, otherwise the user is told the expected size and
             // no sequence is built.
             if (fileLength != expectedFileSize)
@@ -200,10 +200,10 @@ namespace EcuExchange
             }
             // Only the register looked up here is flagged for selection before the names are
             // collected.
-            dspApi.SetRegisterFlags(StringTable.StringTable.Lookup(64), true, true);
+            allocator.SetRegisterFlags(StringTable.StringTable.Lookup(64), true, true);
             bool twoColumns = false;
             uint[] selection = null;
-            string[] names = dspApi.CollectFieldNames(ref twoColumns, ref selection);
+            string[] names = allocator.CollectFieldNames(ref twoColumns, ref selection);
             uint[] widths = new uint[]
             {
                 100u
@@ -217,17 +217,17 @@ namespace EcuExchange
                 };
             }
             IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string text = (string)scriptUtilities.ShowCheckList(StringTable.StringTable.Lookup(1832), StringTable.StringTable.Lookup(1878), widths, names, selection, true, StringTable.StringTable.Lookup(348));
-            if (string.IsNullOrEmpty(text))
+            string result = (string)scriptUtilities.ShowCheckList(StringTable.StringTable.Lookup(1832), StringTable.StringTable.Lookup(1878), widths, names, selection, true, StringTable.StringTable.Lookup(348));
+            if (string.IsNullOrEmpty(result))
             {
                 return true;
             }
-            string[] array = text.Split(new char[]
+            string[] selectedNames = result.Split(new char[]
             {
                 '|'
             });
-            dspApi.MarkNamesUsed(array);
-            if (!WriteRegions(ref lStorages, dspApi, (string)fwFile, StringTable.StringTable.Lookup(64), 32768u, 4096u))
+            allocator.MarkNamesUsed(selectedNames);
+            if (!WriteRegions(ref lStorages, allocator, (string)fwFile, StringTable.StringTable.Lookup(64), 32768u, 4096u))
             {
                 return false;
             }
@@ -235,12 +235,12 @@ namespace EcuExchange
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool WriteRegions(ref List<IExchangeStorage> lStorages, BitAllocator dspApi, string FlashFilePath, string instructionContainer, uint maxData, uint blockSize)
+        private bool WriteRegions(ref List<IExchangeStorage> lStorages, BitAllocator allocator, string fileName, string register, uint maxData, uint blockSize)
         {
-            RangeAllocator metaData;
-            List<PageCache.Entry> list;
-            dspApi.GetRegisterFields(instructionContainer, FlashFilePath, out metaData, out list);
-            if (0 >= metaData.segments.Count && 0 >= list.Count)
+            RangeAllocator ranges;
+            List<PageCache.Entry> entries;
+            allocator.GetRegisterFields(register, fileName, out ranges, out entries);
+            if (0 >= ranges.segments.Count && 0 >= entries.Count)
             {
                 return true;
             }
@@ -252,17 +252,17 @@ namespace EcuExchange
             }
             // On write the entry rules are emitted before the segment writes, the reverse of the
             // read order, where segments come first and entries follow.
-            if (0 < list.Count)
+            if (0 < entries.Count)
             {
-                if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(414) + instructionContainer + StringTable.StringTable.Lookup(450)))
+                if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(414) + register + StringTable.StringTable.Lookup(450)))
                 {
                     return false;
                 }
-                foreach (PageCache.Entry entry in list)
+                foreach (PageCache.Entry entry in entries)
                 {
                     foreach (PageCache.Rule rule in entry.rules.Values)
                     {
-                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(414) + instructionContainer + StringTable.StringTable.Lookup(1960), entry.Key.Replace(StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)), rule.Limit, rule.Length, rule.Start)))
+                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(414) + register + StringTable.StringTable.Lookup(1960), entry.Key.Replace(StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)), rule.Limit, rule.Length, rule.Start)))
                         {
                             return false;
                         }
@@ -272,27 +272,27 @@ namespace EcuExchange
             // Preparation steps are added only when there are memory segments to write and always
             // come before the first chunked write. Key-rule steps above go in even when no
             // segments exist.
-            if (0 < metaData.segments.Count)
+            if (0 < ranges.segments.Count)
             {
                 if (!AddPreparationSteps(exchangeStorage))
                 {
                     return false;
                 }
-                foreach (RangeAllocator.Segment memoryRegion in metaData.segments)
+                foreach (RangeAllocator.Segment memoryRegion in ranges.segments)
                 {
-                    uint num = 0u;
-                    while (memoryRegion.Length > num)
+                    uint offset = 0u;
+                    while (memoryRegion.Length > offset)
                     {
-                        uint address = memoryRegion.Start + num;
+                        uint address = memoryRegion.Start + offset;
                         // Write chunks are sized by blockSize, not maxData, so the maxData
                         // argument takes no part in chunking here. Example with blockSize 4096 and
                         // a region of length 5000: steps of 4096 and 904.
-                        uint num2 = (memoryRegion.Length - num >= blockSize) ? blockSize : (memoryRegion.Length - num);
-                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(2334) + instructionContainer + StringTable.StringTable.Lookup(508), address, num2)))
+                        uint length = (memoryRegion.Length - offset >= blockSize) ? blockSize : (memoryRegion.Length - offset);
+                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(2334) + register + StringTable.StringTable.Lookup(508), address, length)))
                         {
                             return false;
                         }
-                        num += num2;
+                        offset += length;
                     }
                 }
             }
@@ -327,7 +327,7 @@ namespace EcuExchange
 
         private ScriptEventWriter scriptEventWriter = new ScriptEventWriter();
 
-        private BitAllocator dspApi;
+        private BitAllocator allocator;
 
         // The 0xD0000-byte M7.9.x image: 0x0000-0x7FFF, then 0x18000-0xCFFFF at its own offset.
         private uint firstRangeStart = 0x0u;
