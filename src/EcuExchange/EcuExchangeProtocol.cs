@@ -51,10 +51,11 @@ namespace EcuExchange
             allocator = new BitAllocator();
             allocator.AddPeripheral(StringTable.StringTable.Lookup(64));
             allocator.SetRegisterInfo(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(78), true, true, StringTable.StringTable.Lookup(92));
-            // The second reservation below is placed at offset 98304, so the two areas are set at
-            // fixed offsets rather than by where the first one ends.
+            // The second reservation below is placed at file offset secondRangeStart (0x18000), its
+            // own address, so the two areas are set at fixed offsets rather than by where the first
+            // one ends.
             allocator.ReserveBitsAligned(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(23450), firstRangeStart, firstRangeLength, 0u);
-            allocator.ReserveBitsAligned(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(23464), secondRangeStart, secondRangeLength, 98304u);
+            allocator.ReserveBitsAligned(StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(64), StringTable.StringTable.Lookup(23464), secondRangeStart, secondRangeLength, secondRangeStart);
             return true;
         }
 
