@@ -83,12 +83,12 @@ namespace EcuSequenceProtocol
         /// in 4096-byte blocks. Returns false for a null queue or if any event fails.
         /// </summary>
         public override bool GenerateReadSequence(ref List<IExchangeStorage> queue, object fileName) {
-            bool bPhysical;
-            uint[] segments;
-            uint[] requests;
-            string[] responses;
-            IScriptUtilities su;
-            String params2;
+            bool twoColumns;
+            uint[] selection;
+            uint[] widths;
+            string[] names;
+            IScriptUtilities scriptUtilities;
+            String result;
 
             if (queue == null)
                 return false;
@@ -100,25 +100,25 @@ namespace EcuSequenceProtocol
             allocator.SetDefaultFlags(true, true);
             allocator.SetRegisterFlags(Strings.Lookup(7750), true, false);
 
-            bPhysical = false;
-            segments = null;
-            responses = allocator.CollectFieldNames(ref bPhysical, ref segments);
-            // With bPhysical set, two values (70, 30) are passed to the checklist instead of one
+            twoColumns = false;
+            selection = null;
+            names = allocator.CollectFieldNames(ref twoColumns, ref selection);
+            // With twoColumns set, two values (70, 30) are passed to the checklist instead of one
             // (100). Both sets sum to 100.
-            if (bPhysical) {
-                requests = new uint[2];
-                requests[0] = 70;
-                requests[1] = 30;
+            if (twoColumns) {
+                widths = new uint[2];
+                widths[0] = 70;
+                widths[1] = 30;
             } else {
-                requests = new uint[1];
-                requests[0] = 100;
+                widths = new uint[1];
+                widths[0] = 100;
             }
 
-            su = new CoScriptUtilitiesClass();
-            params2 = (string)su.ShowCheckList(Strings.Lookup(222), Strings.Lookup(268), requests, responses, segments, true, Strings.Lookup(348));
+            scriptUtilities = new CoScriptUtilitiesClass();
+            result = (string)scriptUtilities.ShowCheckList(Strings.Lookup(222), Strings.Lookup(268), widths, names, selection, true, Strings.Lookup(348));
             // The checklist result is a '|'-separated list of chosen names. Only those names are
             // marked used, and only those feed GetRegisterFields.
-            allocator.MarkNamesUsed(params2.Split(new char[] { '|' }));
+            allocator.MarkNamesUsed(result.Split(new char[] { '|' }));
             return AppendReadStorage(ref queue, allocator, (string)fileName, Strings.Lookup(64), 4096);
         }
 
@@ -253,22 +253,22 @@ namespace EcuSequenceProtocol
                 return false;
             }
 
-            bool bPhysical = false;
-            uint[] segments = null;
-            string[] responses = allocator.CollectFieldNames(ref bPhysical, ref segments);
-            uint[] requests;
-            if (bPhysical) {
-                requests = new uint[2];
-                requests[0] = 70;
-                requests[1] = 30;
+            bool twoColumns = false;
+            uint[] selection = null;
+            string[] names = allocator.CollectFieldNames(ref twoColumns, ref selection);
+            uint[] widths;
+            if (twoColumns) {
+                widths = new uint[2];
+                widths[0] = 70;
+                widths[1] = 30;
             } else {
-                requests = new uint[1];
-                requests[0] = 100;
+                widths = new uint[1];
+                widths[0] = 100;
             }
 
-            IScriptUtilities su = new CoScriptUtilitiesClass();
-            string selection = (string)su.ShowCheckList(Strings.Lookup(1832), Strings.Lookup(1878), requests, responses, segments, true, Strings.Lookup(348));
-            allocator.MarkNamesUsed(selection.Split(new char[] { '|' }));
+            IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
+            string result = (string)scriptUtilities.ShowCheckList(Strings.Lookup(1832), Strings.Lookup(1878), widths, names, selection, true, Strings.Lookup(348));
+            allocator.MarkNamesUsed(result.Split(new char[] { '|' }));
             return AppendWriteStorage(ref queue, allocator, (string)fileName, Strings.Lookup(64), 32768, 4096);
         }
 
