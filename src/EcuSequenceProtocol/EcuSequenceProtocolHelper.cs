@@ -20,13 +20,13 @@ namespace EcuSequenceProtocol
         // Chosen map from 0xC00000: boot 0x8000 bytes (repair only), program to 0xC6FFFF,
         // calibration 0x10000 bytes after it, and the page 7750 (0x1000 bytes at 0xC80000).
         private uint fullImageSize = 0x80000;
-        private uint calibrationStart = 0xC00000;
-        private uint segmentStart = 0xC08000;
-        private uint segmentLength = 0x68000;
+        private uint baseAddress = 0xC00000;
+        private uint programStart = 0xC08000;
+        private uint programLength = 0x68000;
         private uint blockStart = 0xC80000;
         private uint blockLength = 0x1000;
         private uint calibrationTailSize = 0x10000;
-        private uint calibrationEnd = 0xC70000;
+        private uint calibrationStart = 0xC70000;
         private uint calibrationSize = 0x10000;
 
         public override ECUFunctions[] ecuFunctions { get { return new ECUFunctions[] { ECUFunctions.Read, ECUFunctions.Write }; } }
@@ -43,10 +43,10 @@ namespace EcuSequenceProtocol
             BitAllocator allocator = new BitAllocator();
             allocator.AddPeripheral(Strings.Lookup(64));
             allocator.SetRegisterInfo(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(78), true, true, Strings.Lookup(92));
-            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(8522), calibrationStart, segmentStart - calibrationStart, 0);
-            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(194), segmentStart, segmentLength, segmentStart - calibrationStart);
+            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(8522), baseAddress, programStart - baseAddress, 0);
+            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(194), programStart, programLength, programStart - baseAddress);
             allocator.SetRegisterInfo(Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(144), true, true, Strings.Lookup(170));
-            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(104), calibrationEnd, calibrationSize, 0);
+            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(104), calibrationStart, calibrationSize, 0);
             allocator.SetRegisterInfo(Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(144), true, true, Strings.Lookup(170));
             allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(8522), blockStart, blockLength, 0);
             bitAllocator = allocator;
@@ -83,12 +83,12 @@ namespace EcuSequenceProtocol
         /// in 4096-byte blocks. Returns false for a null queue or if any event fails.
         /// </summary>
         public override bool GenerateReadSequence(ref List<IExchangeStorage> queue, object fileName) {
-            bool bPhysical;
-            uint[] segments;
-            uint[] requests;
-            string[] responses;
-            IScriptUtilities su;
-            String params2;
+            bool twoColumns;
+            uint[] selection;
+            uint[] widths;
+            string[] names;
+            IScriptUtilities scriptUtilities;
+            String result;
 
             if (queue == null)
                 return false;
@@ -100,25 +100,25 @@ namespace EcuSequenceProtocol
             allocator.SetDefaultFlags(true, true);
             allocator.SetRegisterFlags(Strings.Lookup(7750), true, false);
 
-            bPhysical = false;
-            segments = null;
-            responses = allocator.CollectFieldNames(ref bPhysical, ref segments);
-            // With bPhysical set, two values (70, 30) are passed to the checklist instead of one
+            twoColumns = false;
+            selection = null;
+            names = allocator.CollectFieldNames(ref twoColumns, ref selection);
+            // With twoColumns set, two values (70, 30) are passed to the checklist instead of one
             // (100). Both sets sum to 100.
-            if (bPhysical) {
-                requests = new uint[2];
-                requests[0] = 70;
-                requests[1] = 30;
+            if (twoColumns) {
+                widths = new uint[2];
+                widths[0] = 70;
+                widths[1] = 30;
             } else {
-                requests = new uint[1];
-                requests[0] = 100;
+                widths = new uint[1];
+                widths[0] = 100;
             }
 
-            su = new CoScriptUtilitiesClass();
-            params2 = (string)su.ShowCheckList(Strings.Lookup(222), Strings.Lookup(268), requests, responses, segments, true, Strings.Lookup(348));
+            scriptUtilities = new CoScriptUtilitiesClass();
+            result = (string)scriptUtilities.ShowCheckList(Strings.Lookup(222), Strings.Lookup(268), widths, names, selection, true, Strings.Lookup(348));
             // The checklist result is a '|'-separated list of chosen names. Only those names are
             // marked used, and only those feed GetRegisterFields.
-            allocator.MarkNamesUsed(params2.Split(new char[] { '|' }));
+            allocator.MarkNamesUsed(result.Split(new char[] { '|' }));
             return AppendReadStorage(ref queue, allocator, (string)fileName, Strings.Lookup(64), 4096);
         }
 
@@ -238,9 +238,9 @@ namespace EcuSequenceProtocol
             if (fileLength == fullImageSize) {
                 allocator.SetRegisterFlags(Strings.Lookup(64), true, true);
                 allocator.SetRegisterFlags(Strings.Lookup(116), true, false);
-                // For a full image the field gets the calibration span (end minus start). For a
-                // calibration-only file it gets 0.
-                allocator.SetFieldValue(Strings.Lookup(116), Strings.Lookup(104), calibrationEnd - calibrationStart);
+                // For a full image the field gets the calibration's offset in the image (its start
+                // minus the base address). For a calibration-only file it gets 0.
+                allocator.SetFieldValue(Strings.Lookup(116), Strings.Lookup(104), calibrationStart - baseAddress);
             } else if (fileLength == registerSize) {
                 allocator.SetRegisterFlags(Strings.Lookup(64), true, true);
             } else if (fileLength == calibrationSize) {
@@ -253,22 +253,22 @@ namespace EcuSequenceProtocol
                 return false;
             }
 
-            bool bPhysical = false;
-            uint[] segments = null;
-            string[] responses = allocator.CollectFieldNames(ref bPhysical, ref segments);
-            uint[] requests;
-            if (bPhysical) {
-                requests = new uint[2];
-                requests[0] = 70;
-                requests[1] = 30;
+            bool twoColumns = false;
+            uint[] selection = null;
+            string[] names = allocator.CollectFieldNames(ref twoColumns, ref selection);
+            uint[] widths;
+            if (twoColumns) {
+                widths = new uint[2];
+                widths[0] = 70;
+                widths[1] = 30;
             } else {
-                requests = new uint[1];
-                requests[0] = 100;
+                widths = new uint[1];
+                widths[0] = 100;
             }
 
-            IScriptUtilities su = new CoScriptUtilitiesClass();
-            string selection = (string)su.ShowCheckList(Strings.Lookup(1832), Strings.Lookup(1878), requests, responses, segments, true, Strings.Lookup(348));
-            allocator.MarkNamesUsed(selection.Split(new char[] { '|' }));
+            IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
+            string result = (string)scriptUtilities.ShowCheckList(Strings.Lookup(1832), Strings.Lookup(1878), widths, names, selection, true, Strings.Lookup(348));
+            allocator.MarkNamesUsed(result.Split(new char[] { '|' }));
             return AppendWriteStorage(ref queue, allocator, (string)fileName, Strings.Lookup(64), 32768, 4096);
         }
 
