@@ -20,13 +20,13 @@ namespace EcuSequenceProtocol
         // Chosen map from 0xC00000: boot 0x8000 bytes (repair only), program to 0xC6FFFF,
         // calibration 0x10000 bytes after it, and the page 7750 (0x1000 bytes at 0xC80000).
         private uint fullImageSize = 0x80000;
-        private uint baseAddress = 0xC00000;
-        private uint programStart = 0xC08000;
-        private uint programLength = 0x68000;
+        private uint calibrationStart = 0xC00000;
+        private uint segmentStart = 0xC08000;
+        private uint segmentLength = 0x68000;
         private uint blockStart = 0xC80000;
         private uint blockLength = 0x1000;
         private uint calibrationTailSize = 0x10000;
-        private uint calibrationStart = 0xC70000;
+        private uint calibrationEnd = 0xC70000;
         private uint calibrationSize = 0x10000;
 
         public override ECUFunctions[] ecuFunctions { get { return new ECUFunctions[] { ECUFunctions.Read, ECUFunctions.Write }; } }
@@ -43,10 +43,10 @@ namespace EcuSequenceProtocol
             BitAllocator allocator = new BitAllocator();
             allocator.AddPeripheral(Strings.Lookup(64));
             allocator.SetRegisterInfo(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(78), true, true, Strings.Lookup(92));
-            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(8522), baseAddress, programStart - baseAddress, 0);
-            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(194), programStart, programLength, programStart - baseAddress);
+            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(8522), calibrationStart, segmentStart - calibrationStart, 0);
+            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(64), Strings.Lookup(194), segmentStart, segmentLength, segmentStart - calibrationStart);
             allocator.SetRegisterInfo(Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(144), true, true, Strings.Lookup(170));
-            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(104), calibrationStart, calibrationSize, 0);
+            allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(116), Strings.Lookup(104), calibrationEnd, calibrationSize, 0);
             allocator.SetRegisterInfo(Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(144), true, true, Strings.Lookup(170));
             allocator.ReserveBitsAligned(Strings.Lookup(64), Strings.Lookup(7750), Strings.Lookup(8522), blockStart, blockLength, 0);
             bitAllocator = allocator;
@@ -238,9 +238,9 @@ namespace EcuSequenceProtocol
             if (fileLength == fullImageSize) {
                 allocator.SetRegisterFlags(Strings.Lookup(64), true, true);
                 allocator.SetRegisterFlags(Strings.Lookup(116), true, false);
-                // For a full image the field gets the calibration's offset in the image (its start
-                // minus the base address). For a calibration-only file it gets 0.
-                allocator.SetFieldValue(Strings.Lookup(116), Strings.Lookup(104), calibrationStart - baseAddress);
+                // For a full image the field gets the calibration span (end minus start). For a
+                // calibration-only file it gets 0.
+                allocator.SetFieldValue(Strings.Lookup(116), Strings.Lookup(104), calibrationEnd - calibrationStart);
             } else if (fileLength == registerSize) {
                 allocator.SetRegisterFlags(Strings.Lookup(64), true, true);
             } else if (fileLength == calibrationSize) {
