@@ -105,11 +105,11 @@ namespace EcuExchange
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool ReadRegions(ref List<IExchangeStorage> lStorages, BitAllocator allocator, string fileName, string register, uint maxData)
+        private bool ReadRegions(ref List<IExchangeStorage> lStorages, BitAllocator allocator, string fileName, string peripheral, uint maxData)
         {
             RangeAllocator ranges;
             List<PageCache.Entry> entries;
-            allocator.GetRegisterFields(register, fileName, out ranges, out entries);
+            allocator.GetRegisterFields(peripheral, fileName, out ranges, out entries);
             // Nothing selected produces no storage at all and still counts as success. This lets
             // an empty selection pass without an empty sequence being added.
             if (0 >= ranges.segments.Count && 0 >= entries.Count)
@@ -126,7 +126,7 @@ namespace EcuExchange
             }
             if (0 < ranges.segments.Count)
             {
-                if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(414) + register + StringTable.StringTable.Lookup(450)))
+                if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(414) + peripheral + StringTable.StringTable.Lookup(450)))
                 {
                     return false;
                 }
@@ -144,7 +144,7 @@ namespace EcuExchange
                         // region of length 10000: chunks of 4096, 4096 and 1808 at offsets 0, 4096
                         // and 8192.
                         uint length = (memoryRegion.Length - offset >= maxData) ? maxData : (memoryRegion.Length - offset);
-                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(476) + register + StringTable.StringTable.Lookup(508), address, length)))
+                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(476) + peripheral + StringTable.StringTable.Lookup(508), address, length)))
                         {
                             return false;
                         }
@@ -165,7 +165,7 @@ namespace EcuExchange
                         text += string.Format(StringTable.StringTable.Lookup(976), index, rule.Start, rule.Length, rule.Limit);
                         index++;
                     }
-                    if (!scriptEventWriter.AddScriptEvent(exchangeStorage, text + string.Format(StringTable.StringTable.Lookup(414) + register + StringTable.StringTable.Lookup(1182), new object[0]) + entry.Target.Replace(StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)) + StringTable.StringTable.Lookup(1526)))
+                    if (!scriptEventWriter.AddScriptEvent(exchangeStorage, text + string.Format(StringTable.StringTable.Lookup(414) + peripheral + StringTable.StringTable.Lookup(1182), new object[0]) + entry.Target.Replace(StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)) + StringTable.StringTable.Lookup(1526)))
                     {
                         return false;
                     }
@@ -236,11 +236,11 @@ namespace EcuExchange
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool WriteRegions(ref List<IExchangeStorage> lStorages, BitAllocator allocator, string fileName, string register, uint maxData, uint blockSize)
+        private bool WriteRegions(ref List<IExchangeStorage> lStorages, BitAllocator allocator, string fileName, string peripheral, uint maxData, uint blockSize)
         {
             RangeAllocator ranges;
             List<PageCache.Entry> entries;
-            allocator.GetRegisterFields(register, fileName, out ranges, out entries);
+            allocator.GetRegisterFields(peripheral, fileName, out ranges, out entries);
             if (0 >= ranges.segments.Count && 0 >= entries.Count)
             {
                 return true;
@@ -255,7 +255,7 @@ namespace EcuExchange
             // read order, where segments come first and entries follow.
             if (0 < entries.Count)
             {
-                if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(414) + register + StringTable.StringTable.Lookup(450)))
+                if (!scriptEventWriter.AddScriptEvent(exchangeStorage, StringTable.StringTable.Lookup(414) + peripheral + StringTable.StringTable.Lookup(450)))
                 {
                     return false;
                 }
@@ -263,7 +263,7 @@ namespace EcuExchange
                 {
                     foreach (PageCache.Rule rule in entry.rules.Values)
                     {
-                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(414) + register + StringTable.StringTable.Lookup(1960), entry.Key.Replace(StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)), rule.Limit, rule.Length, rule.Start)))
+                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(414) + peripheral + StringTable.StringTable.Lookup(1960), entry.Key.Replace(StringTable.StringTable.Lookup(1512), StringTable.StringTable.Lookup(1518)), rule.Limit, rule.Length, rule.Start)))
                         {
                             return false;
                         }
@@ -289,7 +289,7 @@ namespace EcuExchange
                         // argument takes no part in chunking here. Example with blockSize 4096 and
                         // a region of length 5000: steps of 4096 and 904.
                         uint length = (memoryRegion.Length - offset >= blockSize) ? blockSize : (memoryRegion.Length - offset);
-                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(2334) + register + StringTable.StringTable.Lookup(508), address, length)))
+                        if (!scriptEventWriter.AddScriptEvent(exchangeStorage, string.Format(StringTable.StringTable.Lookup(2334) + peripheral + StringTable.StringTable.Lookup(508), address, length)))
                         {
                             return false;
                         }

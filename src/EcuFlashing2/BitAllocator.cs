@@ -15,67 +15,67 @@ namespace EcuFlashing2
         /// <summary>
         /// Duplicate IDs throw, so a peripheral is registered exactly once.
         /// </summary>
-        public void AddPeripheral(string peripheral)
+        public void AddPeripheral(string ID)
         {
-            if (peripherals.Keys.Contains(peripheral))
+            if (peripherals.Keys.Contains(ID))
                 throw new Exception();
-            peripherals[peripheral] = new EntryLib.PageCache();
+            peripherals[ID] = new EntryLib.PageCache();
         }
 
-        public bool HasPeripheral(string peripheral)
+        public bool HasPeripheral(string ECUID)
         {
-            return peripherals.ContainsKey(peripheral);
+            return peripherals.ContainsKey(ECUID);
         }
 
-        public void SetRegisterInfo(string peripheral, string page, string source, bool listed, bool included, string dataByteText)
+        public void SetRegisterInfo(string ECUID, string ProgrammingBlockName, string ProgrammingBlockSGBDText, bool listed, bool included, string dataByteText)
         {
-            if (!peripherals.Keys.Contains(peripheral))
+            if (!peripherals.Keys.Contains(ECUID))
                 throw new Exception();
-            peripherals[peripheral].AddPage(page, source, listed, included, dataByteText);
+            peripherals[ECUID].AddPage(ProgrammingBlockName, ProgrammingBlockSGBDText, listed, included, dataByteText);
         }
 
         /// <summary>
         /// The Reserve methods differ only in the last two AddRule flags; a false return from
         /// AddRule throws.
         /// </summary>
-        public void ReserveBits(string peripheral, string page, string rule, uint address, uint length, uint offset, bool aligned)
+        public void ReserveBits(string ECUID, string ProgrammingBlockName, string ProgrammingBlockSGBDText, uint Address, uint Length, uint offset, bool aligned)
         {
-            if (!peripherals.Keys.Contains(peripheral))
+            if (!peripherals.Keys.Contains(ECUID))
                 throw new Exception();
-            if (!peripherals[peripheral].AddRule(page, rule, address, length, offset, aligned, false))
+            if (!peripherals[ECUID].AddRule(ProgrammingBlockName, ProgrammingBlockSGBDText, Address, Length, offset, aligned, false))
                 throw new Exception();
         }
 
-        public void ReserveBitsAligned(string peripheral, string page, string rule, uint address, uint length, uint offset)
+        public void ReserveBitsAligned(string ECUID, string ProgrammingBlockName, string ProgrammingBlockSGBDText, uint Address, uint Length, uint offset)
         {
-            if (!peripherals.Keys.Contains(peripheral))
+            if (!peripherals.Keys.Contains(ECUID))
                 throw new Exception();
-            if (!peripherals[peripheral].AddRule(page, rule, address, length, offset, true, false))
+            if (!peripherals[ECUID].AddRule(ProgrammingBlockName, ProgrammingBlockSGBDText, Address, Length, offset, true, false))
                 throw new Exception();
         }
 
-        public void ReserveBitsChecked(string peripheral, string page, string rule, uint address, uint length, uint offset, bool aligned)
+        public void ReserveBitsChecked(string ECUID, string ProgrammingBlockName, string ProgrammingBlockSGBDText, uint Address, uint Length, uint offset, bool aligned)
         {
-            if (!peripherals.Keys.Contains(peripheral))
+            if (!peripherals.Keys.Contains(ECUID))
                 throw new Exception();
-            if (!peripherals[peripheral].AddRule(page, rule, address, length, offset, aligned, true))
+            if (!peripherals[ECUID].AddRule(ProgrammingBlockName, ProgrammingBlockSGBDText, Address, Length, offset, aligned, true))
                 throw new Exception();
         }
 
-        public void ReserveBitsStrict(string peripheral, string page, string rule, uint address, uint length, uint offset)
+        public void ReserveBitsStrict(string ECUID, string ProgrammingBlockName, string ProgrammingBlockSGBDText, uint Address, uint Length, uint offset)
         {
-            if (!peripherals.Keys.Contains(peripheral))
+            if (!peripherals.Keys.Contains(ECUID))
                 throw new Exception();
-            if (!peripherals[peripheral].AddRule(page, rule, address, length, offset, true, true))
+            if (!peripherals[ECUID].AddRule(ProgrammingBlockName, ProgrammingBlockSGBDText, Address, Length, offset, true, true))
                 throw new Exception();
         }
 
         /// <summary>
-        /// Scans every peripheral's pages for the key page, not only one peripheral, and spans all
+        /// Scans every peripheral's pages for the key ECUID, not only one peripheral, and spans all
         /// matching rules. Example: rules at 0x1000 len 0x100 and 0x2000 len 0x10 give start
         /// 0x1000, length 0x1010.
         /// </summary>
-        public void GetBitRange(string page, out uint FlashStartAddress, out uint FlashLength)
+        public void GetBitRange(string ECUID, out uint FlashStartAddress, out uint FlashLength)
         {
             uint MinAddress;
             uint MaxAddress;
@@ -83,25 +83,25 @@ namespace EcuFlashing2
             FlashLength = 0;
             MinAddress = UInt32.MaxValue;
             MaxAddress = 0;
-            foreach (var cache in peripherals.Values)
+            foreach (var ECU in peripherals.Values)
             {
-                if (cache.Pages().ContainsKey(page))
+                if (ECU.Pages().ContainsKey(ECUID))
                 {
-                    var entry = cache.Pages()[page];
-                    foreach (var rule in entry.rules.Values)
+                    var PB = ECU.Pages()[ECUID];
+                    foreach (var BLen in PB.rules.Values)
                     {
                         // Zero-length rules are skipped, so they neither widen the range nor cause
                         // underflow in Start + Length - 1.
-                        if (rule.Length <= 0) continue;
-                        if (rule.Start < MinAddress)
+                        if (BLen.Length <= 0) continue;
+                        if (BLen.Start < MinAddress)
                         {
-                            MinAddress = rule.Start;
+                            MinAddress = BLen.Start;
                         }
                         // Start + Length - 1 is the last byte covered; uint arithmetic wraps if a
                         // rule ends past UInt32.MaxValue.
-                        if (rule.Start + rule.Length - 1 > MaxAddress)
+                        if (BLen.Start + BLen.Length - 1 > MaxAddress)
                         {
-                            MaxAddress = rule.Start + rule.Length - 1;
+                            MaxAddress = BLen.Start + BLen.Length - 1;
                         }
                     }
                 }
@@ -122,12 +122,12 @@ namespace EcuFlashing2
         /// <summary>
         /// Throws in the same cases as GetBitRange, since the start address is discarded.
         /// </summary>
-        public uint GetBitWidth(string page)
+        public uint GetBitWidth(string ECUID)
         {
-            uint length = 0;
-            uint start = 0;
-            GetBitRange(page, out start, out length);
-            return length;
+            uint Laenge = 0;
+            uint Startaddr = 0;
+            GetBitRange(ECUID, out Startaddr, out Laenge);
+            return Laenge;
         }
 
         /// <summary>
@@ -137,11 +137,11 @@ namespace EcuFlashing2
         public string[] CollectFieldNames(ref bool withSources, ref uint[] includedIndexes)
         {
             var hasSource = false;
-            foreach (var cache in peripherals.Values)
+            foreach (var ECU in peripherals.Values)
             {
-                foreach (var page in cache.Pages().Values.ToArray())
+                foreach (var PB2 in ECU.Pages().Values.ToArray())
                 {
-                    if (!string.IsNullOrEmpty(page.Source))
+                    if (!string.IsNullOrEmpty(PB2.Source))
                     {
                         hasSource = true;
                         break;
@@ -149,35 +149,35 @@ namespace EcuFlashing2
                 }
                 if (hasSource) break;
             }
-            var names = new List<string>();
-            var indexes = new List<uint>();
+            var FBlockNames = new List<string>();
+            var FBlockOffsets = new List<uint>();
             uint index;
             index = 0;
-            foreach (var cache in peripherals.Values)
+            foreach (var ECU in peripherals.Values)
             {
-                foreach (var page in cache.Pages().Values.ToArray())
+                foreach (var PB2 in ECU.Pages().Values.ToArray())
                 {
                     // Only pages with Listed set are listed; each adds two names, the page name
                     // then its Source or an empty string.
-                    if (!page.Listed) continue;
-                    names.Add(page.Name);
-                    if (string.IsNullOrEmpty(page.Source))
-                        names.Add("");
+                    if (!PB2.Listed) continue;
+                    FBlockNames.Add(PB2.Name);
+                    if (string.IsNullOrEmpty(PB2.Source))
+                        FBlockNames.Add("");
                     else
-                        names.Add(page.Source);
-                    // index counts every listed page, so the indexes are among Listed pages,
+                        FBlockNames.Add(PB2.Source);
+                    // index counts every listed page, so offsets are indexes among Listed pages,
                     // recorded only for Included ones. Example: Listed pages A, B, C with only B
-                    // and C Included give indexes 1 and 2.
-                    if (page.Included)
+                    // and C Included give offsets 1 and 2.
+                    if (PB2.Included)
                     {
-                        indexes.Add(index);
+                        FBlockOffsets.Add(index);
                     }
                     index++;
                 }
             }
             withSources = hasSource;
-            includedIndexes = indexes.ToArray();
-            return names.ToArray();
+            includedIndexes = FBlockOffsets.ToArray();
+            return FBlockNames.ToArray();
         }
 
         public void SetDefaultFlags(bool listed, bool included)
@@ -185,21 +185,21 @@ namespace EcuFlashing2
             // Included is only allowed together with Listed; the same rule is enforced in
             // SetRegisterFlags and MarkNamesUsed.
             if (!listed && included) throw new Exception();
-            foreach (var cache in peripherals.Values)
+            foreach (var ECU2 in peripherals.Values)
             {
                 uint cnt;
                 cnt = 0;
-                for (; cnt < cache.Pages().Count; cnt++)
+                for (; cnt < ECU2.Pages().Count; cnt++)
                 {
-                    string name;
+                    string pbname;
                     // The entry is read, changed and written back by key, since changes to a
                     // copied entry would not otherwise reach the dictionary.
-                    name = cache.Pages().ToArray()[cnt].Key;
-                    EntryLib.PageCache.Entry entry;
-                    entry = cache.Pages()[name];
-                    entry.Listed = listed;
-                    entry.Included = included;
-                    cache.Pages()[name] = entry;
+                    pbname = ECU2.Pages().ToArray()[cnt].Key;
+                    EntryLib.PageCache.Entry PB;
+                    PB = ECU2.Pages()[pbname];
+                    PB.Listed = listed;
+                    PB.Included = included;
+                    ECU2.Pages()[pbname] = PB;
                 }
             }
         }
@@ -208,18 +208,18 @@ namespace EcuFlashing2
         /// Updates the page with this key in every peripheral that has one; throws only if none has
         /// it.
         /// </summary>
-        public void SetRegisterFlags(string page, bool listed, bool included)
+        public void SetRegisterFlags(string ID, bool listed, bool included)
         {
             var ok = false;
             if (!listed && included) throw new Exception();
-            foreach (var cache in peripherals.Values)
+            foreach (var ECU in peripherals.Values)
             {
-                if (cache.Pages().ContainsKey(page))
+                if (ECU.Pages().ContainsKey(ID))
                 {
-                    var entry = cache.Pages()[page];
-                    entry.Listed = listed;
-                    entry.Included = included;
-                    cache.Pages()[page] = entry;
+                    var PB = ECU.Pages()[ID];
+                    PB.Listed = listed;
+                    PB.Included = included;
+                    ECU.Pages()[ID] = PB;
                     ok = true;
                 }
             }
@@ -231,19 +231,19 @@ namespace EcuFlashing2
         /// Throws unless at least one peripheral has both the page and the named rule; all matches
         /// are updated.
         /// </summary>
-        public void SetFieldValue(string page, string rule, uint limit)
+        public void SetFieldValue(string ECUOptionID, string ProgrammingBlockName, uint newValue)
         {
             var ok = false;
-            foreach (var cache in peripherals.Values)
+            foreach (var ECU in peripherals.Values)
             {
-                if (cache.Pages().ContainsKey(page))
+                if (ECU.Pages().ContainsKey(ECUOptionID))
                 {
-                    var entry = cache.Pages()[page];
-                    if (entry.rules.ContainsKey(rule))
+                    var PB = ECU.Pages()[ECUOptionID];
+                    if (PB.rules.ContainsKey(ProgrammingBlockName))
                     {
-                        var value = entry.rules[rule];
-                        value.Limit = limit;
-                        entry.rules[rule] = value;
+                        var BP = PB.rules[ProgrammingBlockName];
+                        BP.Limit = newValue;
+                        PB.rules[ProgrammingBlockName] = BP;
                         ok = true;
                     }
                 }
@@ -252,19 +252,19 @@ namespace EcuFlashing2
 
         }
 
-        public void SetFieldFlag(string page, string rule, bool enabled)
+        public void SetFieldFlag(string ECUOptionID, string ProgrammingBlockName, bool enabled)
         {
             var ok = false;
-            foreach (var cache in peripherals.Values)
+            foreach (var ECU in peripherals.Values)
             {
-                if (cache.Pages().ContainsKey(page))
+                if (ECU.Pages().ContainsKey(ECUOptionID))
                 {
-                    var entry = cache.Pages()[page];
-                    if (entry.rules.ContainsKey(rule))
+                    var PB = ECU.Pages()[ECUOptionID];
+                    if (PB.rules.ContainsKey(ProgrammingBlockName))
                     {
-                        var value = entry.rules[rule];
-                        value.Enabled = enabled;
-                        entry.rules[rule] = value;
+                        var BP = PB.rules[ProgrammingBlockName];
+                        BP.Enabled = enabled;
+                        PB.rules[ProgrammingBlockName] = BP;
                         ok = true;
                     }
                 }
@@ -273,41 +273,42 @@ namespace EcuFlashing2
         }
 
         /// <summary>
-        /// Sets Included on every page by whether its key is in names, clearing it for the rest;
-        /// throws if a named page is not Listed, possibly after earlier pages were already changed.
+        /// Sets Included on every page by whether its key is in CodeBlocks, clearing it for the
+        /// rest; throws if a named page is not Listed, possibly after earlier pages were already
+        /// changed.
         /// </summary>
-        public void MarkNamesUsed(string[] names)
+        public void MarkNamesUsed(string[] CodeBlocks)
         {
-            foreach (var cache in peripherals.Values)
+            foreach (var ECU in peripherals.Values)
             {
-                for (int cnt = 0; cnt < cache.Pages().Count; cnt++)
+                for (int cnt = 0; cnt < ECU.Pages().Count; cnt++)
                 {
                     string key;
                     // Keys are copied to an array each pass because the dictionary is written to
                     // inside the loop.
-                    key = cache.Pages().Keys.ToArray()[cnt];
-                    EntryLib.PageCache.Entry entry;
-                    entry = cache.Pages()[key];
-                    var chosen = names.Contains(key);
-                    if (chosen && !entry.Listed) throw new Exception();
-                    entry.Included = chosen;
-                    cache.Pages()[key] = entry;
+                    key = ECU.Pages().Keys.ToArray()[cnt];
+                    EntryLib.PageCache.Entry PB;
+                    PB = ECU.Pages()[key];
+                    var chosen = CodeBlocks.Contains(key);
+                    if (chosen && !PB.Listed) throw new Exception();
+                    PB.Included = chosen;
+                    ECU.Pages()[key] = PB;
                 }
             }
         }
 
         /// <summary>
-        /// An unknown peripheral yields an empty allocator and empty list rather than an exception.
+        /// Unknown ID yields an empty allocator and empty list rather than an exception.
         /// </summary>
-        public void GetRegisterFields(string peripheral, string path, out RangeAllocation.RangeAllocator ranges, out List<EntryLib.PageCache.Entry> entries)
+        public void GetRegisterFields(string ID, string path, out RangeAllocation.RangeAllocator ranges, out List<EntryLib.PageCache.Entry> blocks)
         {
-            if (peripherals.Keys.Contains(peripheral))
+            if (peripherals.Keys.Contains(ID))
             {
-                peripherals[peripheral].CollectPages(path, out ranges, out entries);
+                peripherals[ID].CollectPages(path, out ranges, out blocks);
                 return;
             }
             ranges = new RangeAllocation.RangeAllocator();
-            entries = new List<EntryLib.PageCache.Entry>();
+            blocks = new List<EntryLib.PageCache.Entry>();
         }
 
         private Dictionary<string, EntryLib.PageCache> peripherals;

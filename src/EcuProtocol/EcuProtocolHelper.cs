@@ -108,8 +108,8 @@ namespace EcuProtocol
                 weights[0] = 70u;
                 weights[1] = 30u;
             }
-            CoScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string result = (string)ShowCheckList(scriptUtilities, Strings.Lookup(222), Strings.Lookup(268), weights, names, values, true, Strings.Lookup(348));
+            CoScriptUtilities script_utils = new CoScriptUtilitiesClass();
+            string result = (string)ShowCheckList(script_utils, Strings.Lookup(222), Strings.Lookup(268), weights, names, values, true, Strings.Lookup(348));
             // An empty or null selection means the user picked nothing. This is treated as success
             // with no packets added, not as a failure.
             if (IsEmptyString(result))
@@ -255,8 +255,8 @@ namespace EcuProtocol
                 weights[0] = 70u;
                 weights[1] = 30u;
             }
-            CoScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string result = (string)ShowCheckList(scriptUtilities, Strings.Lookup(1832), Strings.Lookup(1878), weights, names, values, true, Strings.Lookup(348));
+            CoScriptUtilities script = new CoScriptUtilitiesClass();
+            string result = (string)ShowCheckList(script, Strings.Lookup(1832), Strings.Lookup(1878), weights, names, values, true, Strings.Lookup(348));
             if (IsEmptyString(result))
             {
                 return true;
@@ -432,9 +432,9 @@ namespace EcuProtocol
             ((BitAllocator)target).AddPeripheral((string)section);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetRegisterInfo(object target, object section, object page, object source, bool hidden, bool included, object description)
+        internal static void SetRegisterInfo(object target, object section, object page, object source, bool listed, bool included, object description)
         {
-            ((BitAllocator)target).SetRegisterInfo((string)section, (string)page, (string)source, hidden, included, (string)description);
+            ((BitAllocator)target).SetRegisterInfo((string)section, (string)page, (string)source, listed, included, (string)description);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void ReserveBitsAligned(object target, object section, object page, object rule, uint start, uint length, uint offset)
@@ -447,14 +447,14 @@ namespace EcuProtocol
             ((BitAllocator)target).SetFieldValue((string)page, (string)rule, value);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetDefaultFlags(object target, bool hidden, bool included)
+        internal static void SetDefaultFlags(object target, bool listed, bool included)
         {
-            ((BitAllocator)target).SetDefaultFlags(hidden, included);
+            ((BitAllocator)target).SetDefaultFlags(listed, included);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetRegisterFlags(object target, object page, bool hidden, bool included)
+        internal static void SetRegisterFlags(object target, object page, bool listed, bool included)
         {
-            ((BitAllocator)target).SetRegisterFlags((string)page, hidden, included);
+            ((BitAllocator)target).SetRegisterFlags((string)page, listed, included);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object ShowCheckList(object utilities, object title, object text, object weights, object names, object values, bool multiSelect, object header)

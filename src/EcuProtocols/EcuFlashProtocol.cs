@@ -226,16 +226,16 @@ namespace EcuProtocols
 			{
 				foreach (PageCache.Entry entry in entries)
 				{
-					string eventText = Lookup(598);
+					string text = Lookup(598);
 					int index = 0;
 					foreach (PageCache.Rule rule in entry.rules.Values)
 					{
 						// Each rule adds one fragment indexed from 0, in the dictionary's
 						// enumeration order of entry.rules.
-						eventText = eventText + string.Format(Lookup(976), new object[] { index, rule.Start, rule.Length, rule.Limit });
+						text = text + string.Format(Lookup(976), new object[] { index, rule.Start, rule.Length, rule.Limit });
 						index++;
 					}
-					if (!scriptEventWriter.AddScriptEvent(storage, eventText + string.Format(Lookup(414) + peripheral + Lookup(1182), new object[0]) + entry.Target.Replace(Lookup(1512), Lookup(1518)) + Lookup(1526)))
+					if (!scriptEventWriter.AddScriptEvent(storage, text + string.Format(Lookup(414) + peripheral + Lookup(1182), new object[0]) + entry.Target.Replace(Lookup(1512), Lookup(1518)) + Lookup(1526)))
 					{
 						return false;
 					}
